@@ -2,10 +2,10 @@ using System;
 using System.Threading;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Extensions;
-using Debug = Shared.Debug.Log;
 
 namespace Shared.Client.Logic.Components.ControlChannel
 {
+    using Debug = Shared.Debug.Log;
     /// <summary>
     /// Holds one result slot. A new result overwrites one that has not yet been read.
     /// </summary>
