@@ -419,13 +419,13 @@ namespace Shared.Proxy
                 lock (_vpnDeployment.Sites)
                 {
                     // Using a dictionary here to stay in sync with the sites, as _vpnProxySites contains sites from previous deployments.
-                    var site = _vpnProxySites[contract.SiteId];
+                    var site = _vpnProxySites.GetValueOrDefault(contract.SiteId);
 
-                    Log.Debug("SendToServer / " + site.Name + " : " + safeContract);
+                    Log.Debug("SendToServer / " + site?.Name + " : " + safeContract);
 
                     // The message is serialized again from contract.Message, so the masking
                     // applies only to the log line.
-                    sentOk = site.SendTo(Serializer.ToJson(contract.Message));
+                    sentOk = site?.SendTo(Serializer.ToJson(contract.Message)) == true;
                 }
             }
 

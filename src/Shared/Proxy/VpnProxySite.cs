@@ -536,7 +536,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 			uint remaining = GetUInt32(packet, 6);
 			// Bytes 6 to 9 hold, big-endian, how many payload bytes follow this fragment. The
 			// first fragment's value plus its own length sets the total for the whole message.
-			uint fragmentLen = (uint)(dataLen - 4 - 6);
+			uint fragmentLen = (uint)(dataLen - 6);
 			// The total is capped so the 5-byte header added below still fits in one array.
 			if ((long)remaining + fragmentLen > (long)Array.MaxLength - 5)
 			{
