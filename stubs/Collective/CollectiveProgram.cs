@@ -3,8 +3,21 @@ namespace Collective;
 
 public static class CollectiveProgram
 {
-    public static int Main(string[] args)
+    /// <summary>
+    /// Arguments: [data file (default: collective.json beside the program)] [controller port (default: 8443)].
+    /// </summary>
+    public static async Task<int> Main(string[] args)
     {
+        var dataFile = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "collective.json");
+        var port = args.Length > 1 ? int.Parse(args[1]) : 8443;
+
+        await using var controller = new ControllerServer(CollectiveData.Load(dataFile));
+        var url = await controller.StartAsync(port);
+        Console.WriteLine($"Controller: {url}");
+        Console.WriteLine($"CA fingerprint: {controller.Ca.Fingerprint}");
+        Console.WriteLine($"Identity providers: {string.Join(", ", controller.Data.IdentityProviders.Select(provider => provider.Name))}");
+        Console.WriteLine("Stop with Ctrl+C.");
+        await Task.Delay(Timeout.Infinite);
         return 0;
     }
 }

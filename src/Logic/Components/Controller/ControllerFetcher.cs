@@ -406,7 +406,7 @@ namespace Shared.Client.Logic.Components.Controller
                 IdToken = info.IdToken,
                 SignedData = info.SignedData,
                 Password = info.Password,
-                ProviderId = info.RemedyProperties?.ProviderId is null or Guid.Empty ? null : info.RemedyProperties?.ProviderId.ToString(),
+                ProviderId = info.RemedyProperties?.ProviderId is null || info.RemedyProperties.ProviderId == Guid.Empty ? null : info.RemedyProperties?.ProviderId.ToString(),
             };
 
             var authResult = await RequestAuthenticationResponseAsync(enterPasswordContract, authorizationHeader, UriEnterPassword)

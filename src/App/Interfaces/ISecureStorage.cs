@@ -1,0 +1,28 @@
+namespace Shared.Client.App.Interfaces;
+
+/// <summary>
+/// Secrets of the program: CA and client certificates by controller, on-boarding cookies.
+/// </summary>
+public interface ISecureStorage
+{
+    Task<string?> FetchCaCertificateAsync(string? host, bool throwIfNotStoredInSystem);
+
+    Task<string?> FetchNextCaCertificateAsync(string host);
+
+    Task StoreNextCaCertificateAsync(string host, string certificate);
+
+    /// <summary>
+    /// The next CA becomes the host's CA, and keys under the previous CA's prefix move to the next one's.
+    /// </summary>
+    Task MigrateNextCaCertificateAsync(string host, string previousPrefix, string nextPrefix);
+
+    Task<string?> FetchClientCertificateAsync(string? name);
+
+    Task StoreClientCertificateAsync(string? name, string certificate);
+
+    Task RemoveClientCertificateAsync(string name);
+
+    Task<string?> FetchOnBoardingCookieAsync(string key);
+
+    Task StoreOnBoardingCookieAsync(string key, string? cookie);
+}

@@ -1,0 +1,15 @@
+using System.Net.NetworkInformation;
+
+namespace Shared.Client.DeviceClaims.Interfaces;
+
+/// <summary>
+/// Device identity, network adapters and DNS suffixes, as the OS reports them.
+/// </summary>
+public interface ISystemInformationProvider
+{
+    DeviceInfo DeviceInfo { get; }
+
+    Task<IEnumerable<NetworkInterface>> GetFilteredNetworkInterfacesAsync();
+
+    Task<IEnumerable<string>> GetFilteredDnsSuffixesAsync();
+}

@@ -1,0 +1,34 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Components.Controller;
+
+/// <summary>
+/// The controller REST calls as the sign-in code sees them.
+/// </summary>
+public interface IControllerApi : ICaCertificateFetcher
+{
+    bool IsInitialized { get; }
+
+    Task InitializeAsync(ControllerUrl controllerUrl, string caCertificate);
+
+    Task<bool> MigrateNextCaCertificateAsync();
+
+    Task<ProviderNameObject> FetchIdentityProviderByNameAsync(string name);
+
+    Task<PostAuthenticationResponse> UpdateClaimsTokenAsync(IdentityProvider provider);
+
+    Task<AuthorizationData> UpdateEntitlementTokensAsync();
+
+    Task<bool> UpdateVpnCertificateAsync();
+
+    Task<IOtpSeed> InitializeOnBoardingOtpSeedAsync(IdentityProvider provider);
+
+    Task<PostAuthenticationResponse> ValidateOnBoardingOtpAsync(IdentityProvider identityProvider, IOtpSeed seed, string otp, Func<bool> isCanceled);
+
+    void CleanUp();
+}

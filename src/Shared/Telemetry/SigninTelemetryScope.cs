@@ -1,0 +1,74 @@
+using System.Diagnostics;
+
+namespace Shared.Telemetry;
+
+public enum SigninControllerPhase
+{
+    Initialize,
+    Authentication,
+    Authorize,
+    VpnCertificate
+}
+
+public enum SigninResult
+{
+    Success
+}
+
+/// <summary>
+/// Spans of one sign-in attempt against the controller. Exceptions pass through unchanged.
+/// </summary>
+public class SigninTelemetryScope
+{
+    public async Task RunControllerPhaseAsync(SigninControllerPhase phase, Func<Task> action, Func<Exception, bool>? isExpectedException = null)
+    {
+        await RunControllerPhaseAsync(phase, async () =>
+        {
+            await action().ConfigureAwait(false);
+            return true;
+        }, isExpectedException).ConfigureAwait(false);
+    }
+
+    public Task<T> RunControllerPhaseAsync<T>(SigninControllerPhase phase, Func<Task<T>> action, Func<Exception, bool>? isExpectedException = null)
+    {
+        return RunAsync("signin.controller." + phase.ToString().ToLowerInvariant(), action, isExpectedException);
+    }
+
+    public async Task RunControllerMfaChallengeAsync(Func<Task> action)
+    {
+        await RunControllerMfaChallengeAsync(async () =>
+        {
+            await action().ConfigureAwait(false);
+            return true;
+        }).ConfigureAwait(false);
+    }
+
+    public Task<T> RunControllerMfaChallengeAsync<T>(Func<Task<T>> action)
+    {
+        return RunAsync("signin.controller.mfa_challenge", action, null);
+    }
+
+    public void CompleteControllerMfa(SigninResult result, Exception? exception)
+    {
+        using var activity = StratusTelemetry.Source.StartActivity("signin.controller.mfa");
+        activity?.SetTag("result", result.ToString());
+        if (exception != null)
+        {
+            activity?.SetStatus(ActivityStatusCode.Error, exception.Message);
+        }
+    }
+
+    private static async Task<T> RunAsync<T>(string name, Func<Task<T>> action, Func<Exception, bool>? isExpectedException)
+    {
+        using var activity = StratusTelemetry.Source.StartActivity(name);
+        try
+        {
+            return await action().ConfigureAwait(false);
+        }
+        catch (Exception e) when (isExpectedException?.Invoke(e) != true)
+        {
+            activity?.SetStatus(ActivityStatusCode.Error, e.Message);
+            throw;
+        }
+    }
+}
