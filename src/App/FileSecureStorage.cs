@@ -25,6 +25,8 @@ public class FileSecureStorage : ISecureStorage
 
     public Task<string?> FetchCaCertificateAsync(string? host, bool throwIfNotStoredInSystem) => Fetch(CaPrefix + host);
 
+    public Task StoreCaCertificateAsync(string host, string certificate) => Store(CaPrefix + host, certificate);
+
     public Task<string?> FetchNextCaCertificateAsync(string host) => Fetch(NextCaPrefix + host);
 
     public Task StoreNextCaCertificateAsync(string host, string certificate) => Store(NextCaPrefix + host, certificate);

@@ -16,8 +16,21 @@ public static class CollectiveProgram
         Console.WriteLine($"Controller: {url}");
         Console.WriteLine($"CA fingerprint: {controller.Ca.Fingerprint}");
         Console.WriteLine($"Identity providers: {string.Join(", ", controller.Data.IdentityProviders.Select(provider => provider.Name))}");
+        foreach (var provider in controller.Data.IdentityProviders)
+        {
+            Console.WriteLine($"Profile URL: {ProfileUrl(url, controller.Ca.Fingerprint, provider.Name!)}");
+        }
+
         Console.WriteLine("Stop with Ctrl+C.");
         await Task.Delay(Timeout.Infinite);
         return 0;
+    }
+
+    /// <summary>
+    /// The profile URL the program accepts for this controller and identity provider (see the README).
+    /// </summary>
+    public static string ProfileUrl(string controllerUrl, string caFingerprint, string identityProvider)
+    {
+        return $"{controllerUrl}/?caFingerprint={caFingerprint}&identityProvider={Uri.EscapeDataString(identityProvider)}";
     }
 }

@@ -5,6 +5,7 @@ using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
@@ -43,7 +44,7 @@ public class ControllerTests(CollectiveFixture collective) : IClassFixture<Colle
             Storage = new FileSecureStorage(DataFolder);
             Certificates = new CertificateProvider(Storage, Tokens);
             var systemInformation = new SystemInformationProvider();
-            var api = new ControllerApi(Storage, systemInformation, Certificates, Tokens, new Setup(), new DeviceClaimsHandler(systemInformation),
+            var api = new ControllerApi(Storage, systemInformation, Certificates, Tokens, new Setup(DataFolder, Storage, new SessionCollection()), new DeviceClaimsHandler(systemInformation),
                 new OverrideSrcIpProvider(), 10);
             Login = new ControllerLoginApi(api, Certificates, Storage, Tokens, false, new SigninTelemetryScope());
         }

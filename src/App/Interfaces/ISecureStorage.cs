@@ -7,6 +7,8 @@ public interface ISecureStorage
 {
     Task<string?> FetchCaCertificateAsync(string? host, bool throwIfNotStoredInSystem);
 
+    Task StoreCaCertificateAsync(string host, string certificate);
+
     Task<string?> FetchNextCaCertificateAsync(string host);
 
     Task StoreNextCaCertificateAsync(string host, string certificate);

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 
@@ -8,6 +9,7 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// </summary>
 public class CredentialProvider(string? name) : IdentityProvider(name)
 {
+    [JsonIgnore]
     public Credentials? Credentials { get; set; }
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 
@@ -5,7 +6,10 @@ namespace Shared.Client.Logic.IdentityProviders;
 
 /// <summary>
 /// A sign-in method of a profile: it builds the /authentication/ body.
+/// Stored with its profile, its kind named as in ProviderNameObject.Type.
 /// </summary>
+[JsonDerivedType(typeof(CredentialProvider), "Credentials")]
+[JsonDerivedType(typeof(SamlProvider), "Saml")]
 public abstract class IdentityProvider(string? name)
 {
     public string? Name { get; } = name;

@@ -9,4 +9,14 @@ public static class EnumerableExtensions
     {
         return items == null ? "" : string.Join(", ", items);
     }
+
+    public static List<T> AddIfNotPresent<T>(this IEnumerable<T> items, T item)
+    {
+        return items.Contains(item) ? items.ToList() : [.. items, item];
+    }
+
+    public static List<T> RemoveIfPresent<T>(this IEnumerable<T> items, T item)
+    {
+        return items.Where(present => !Equals(present, item)).ToList();
+    }
 }

@@ -8,4 +8,11 @@ public record ProfileSettingsContract
     public bool ControlledByAdmin { get; set; }
 
     public bool Force { get; set; }
+
+    public bool Silent { get; set; }
+
+    /// <summary>
+    /// The collective's profiles, as profile URLs.
+    /// </summary>
+    public List<string> Profiles { get; set; } = [];
 }

@@ -1,0 +1,62 @@
+using Shared.Client.App.Interfaces;
+using Shared.Utility.Json;
+
+namespace Shared.Client.App;
+
+/// <summary>
+/// ISettingsManager as one JSON file in the data folder, settings.json, holding these properties.
+/// </summary>
+public class FileSettingsManager : ISettingsManager
+{
+    private string? _path;
+    private string? _profile;
+    private IReadOnlyList<string> _profilesControlledByAdminCollectives = [];
+
+    public static FileSettingsManager Load(string dataFolder)
+    {
+        Directory.CreateDirectory(dataFolder);
+        var path = Path.Combine(dataFolder, "settings.json");
+        var settings = Serializer.ToObject<FileSettingsManager>(File.Exists(path) ? File.ReadAllText(path) : null) ?? new FileSettingsManager();
+        settings._path = path;
+        return settings;
+    }
+
+    public string? Profile
+    {
+        get => _profile;
+        set
+        {
+            _profile = value;
+            Save();
+        }
+    }
+
+    public bool IsService { get; init; }
+
+    public bool IsWeb { get; init; }
+
+    public IReadOnlyList<string>? DefaultProfiles { get; init; }
+
+    public Uri? ControllerUrl { get; init; }
+
+    public IReadOnlyList<string> ProfilesControlledByAdminCollectives
+    {
+        get => _profilesControlledByAdminCollectives;
+        set
+        {
+            _profilesControlledByAdminCollectives = value;
+            Save();
+        }
+    }
+
+    /// <summary>
+    /// Nothing is written while the file is being read.
+    /// </summary>
+    private void Save()
+    {
+        if (_path != null)
+        {
+            File.WriteAllText(_path, this.ToJson(Serializer.IndentedJson));
+        }
+    }
+}
