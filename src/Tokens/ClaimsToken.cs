@@ -17,6 +17,9 @@ public record ClaimsInfo
     [JsonPropertyName("jti")]
     public string? TokenId { get; init; }
 
+    [JsonPropertyName("exp")]
+    public long Expiration { get; init; }
+
     public string? Username { get; init; }
 
     public string? DistinguishedName { get; init; }

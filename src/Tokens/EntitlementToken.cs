@@ -1,3 +1,7 @@
+using System.Text.Json.Serialization;
+using Shared.Client.Logic.Components.ControlChannel.Contracts;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+
 namespace Shared.Client.Tokens;
 
 /// <summary>
@@ -35,6 +39,17 @@ public class SiteInfo
     public string? SpaKey { get; set; }
 
     public string? SpaKeyName { get; set; }
+
+    /// <summary>
+    /// The control-channel API version the site's gateways speak.
+    /// </summary>
+    public int? ApiVersion { get; set; }
+
+    /// <summary>
+    /// The OpenTelemetry collector the site's gateway last pushed.
+    /// </summary>
+    [JsonIgnore]
+    public OtelCollectorEndpoint OtelCollector { get; } = new(new OtelConfigContract());
 }
 
 public class GatewayInfo

@@ -12,10 +12,12 @@ public static class CollectiveProgram
         var port = args.Length > 1 ? int.Parse(args[1]) : 8443;
 
         await using var controller = new ControllerServer(CollectiveData.Load(dataFile));
+        GatewayControl.StartGateways(controller);
         var url = await controller.StartAsync(port);
         Console.WriteLine($"Controller: {url}");
         Console.WriteLine($"CA fingerprint: {controller.Ca.Fingerprint}");
         Console.WriteLine($"Identity providers: {string.Join(", ", controller.Data.IdentityProviders.Select(provider => provider.Name))}");
+        controller.Gateways.ForEach(gateway => Console.WriteLine($"Gateway of {gateway.Site.Name}: 127.0.0.1:{gateway.Server.Port}"));
         Console.WriteLine("Stop with Ctrl+C.");
         await Task.Delay(Timeout.Infinite);
         return 0;

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -29,6 +30,11 @@ public sealed class ControllerServer(CollectiveData data) : IAsyncDisposable
     public CollectiveCa Ca { get; } = new();
 
     /// <summary>
+    /// The gateways of the collective's sites, reached by the push call.
+    /// </summary>
+    public List<GatewayControl> Gateways { get; } = [];
+
+    /// <summary>
     /// Starts answering on 127.0.0.1 (port 0: a free one) and returns the base URL.
     /// </summary>
     public async Task<string> StartAsync(int port = 0)
@@ -49,6 +55,8 @@ public sealed class ControllerServer(CollectiveData data) : IAsyncDisposable
         {
             await _app.DisposeAsync();
         }
+
+        Gateways.ForEach(gateway => gateway.Server.Dispose());
     }
 
     private void MapEndpoints(WebApplication app)
@@ -155,6 +163,13 @@ public sealed class ControllerServer(CollectiveData data) : IAsyncDisposable
 
             Console.WriteLine($"Logs of {bearer.User.Username} on {request.Query["hostname"]} saved to {path}");
             return Results.Ok();
+        });
+
+        // Not the controller's: sends the body as the params of a notification from the site's gateway to its clients.
+        app.MapPost("/test/push/{site}/{method}", async (HttpRequest request, string site, string method) =>
+        {
+            var parameters = await JsonNode.ParseAsync(request.Body);
+            return Gateways.Where(gateway => gateway.Site.Name == site).Sum(gateway => gateway.Push(method, parameters)) > 0 ? Results.Ok() : Results.NotFound();
         });
     }
 

@@ -21,6 +21,10 @@ public class TokenProvider : ITokenProvider
 
     public event Func<AuthorizationData?, Task>? OnEntitlementTokensUpdated;
 
+    public event Action? OnGatewaysUpdated;
+
+    public (string DebugName, string Id, string Hostname, string Path)? SendLogs { get; set; }
+
     public ClaimsToken? ClaimsToken
     {
         get => _claimsToken;
@@ -85,6 +89,43 @@ public class TokenProvider : ITokenProvider
     }
 
     public TokenValidity EntitlementTokensValidity { get; set; }
+
+    public EntitlementToken? GetEntitlementToken(string siteName)
+    {
+        return _authorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteName);
+    }
+
+    /// <summary>
+    /// Marks the claims or entitlement token of that id for renewal: expired with no time left,
+    /// else expiring, which has the controller logic renew it now. False for an id not current.
+    /// </summary>
+    public bool UpdateTokenId(string? tokenId, int timeLeft)
+    {
+        var validity = timeLeft > 0 ? TokenValidity.Expiring : TokenValidity.Expired;
+        if (tokenId != null && tokenId == _claimsToken?.Info.TokenId)
+        {
+            ClaimsTokenValidity = validity;
+            return true;
+        }
+
+        if (tokenId == null || _authorizationData?.Tokens.Exists(token => token.TokenInfo.TokenId == tokenId) != true)
+        {
+            return false;
+        }
+
+        EntitlementTokensValidity = validity;
+        return true;
+    }
+
+    public bool RefreshClaimsToken(string tokenId)
+    {
+        return tokenId == _claimsToken?.Info.TokenId && UpdateTokenId(tokenId, 1);
+    }
+
+    public void GatewaysUpdated()
+    {
+        OnGatewaysUpdated?.Invoke();
+    }
 
     public void CleanUp()
     {

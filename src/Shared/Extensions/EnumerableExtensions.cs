@@ -9,4 +9,12 @@ public static class EnumerableExtensions
     {
         return items == null ? "" : string.Join(", ", items);
     }
+
+    /// <summary>
+    /// The items in single quotes, as "['a', 'b']".
+    /// </summary>
+    public static string ToQuotedArrayString<T>(this IEnumerable<T>? items)
+    {
+        return "[" + string.Join(", ", (items ?? []).Select(item => $"'{item}'")) + "]";
+    }
 }

@@ -9,9 +9,9 @@ using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Utility.Json;
 using StreamJsonRpc;
-using Debug = Shared.Debug.Log;
 
 namespace Shared.Client.Logic.Components.ControlChannel;
+using Debug = Shared.Debug.Log;
 
 /// <summary>
 /// Exposes the server-initiated JSON-RPC methods and forwards each payload to the receiver. The
@@ -204,12 +204,12 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         {
             // A NotImplementedException from the receiver means log collection is unsupported. It
             // is reported as -33000, apart from the -32000 used for other failures.
-            throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000);
+            throw new LocalRpcException("Log collection is not supported on this Client.") { ErrorCode = -33000 };
         }
         catch (Exception ex)
         {
             Debug.Error("Failed to collect logs. " + ex);
-            throw new RemoteInvocationException("Failed to collect logs. " + ex.Message, -32000);
+            throw new LocalRpcException("Failed to collect logs. " + ex.Message) { ErrorCode = -32000 };
         }
     }
 
@@ -226,7 +226,7 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         }
 
         Debug.Warn($"Failed to convert control channel contract.");
-        throw new RemoteInvocationException("Invalid request", -32600);
+        throw new LocalRpcException("Invalid request") { ErrorCode = -32600 };
     }
     
     /// <summary>

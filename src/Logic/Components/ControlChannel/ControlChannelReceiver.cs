@@ -11,9 +11,9 @@ using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Extensions;
-using Debug = Shared.Debug.Log;
 
 namespace Shared.Client.Logic.Components.ControlChannel;
+using Debug = Shared.Debug.Log;
 
 /// <summary>
 /// Handles control-channel events for a single site; every entitlement lookup uses siteId.

@@ -2,9 +2,9 @@ using System;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Extensions;
-using Debug = Shared.Debug.Log;
 
 namespace Shared.Client.Logic.Components.ControlChannel;
+using Debug = Shared.Debug.Log;
 
 /// <summary>
 /// Forces a gateway reconnect when its own site's vpnd connection drops. Dispose must be called to

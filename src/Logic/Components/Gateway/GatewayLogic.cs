@@ -228,9 +228,12 @@ namespace Shared.Client.Logic.Components.Gateway
                 _reconnectRetryTimer.Start(currentTime);
 
                 var processResult = ProcessInternal(currentTime);
-                // Cleared after any pass that does not throw, so the single claims refresh is tied
-                // to back-to-back failures only.
-                _invalidClaimsTokenDetected = false;
+                // Cleared after any pass that does not throw and does not just wait for a reply,
+                // so the single claims refresh is tied to back-to-back failures only.
+                if (processResult != ProcessResult.Continue)
+                {
+                    _invalidClaimsTokenDetected = false;
+                }
 
                 if (processResult == ProcessResult.Failed)
                 {

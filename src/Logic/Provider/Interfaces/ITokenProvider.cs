@@ -23,5 +23,20 @@ public interface ITokenProvider
 
     event Func<AuthorizationData?, Task> OnEntitlementTokensUpdated;
 
+    event Action OnGatewaysUpdated;
+
+    /// <summary>
+    /// Logs a gateway asked for, saved and waiting to be uploaded to the controller.
+    /// </summary>
+    (string DebugName, string Id, string Hostname, string Path)? SendLogs { get; set; }
+
+    EntitlementToken? GetEntitlementToken(string siteName);
+
+    bool UpdateTokenId(string? tokenId, int timeLeft);
+
+    bool RefreshClaimsToken(string tokenId);
+
+    void GatewaysUpdated();
+
     void CleanUp();
 }

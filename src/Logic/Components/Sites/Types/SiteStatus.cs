@@ -19,4 +19,6 @@ public class SiteStatus
     public string Status { get; set; } = "disconnected";
 
     public VpnErrorCode VpnErrorCode { get; set; }
+
+    public SiteStatus Copy() => (SiteStatus)MemberwiseClone();
 }

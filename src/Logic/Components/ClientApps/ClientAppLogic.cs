@@ -1,0 +1,21 @@
+using Shared.Client.Logic.Components.ClientApps.Types;
+using Shared.Client.Logic.Components.Sites;
+
+namespace Shared.Client.Logic.Components.ClientApps;
+
+/// <summary>
+/// The apps offered to the user: those the gateways of the sites that are up announced.
+/// </summary>
+public class ClientAppLogic(SitesLogic sitesLogic)
+{
+    public List<ClientApp> ClientApps { get; private set; } = [];
+
+    /// <summary>
+    /// Runs after the sites were synchronized, so the apps of a site that went down are gone.
+    /// </summary>
+    public Task ProcessAsync()
+    {
+        ClientApps = sitesLogic.ClientAppSources.SelectMany(source => source.ClientApps).ToList();
+        return Task.CompletedTask;
+    }
+}

@@ -1,0 +1,18 @@
+using Shared.Base.Types;
+
+namespace Shared.Client.Logic.Components.Gateway.Interfaces;
+
+/// <summary>
+/// The control channel to the gateway of one site, moved on a step by each Process call.
+/// </summary>
+public interface IGatewayLogic : IDisposable
+{
+    string GatewayName { get; }
+
+    void Process(Time currentTime);
+
+    /// <summary>
+    /// Has the next pass log in again.
+    /// </summary>
+    void ForceReconnect();
+}

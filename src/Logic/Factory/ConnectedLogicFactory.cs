@@ -1,0 +1,72 @@
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Gateway.Factory;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Proxy;
+using Shared.Vpn;
+
+namespace Shared.Client.Logic.Factory;
+
+/// <summary>
+/// Builds the logic of one session's logged-in state, in the order the session creates it. The VPN
+/// device is made once per session; the VPN driver logic also carries the gateways' control
+/// channels.
+/// </summary>
+/// <param name="onNewVpnStatus">Told whether any site is up, with the device's addresses: the session details' OnNewVpnStatus.</param>
+public class ConnectedLogicFactory(
+    ITokenProvider tokenProvider,
+    CertificateProvider certificateProvider,
+    ControllerApi controllerApi,
+    IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
+    ISystemInformationProvider systemInformationProvider,
+    LogPackageHandler logPackageHandler,
+    Action<bool, string?, string?> onNewVpnStatus)
+{
+    private IVpnDevice? _vpnDevice;
+    private VpnDriverLogic? _vpnDriverLogic;
+
+    public async Task<SiteStatusProvider> CreateSiteStatusProviderAsync(LoginData loginData)
+    {
+        _vpnDevice ??= await ProxyVpnDevice.CreateAsync().ConfigureAwait(false);
+        return new SiteStatusProvider(tokenProvider, certificateProvider, loginData.ControllerUrl.Spa?.Mode);
+    }
+
+    public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider)
+    {
+        return new DeviceNetworkLogic(tokenProvider, siteStatusProvider, systemInformationProvider);
+    }
+
+    public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider)
+    {
+        return _vpnDriverLogic = new VpnDriverLogic(_vpnDevice!, siteStatusProvider, onNewVpnStatus);
+    }
+
+    public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
+    {
+        return new UserActionLifeCycleLogic();
+    }
+
+    public SitesLogic CreateSitesLogic(ITokenProvider sessionTokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
+    {
+        return new SitesLogic(new GatewayLogicFactory(_vpnDriverLogic!, sessionTokenProvider, deviceClaimsTokenConsumer, siteStatusProvider,
+            userActionLifeCycleLogic, logPackageHandler));
+    }
+
+    public ClientAppLogic CreateClientAppLogic(ITokenProvider sessionTokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic)
+    {
+        return new ClientAppLogic(sitesLogic);
+    }
+
+    public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
+    {
+        return new ControllerLogic(controllerApi, tokenProvider, certificateProvider, loginData.ControllerUrl);
+    }
+}

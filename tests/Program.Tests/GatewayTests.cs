@@ -1,0 +1,234 @@
+using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using Collective;
+using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Resources;
+using Shared.Client.Tokens;
+using Shared.Telemetry;
+using Xunit;
+
+namespace Program.Tests;
+
+/// <summary>
+/// The logged-in logic of a session against the collective stand-in, controller and gateway, each
+/// test with a collective of its own.
+/// </summary>
+public class GatewayTests
+{
+    /// <summary>
+    /// Alice signed in with credentials, her logged-in logic built and ticked as the session does.
+    /// </summary>
+    private sealed class Session : IAsyncDisposable
+    {
+        private readonly HttpClient _http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+        private string _url = "";
+        private ControllerLogic _controller = null!;
+        private VpnDriverLogic _driver = null!;
+        private SitesLogic _sites = null!;
+
+        public ControllerServer Collective { get; private set; } = null!;
+        public GatewayControl Gateway => Collective.Gateways.Single();
+        public TokenProvider Tokens { get; } = new();
+        public SiteStatusProvider SiteStatus { get; private set; } = null!;
+        public ClientAppLogic Apps { get; private set; } = null!;
+        public (bool Connected, string? Ip4) VpnStatus { get; private set; }
+
+        /// <param name="configure">Changes the collective once its gateways are set up.</param>
+        public static async Task<Session> StartAsync(Action<ControllerServer>? configure = null)
+        {
+            var session = new Session();
+            var data = CollectiveData.Load(Path.Combine(AppContext.BaseDirectory, "collective.json"));
+            data.Sites.ForEach(site => site.Gateways!.ForEach(gateway => gateway.Host = "127.0.0.1"));
+            session.Collective = new ControllerServer(data);
+            GatewayControl.StartGateways(session.Collective);
+            configure?.Invoke(session.Collective);
+            session._url = await session.Collective.StartAsync();
+            var url = new ControllerUrl(new Uri(session._url), null);
+
+            var storage = new FileSecureStorage(Directory.CreateTempSubdirectory().FullName);
+            var certificates = new CertificateProvider(storage, session.Tokens);
+            var systemInformation = new SystemInformationProvider();
+            var deviceClaims = new DeviceClaimsHandler(systemInformation);
+            var api = new ControllerApi(storage, systemInformation, certificates, session.Tokens, new Setup(), deviceClaims, new OverrideSrcIpProvider(), 10);
+            var login = new ControllerLoginApi(api, certificates, storage, session.Tokens, false, new SigninTelemetryScope());
+            var (provider, _, _) = await login.InitializeControllerAsync(url, session.Collective.Ca.Fingerprint, "local", null!);
+            ((CredentialProvider)provider).Credentials = new Credentials { Username = "alice", Password = "alice-password" };
+            var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
+            await login.LoginAsync(loginData, new AuthenticationDisplayMessages());
+
+            var factory = new ConnectedLogicFactory(session.Tokens, certificates, api, deviceClaims, systemInformation, new LogPackageHandler(),
+                (connected, ip4, _) => session.VpnStatus = (connected, ip4));
+            session.SiteStatus = await factory.CreateSiteStatusProviderAsync(loginData);
+            session._driver = factory.CreateVpnDriverLogic(session.SiteStatus);
+            var userActions = factory.CreateUserActionLifeCycleLogic(loginData);
+            session._sites = factory.CreateSitesLogic(session.Tokens, userActions, session.SiteStatus);
+            session.Apps = factory.CreateClientAppLogic(session.Tokens, session._sites, userActions);
+            session._controller = factory.CreateControllerLogic(loginData, userActions, session.SiteStatus);
+            session.SiteStatus.UpdateSiteConfig();
+            return session;
+        }
+
+        /// <summary>
+        /// Ticks until the condition holds or the time is up, and returns the condition.
+        /// </summary>
+        public async Task<bool> UntilAsync(Func<bool> condition, double seconds = 20)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                var now = Time.GetTimeInSecondsSinceStart();
+                await _controller.ProcessAsync(now);
+                await _driver.ProcessAsync(now);
+                var changed = SiteStatus.GetSitesOnChange(out var sites);
+                await _sites.SynchronizeSitesAsync(sites, changed, now);
+                await Apps.ProcessAsync();
+                await Task.Delay(50);
+            }
+
+            return condition();
+        }
+
+        public async Task PushAsync(string method, object parameters)
+        {
+            (await _http.PostAsJsonAsync($"{_url}/test/push/Site%20A/{method}", parameters)).EnsureSuccessStatusCode();
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await _driver.DisposeAsync();
+            await Collective.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task AfterSignInTheSiteComesUpItsGatewayTakesTheLoginAndRenewedEntitlementsGoOutAsATokenUpdate()
+    {
+        await using var session = await Session.StartAsync();
+        Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Contains("login ok")));
+        Assert.Equal((true, "100.64.1.1"), session.VpnStatus);
+
+        // As after an IP change: the entitlement tokens are renewed and sent to the gateway.
+        var entitlement = session.Tokens.GetEntitlementToken("Site A")!.Token;
+        session.Tokens.EntitlementTokensValidity = TokenValidity.Expiring;
+        Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Contains("update-tokens ok")));
+        Assert.NotEqual(entitlement, session.Tokens.GetEntitlementToken("Site A")!.Token);
+    }
+
+    [Fact]
+    public async Task PushedTokenRevocationAndSessionRemovalRenewTheTokensAndTheRemovedSessionLogsInAgain()
+    {
+        await using var session = await Session.StartAsync();
+        Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Contains("login ok")));
+
+        var entitlementId = session.Tokens.GetEntitlementToken("Site A")!.TokenInfo.TokenId;
+        await session.PushAsync("token-revocation", new { id = entitlementId, reason = "policy changed", timeLeft = 0 });
+        Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Contains("update-tokens ok")));
+        Assert.NotEqual(entitlementId, session.Tokens.GetEntitlementToken("Site A")!.TokenInfo.TokenId);
+
+        var claimsId = session.Tokens.ClaimsToken!.Info.TokenId;
+        await session.PushAsync("session-removed", new { reason = "removed by an administrator" });
+        Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Count == 4));
+        Assert.Equal(["login ok", "update-tokens ok", "update-tokens SessionNotFound", "login ok"], session.Gateway.Calls);
+        Assert.NotEqual(claimsId, session.Tokens.ClaimsToken!.Info.TokenId);
+    }
+
+    [Fact]
+    public async Task PushedAppUpdateFillsTheSiteAppsAndPushedSendLogsUploadsTheLogs()
+    {
+        await using var session = await Session.StartAsync();
+        Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Contains("login ok")));
+
+        await session.PushAsync("app-update", new { apps = new Dictionary<string, object> { ["wiki"] = new { name = "Wiki" } } });
+        Assert.True(await session.UntilAsync(() => session.Apps.ClientApps.Count > 0));
+        var app = Assert.Single(session.Apps.ClientApps);
+        Assert.Equal(("wiki", "Site A", "Wiki"), (app.Id, app.SiteName, app.App.Name));
+
+        var id = Guid.NewGuid().ToString();
+        await session.PushAsync("send-logs", new { id, hostname = "gateway-a1" });
+        Assert.True(await session.UntilAsync(() => File.Exists(Path.Combine(Path.GetTempPath(), $"collective-logs-alice-{id}.zip"))));
+    }
+
+    [Fact]
+    public async Task GatewayErrorsThatRetryingCannotMendPauseTheGateway()
+    {
+        // A gateway that does not trust the collective's signature: one claims token refresh, then no more logins.
+        await using (var untrusted = await Session.StartAsync(collective => collective.Gateways.Single().PublicKeyPem = new CollectiveCa().PublicKeyPem))
+        {
+            var claimsId = untrusted.Tokens.ClaimsToken!.Info.TokenId;
+            Assert.True(await untrusted.UntilAsync(() => untrusted.Gateway.Calls.Count == 2));
+            Assert.False(await untrusted.UntilAsync(() => untrusted.Gateway.Calls.Count > 2, 4));
+            Assert.All(untrusted.Gateway.Calls, call => Assert.Equal("login ClaimsTokenInvalid", call));
+            Assert.NotEqual(claimsId, untrusted.Tokens.ClaimsToken!.Info.TokenId);
+        }
+
+        // A site whose gateways do not speak its API version.
+        await using var upgraded = await Session.StartAsync(collective => collective.Data.Sites.Single().ApiVersion = 2);
+        Assert.False(await upgraded.UntilAsync(() => upgraded.Gateway.Calls.Count > 1, 6));
+        Assert.Equal(["login ApiVersionIncompatible"], upgraded.Gateway.Calls);
+    }
+
+    [Fact]
+    public async Task TheTrustedNetworkSuspendsWhileItsDnsSuffixIsPresentAndResumesWhenItIsGone()
+    {
+        var tokens = new TokenProvider { AuthorizationData = new AuthorizationData { TrustedNetworkCheckDnsSuffix = "corp.example" } };
+        var siteStatus = new SiteStatusProvider(tokens, new CertificateProvider(new FileSecureStorage(Directory.CreateTempSubdirectory().FullName), tokens), null);
+        var network = new DnsSuffixes();
+        var logic = new DeviceNetworkLogic(tokens, siteStatus, network);
+        var (suspended, resumed) = (0, 0);
+        logic.OnSuspendAsync += () =>
+        {
+            suspended++;
+            siteStatus.Suspended = true;
+            return Task.CompletedTask;
+        };
+        logic.OnResume += () =>
+        {
+            resumed++;
+            siteStatus.Suspended = false;
+        };
+
+        network.Suffixes = ["home.example", "Corp.Example."];
+        await logic.ProcessAsync(new Time(0));
+        await logic.ProcessAsync(new Time(31));
+        Assert.Equal((1, 0), (suspended, resumed));
+
+        // Checked every 30 seconds only.
+        network.Suffixes = ["home.example"];
+        await logic.ProcessAsync(new Time(40));
+        Assert.Equal((1, 0), (suspended, resumed));
+        await logic.ProcessAsync(new Time(62));
+        Assert.Equal((1, 1), (suspended, resumed));
+
+        // A session suspended otherwise is left alone.
+        siteStatus.Suspended = true;
+        network.Suffixes = ["corp.example"];
+        await logic.ProcessAsync(new Time(100));
+        Assert.Equal((1, 1), (suspended, resumed));
+    }
+
+    private sealed class DnsSuffixes : ISystemInformationProvider
+    {
+        public List<string> Suffixes { get; set; } = [];
+
+        public DeviceInfo DeviceInfo { get; } = new();
+
+        public Task<IEnumerable<NetworkInterface>> GetFilteredNetworkInterfacesAsync() => Task.FromResult(Enumerable.Empty<NetworkInterface>());
+
+        public Task<IEnumerable<string>> GetFilteredDnsSuffixesAsync() => Task.FromResult<IEnumerable<string>>(Suffixes);
+    }
+}
