@@ -76,23 +76,28 @@ public sealed class ControlChannelClient : IControlChannelClient
         {
             collect(new AsyncRequestResult<bool>(await _rpc.InvokeWithParameterObjectAsync<bool>(method, tokens).ConfigureAwait(false), null!), method);
         }
-        catch (RemoteInvocationException e)
+        catch (Exception e)
         {
-            Exception error = (ControlChannelErrorCode)e.ErrorCode switch
-            {
-                ControlChannelErrorCode.ClaimsTokenInvalid => new ClaimsTokenInvalidException(e.Message, e, claimsTokenId),
-                ControlChannelErrorCode.NewClaimsTokenRequired => new NewClaimsTokenRequiredException(e.Message, e, claimsTokenId),
-                ControlChannelErrorCode.NewEntitlementTokenRequired => new NewEntitlementTokenRequiredException(e.Message, e, entitlementTokenId),
-                ControlChannelErrorCode.SessionNotFound => new SessionNotFoundException(e.Message, e),
-                ControlChannelErrorCode.ApiVersionIncompatible => new ApiVersionIncompatibleException(e.Message, e),
-                ControlChannelErrorCode.InvalidDeviceClaims => new InvalidDeviceClaimsException(e.Message, e),
-                _ => new OperationFailedException(e.Message, e),
-            };
-            collect(new AsyncRequestResult<bool>(false, error), method);
+            collect(new AsyncRequestResult<bool>(false, ToGatewayError(e, claimsTokenId, entitlementTokenId)), method);
         }
-        catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException)
+    }
+
+    private static Exception ToGatewayError(Exception e, string claimsTokenId, string entitlementTokenId)
+    {
+        if (e is not RemoteInvocationException answer)
         {
-            collect(new AsyncRequestResult<bool>(false, new IOException(e.Message, e)), method);
+            return e is ConnectionLostException or ObjectDisposedException ? new IOException(e.Message, e) : new OperationFailedException(e.Message, e);
         }
+
+        return (ControlChannelErrorCode)answer.ErrorCode switch
+        {
+            ControlChannelErrorCode.ClaimsTokenInvalid => new ClaimsTokenInvalidException(e.Message, e, claimsTokenId),
+            ControlChannelErrorCode.NewClaimsTokenRequired => new NewClaimsTokenRequiredException(e.Message, e, claimsTokenId),
+            ControlChannelErrorCode.NewEntitlementTokenRequired => new NewEntitlementTokenRequiredException(e.Message, e, entitlementTokenId),
+            ControlChannelErrorCode.SessionNotFound => new SessionNotFoundException(e.Message, e),
+            ControlChannelErrorCode.ApiVersionIncompatible => new ApiVersionIncompatibleException(e.Message, e),
+            ControlChannelErrorCode.InvalidDeviceClaims => new InvalidDeviceClaimsException(e.Message, e),
+            _ => new OperationFailedException(e.Message, e),
+        };
     }
 }

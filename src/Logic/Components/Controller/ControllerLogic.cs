@@ -79,6 +79,6 @@ public class ControllerLogic(ControllerApi controllerApi, ITokenProvider tokenPr
 
     private static bool IsNearExpiry(DateTime expirationTime)
     {
-        return expirationTime - DateTime.UtcNow < RenewBeforeExpiry;
+        return expirationTime.ToUniversalTime() - DateTime.UtcNow < RenewBeforeExpiry;
     }
 }
