@@ -19,4 +19,12 @@ public static class EnumerableExtensions
     {
         return items.Where(present => !Equals(present, item)).ToList();
     }
+
+    /// <summary>
+    /// The items in single quotes, as "['a', 'b']".
+    /// </summary>
+    public static string ToQuotedArrayString<T>(this IEnumerable<T>? items)
+    {
+        return "[" + string.Join(", ", (items ?? []).Select(item => $"'{item}'")) + "]";
+    }
 }
