@@ -11,6 +11,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -60,11 +61,12 @@ public class GatewayTests
             session._url = await session.Collective.StartAsync();
             var url = new ControllerUrl(new Uri(session._url), null);
 
-            var storage = new FileSecureStorage(Directory.CreateTempSubdirectory().FullName);
+            var dataFolder = Directory.CreateTempSubdirectory().FullName;
+            var storage = new FileSecureStorage(dataFolder);
             var certificates = new CertificateProvider(storage, session.Tokens);
             var systemInformation = new SystemInformationProvider();
             var deviceClaims = new DeviceClaimsHandler(systemInformation);
-            var api = new ControllerApi(storage, systemInformation, certificates, session.Tokens, new Setup(), deviceClaims, new OverrideSrcIpProvider(), 10);
+            var api = new ControllerApi(storage, systemInformation, certificates, session.Tokens, new Setup(dataFolder, storage, new SessionCollection()), deviceClaims, new OverrideSrcIpProvider(), 10);
             var login = new ControllerLoginApi(api, certificates, storage, session.Tokens, false, new SigninTelemetryScope());
             var (provider, _, _) = await login.InitializeControllerAsync(url, session.Collective.Ca.Fingerprint, "local", null!);
             ((CredentialProvider)provider).Credentials = new Credentials { Username = "alice", Password = "alice-password" };
