@@ -1,5 +1,7 @@
 using System.Text.Json;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Utility.Json;
 
 namespace Shared.Client.App;
 
@@ -12,6 +14,8 @@ public class FileSecureStorage : ISecureStorage
     private const string NextCaPrefix = "next-ca:";
     private const string ClientCertificatePrefix = "client-certificate:";
     private const string OnBoardingCookiePrefix = "on-boarding-cookie:";
+    private const string CredentialsPrefix = "credentials:";
+    private const string OidcRefreshTokenPrefix = "oidc-refresh-token:";
 
     private readonly string _path;
     private readonly Dictionary<string, string> _values;
@@ -61,6 +65,43 @@ public class FileSecureStorage : ISecureStorage
     public Task<string?> FetchOnBoardingCookieAsync(string key) => Fetch(OnBoardingCookiePrefix + key);
 
     public Task StoreOnBoardingCookieAsync(string key, string? cookie) => Store(OnBoardingCookiePrefix + key, cookie);
+
+    public event Action? OnReload;
+
+    public async Task<Credentials?> FetchCredentialsAsync(string profileId) => Serializer.ToObject<Credentials>(await Fetch(CredentialsPrefix + profileId));
+
+    public Task StoreCredentialsAsync(string profileId, Credentials credentials) => Store(CredentialsPrefix + profileId, credentials.ToJson());
+
+    public Task RemoveCredentialsAsync(string profileId) => Store(CredentialsPrefix + profileId, null);
+
+    public Task RemoveOidcRefreshTokenAsync(string identityProviderName) => Store(OidcRefreshTokenPrefix + identityProviderName, null);
+
+    public Task SaveFromBlobAsync(string blob)
+    {
+        ReplaceAll(JsonSerializer.Deserialize<Dictionary<string, string>>(blob)!);
+        OnReload?.Invoke();
+        return Task.CompletedTask;
+    }
+
+    public Task WipeAsync()
+    {
+        ReplaceAll([]);
+        return Task.CompletedTask;
+    }
+
+    private void ReplaceAll(Dictionary<string, string> values)
+    {
+        lock (_values)
+        {
+            _values.Clear();
+            foreach (var (key, value) in values)
+            {
+                _values[key] = value;
+            }
+
+            Save();
+        }
+    }
 
     private Task<string?> Fetch(string key)
     {

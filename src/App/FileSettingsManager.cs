@@ -1,3 +1,4 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Utility.Json;
 
@@ -47,6 +48,39 @@ public class FileSettingsManager : ISettingsManager
             _profilesControlledByAdminCollectives = value;
             Save();
         }
+    }
+
+    public bool AutoSaml { get; set { field = value; Save(); } }
+
+    public bool NoIntroMessage { get; set { field = value; Save(); } }
+
+    public bool AutoStart { get; set { field = value; Save(); } }
+
+    public bool PinCaching { get; set { field = value; Save(); } }
+
+    public TimeoutSettings TimeoutSettings { get; init; } = new();
+
+    public UiControllerSettingsContract? UiControllerSettings { get; set { field = value; Save(); } }
+
+    public Dictionary<string, string> ConfirmedMessagesOfTheDay { get; init; } = new();
+
+    public void AddOrUpdateConfirmedMessageOfTheDay(string controllerHost, string message)
+    {
+        ConfirmedMessagesOfTheDay[controllerHost] = message;
+        Save();
+    }
+
+    /// <summary>
+    /// Back to a first start: the file goes, and what the program wrote is forgotten.
+    /// </summary>
+    public void Wipe()
+    {
+        var path = _path;
+        _path = null;
+        (Profile, ProfilesControlledByAdminCollectives, AutoSaml, NoIntroMessage, AutoStart, PinCaching, UiControllerSettings) = (null, [], false, false, false, false, null);
+        ConfirmedMessagesOfTheDay.Clear();
+        File.Delete(path!);
+        _path = path;
     }
 
     /// <summary>

@@ -16,6 +16,11 @@ public class DeviceClaimsHandler(ISystemInformationProvider systemInformation) :
 
     public event Action<DeviceClaimsToken?>? DeviceClaimsUpdated;
 
+    /// <summary>
+    /// The device claims changed, so the tokens that carry them are renewed.
+    /// </summary>
+    public event Action? DeviceClaimsNeedUpdate;
+
     public void CleanUp()
     {
         DeviceClaimsToken = null;

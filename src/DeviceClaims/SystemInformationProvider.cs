@@ -19,6 +19,12 @@ public class SystemInformationProvider : ISystemInformationProvider
         Os = RuntimeInformation.OSDescription,
     };
 
+    public void SetWebInformation(string locale, string os, string deviceId, object browser)
+    {
+        DeviceInfo.Os = os;
+        DeviceInfo.DeviceId = deviceId;
+    }
+
     /// <summary>
     /// The adapters that are up, loopback left out.
     /// </summary>

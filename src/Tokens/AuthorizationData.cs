@@ -28,6 +28,14 @@ public class AuthorizationData
 
     public string? MessageOfTheDay { get; init; }
 
+    public DnsSettingsContract DnsSettings { get; init; } = new();
+
+    public bool BlockLocalDnsRequests { get; init; }
+
+    public string? ClientUpdateUrl { get; init; }
+
+    public bool ForceClientUpdate { get; init; }
+
     /// <summary>
     /// A new claims token, when the controller sends one with the entitlements.
     /// </summary>

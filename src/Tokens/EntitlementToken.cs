@@ -26,6 +26,8 @@ public class SiteInfo
 
     public string Name { get; set; } = "";
 
+    public string? Description { get; set; }
+
     public List<string> Routes { get; set; } = new();
 
     public List<string>? ExcludedRoutes { get; set; }

@@ -1,4 +1,5 @@
 using System.Web;
+using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Resources;
 using Shared.Client.Spa;
 
@@ -38,7 +39,8 @@ public static class UrlFormatter
         }
 
         var spa = query["spaKey"] == null ? null : new SpaConfigWithMode { Name = query["spaName"], Key = query["spaKey"], Mode = query["spaMode"] };
-        urlConfig = new UrlConfig(caFingerprint, query["nextCaFingerprint"], identityProviderName, query["profileName"], spa);
+        var grouping = query["groupId"] is { } groupId ? new ProfileGrouping(groupId, int.TryParse(query["groupWeight"], out var weight) ? weight : 1) : null;
+        urlConfig = new UrlConfig(caFingerprint, query["nextCaFingerprint"], identityProviderName, query["profileName"], spa, grouping);
         return new Uri(uri.GetLeftPart(UriPartial.Path));
     }
 }
@@ -46,4 +48,5 @@ public static class UrlFormatter
 /// <summary>
 /// The profile that a profile URL carries besides the controller's address.
 /// </summary>
-public record UrlConfig(string CaFingerprint, string? NextCaFingerprint, string? IdentityProviderName, string? ProfileName, SpaConfigWithMode? Spa);
+public record UrlConfig(string CaFingerprint, string? NextCaFingerprint, string? IdentityProviderName, string? ProfileName, SpaConfigWithMode? Spa,
+    ProfileGrouping? Grouping);

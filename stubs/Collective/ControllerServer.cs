@@ -17,7 +17,8 @@ using Shared.Utility.Json;
 
 namespace Collective;
 
-public sealed class ControllerServer(CollectiveData data) : IAsyncDisposable
+/// <param name="ca">Shared by collectives that stand in for members of one profile group.</param>
+public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = null) : IAsyncDisposable
 {
     private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
@@ -27,7 +28,7 @@ public sealed class ControllerServer(CollectiveData data) : IAsyncDisposable
 
     public CollectiveData Data { get; } = data;
 
-    public CollectiveCa Ca { get; } = new();
+    public CollectiveCa Ca { get; } = ca ?? new();
 
     /// <summary>
     /// The gateways of the collective's sites, reached by the push call.
@@ -81,7 +82,7 @@ public sealed class ControllerServer(CollectiveData data) : IAsyncDisposable
                     StatusCodes.Status412PreconditionFailed);
             }
 
-            return Json(new AuthenticationResponseContract { ClaimsToken = CreateClaimsToken(user) });
+            return Json(new AuthenticationResponseContract { ClaimsToken = CreateClaimsToken(user), InactivityTimeoutMinutes = user.InactivityTimeoutMinutes });
         });
 
         app.MapPost("/authentication/on-boarding/otp/initialize", async (HttpRequest request) =>

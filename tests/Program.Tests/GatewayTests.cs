@@ -20,6 +20,7 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
+using Shared.Proxy;
 using Shared.Telemetry;
 using Xunit;
 
@@ -29,6 +30,7 @@ namespace Program.Tests;
 /// The logged-in logic of a session against the collective stand-in, controller and gateway, each
 /// test with a collective of its own.
 /// </summary>
+[Collection("VPN device")]
 public class GatewayTests
 {
     /// <summary>
@@ -74,7 +76,7 @@ public class GatewayTests
             await login.LoginAsync(loginData, new AuthenticationDisplayMessages());
 
             var factory = new ConnectedLogicFactory(session.Tokens, certificates, api, deviceClaims, systemInformation, new LogPackageHandler(),
-                (connected, ip4, _) => session.VpnStatus = (connected, ip4));
+                (connected, ip4, _) => session.VpnStatus = (connected, ip4), await ProxyVpnDevice.CreateAsync());
             session.SiteStatus = await factory.CreateSiteStatusProviderAsync(loginData);
             session._driver = factory.CreateVpnDriverLogic(session.SiteStatus);
             var userActions = factory.CreateUserActionLifeCycleLogic(loginData);
@@ -232,5 +234,9 @@ public class GatewayTests
         public Task<IEnumerable<NetworkInterface>> GetFilteredNetworkInterfacesAsync() => Task.FromResult(Enumerable.Empty<NetworkInterface>());
 
         public Task<IEnumerable<string>> GetFilteredDnsSuffixesAsync() => Task.FromResult<IEnumerable<string>>(Suffixes);
+
+        public void SetWebInformation(string locale, string os, string deviceId, object browser)
+        {
+        }
     }
 }

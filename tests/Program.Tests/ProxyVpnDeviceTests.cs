@@ -17,6 +17,7 @@ namespace Program.Tests;
 /// The VPN device against the gateway stand-in on loopback. Site names are unique per test, as the
 /// proxy stand-in's gateways are process-wide.
 /// </summary>
+[Collection("VPN device")]
 public class ProxyVpnDeviceTests
 {
     private static readonly X509Certificate2 Ca = CreateCa();

@@ -1,7 +1,10 @@
+using Shared.Client.Logic.IdentityProviders;
+
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
-/// Secrets of the program: CA and client certificates by controller, on-boarding cookies.
+/// Secrets of the program: CA and client certificates by controller, on-boarding cookies, the
+/// credentials remembered for a profile.
 /// </summary>
 public interface ISecureStorage
 {
@@ -27,4 +30,24 @@ public interface ISecureStorage
     Task<string?> FetchOnBoardingCookieAsync(string key);
 
     Task StoreOnBoardingCookieAsync(string key, string? cookie);
+
+    /// <summary>
+    /// Raised when the storage was replaced from outside, so the profiles are read again.
+    /// </summary>
+    event Action? OnReload;
+
+    Task<Credentials?> FetchCredentialsAsync(string profileId);
+
+    Task StoreCredentialsAsync(string profileId, Credentials credentials);
+
+    Task RemoveCredentialsAsync(string profileId);
+
+    Task RemoveOidcRefreshTokenAsync(string identityProviderName);
+
+    /// <summary>
+    /// Replaces the whole storage with a blob of the UI's, as the web client keeps it.
+    /// </summary>
+    Task SaveFromBlobAsync(string blob);
+
+    Task WipeAsync();
 }

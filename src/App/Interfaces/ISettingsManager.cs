@@ -1,3 +1,5 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
@@ -28,4 +30,26 @@ public interface ISettingsManager
     /// CA fingerprints of the collectives whose profiles an administrator controls.
     /// </summary>
     IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; set; }
+
+    bool AutoSaml { get; set; }
+
+    bool NoIntroMessage { get; set; }
+
+    bool AutoStart { get; set; }
+
+    bool PinCaching { get; set; }
+
+    TimeoutSettings TimeoutSettings { get; }
+
+    /// <summary>
+    /// The controller's client policy, for the UI.
+    /// </summary>
+    UiControllerSettingsContract? UiControllerSettings { set; }
+
+    /// <summary>
+    /// The message of the day the user confirmed, by controller host, so it is not shown again.
+    /// </summary>
+    void AddOrUpdateConfirmedMessageOfTheDay(string controllerHost, string message);
+
+    void Wipe();
 }

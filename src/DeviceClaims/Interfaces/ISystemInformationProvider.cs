@@ -12,4 +12,9 @@ public interface ISystemInformationProvider
     Task<IEnumerable<NetworkInterface>> GetFilteredNetworkInterfacesAsync();
 
     Task<IEnumerable<string>> GetFilteredDnsSuffixesAsync();
+
+    /// <summary>
+    /// The web client's device, as its browser describes it.
+    /// </summary>
+    void SetWebInformation(string locale, string os, string deviceId, object browser);
 }

@@ -10,15 +10,13 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
-using Shared.Proxy;
 using Shared.Vpn;
 
 namespace Shared.Client.Logic.Factory;
 
 /// <summary>
-/// Builds the logic of one session's logged-in state, in the order the session creates it. The VPN
-/// device is made once per session; the VPN driver logic also carries the gateways' control
-/// channels.
+/// Builds the logic of one session's logged-in state, in the order the session creates it, on the
+/// program's one VPN device; the VPN driver logic also carries the gateways' control channels.
 /// </summary>
 /// <param name="onNewVpnStatus">Told whether any site is up, with the device's addresses: the session details' OnNewVpnStatus.</param>
 public class ConnectedLogicFactory(
@@ -28,15 +26,14 @@ public class ConnectedLogicFactory(
     IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
     ISystemInformationProvider systemInformationProvider,
     LogPackageHandler logPackageHandler,
-    Action<bool, string?, string?> onNewVpnStatus)
+    Action<bool, string?, string?> onNewVpnStatus,
+    IVpnDevice vpnDevice)
 {
-    private IVpnDevice? _vpnDevice;
     private VpnDriverLogic? _vpnDriverLogic;
 
-    public async Task<SiteStatusProvider> CreateSiteStatusProviderAsync(LoginData loginData)
+    public Task<SiteStatusProvider> CreateSiteStatusProviderAsync(LoginData loginData)
     {
-        _vpnDevice ??= await ProxyVpnDevice.CreateAsync().ConfigureAwait(false);
-        return new SiteStatusProvider(tokenProvider, certificateProvider, loginData.ControllerUrl.Spa?.Mode);
+        return Task.FromResult(new SiteStatusProvider(tokenProvider, certificateProvider, loginData.ControllerUrl.Spa?.Mode));
     }
 
     public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider)
@@ -46,7 +43,7 @@ public class ConnectedLogicFactory(
 
     public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider)
     {
-        return _vpnDriverLogic = new VpnDriverLogic(_vpnDevice!, siteStatusProvider, onNewVpnStatus);
+        return _vpnDriverLogic = new VpnDriverLogic(vpnDevice, siteStatusProvider, onNewVpnStatus);
     }
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 
 namespace Shared.Telemetry;
 
@@ -56,6 +57,24 @@ public class SigninTelemetryScope
         {
             activity?.SetStatus(ActivityStatusCode.Error, exception.Message);
         }
+    }
+
+    /// <summary>
+    /// Ends the sign-in once the session shows the status it reached.
+    /// </summary>
+    public void CompleteSigninForConnectionStatus(ConnectionStatus status)
+    {
+        using var activity = StratusTelemetry.Source.StartActivity("signin.complete");
+        activity?.SetTag("status", status.ToString());
+    }
+
+    public Task RunSignoutAsync(Func<Task> action)
+    {
+        return RunAsync("signout", async () =>
+        {
+            await action().ConfigureAwait(false);
+            return true;
+        }, null);
     }
 
     private static async Task<T> RunAsync<T>(string name, Func<Task<T>> action, Func<Exception, bool>? isExpectedException)

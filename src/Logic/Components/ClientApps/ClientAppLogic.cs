@@ -1,14 +1,27 @@
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.ClientApps;
 
 /// <summary>
 /// The apps offered to the user: those the gateways of the sites that are up announced.
 /// </summary>
-public class ClientAppLogic(SitesLogic sitesLogic)
+public class ClientAppLogic(SitesLogic sitesLogic) : IDisposable
 {
     public List<ClientApp> ClientApps { get; private set; } = [];
+
+    /// <summary>
+    /// The entitlements name no apps; the gateways of the sites announce them.
+    /// </summary>
+    public void ParseEntitlementToken(List<SiteEntitlements> siteEntitlements)
+    {
+    }
+
+    public void Dispose()
+    {
+        ClientApps = [];
+    }
 
     /// <summary>
     /// Runs after the sites were synchronized, so the apps of a site that went down are gone.

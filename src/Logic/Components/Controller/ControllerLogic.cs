@@ -4,7 +4,10 @@ using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Resources;
 using Shared.Debug;
+using Shared.Debug.Extensions;
 using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
 
@@ -13,15 +16,52 @@ namespace Shared.Client.Logic.Components.Controller;
 /// <summary>
 /// The controller side of the logged-in state: renews the claims and entitlement tokens when they
 /// are marked for it or near their end, looks for the next CA and gathers the device claims again
-/// on a schedule, and uploads the logs a gateway asked for.
+/// on a schedule, and uploads the logs a gateway asked for. An unreachable controller asks for a
+/// failover of the profile group; disposing signs out at the controller.
 /// </summary>
 public class ControllerLogic(ControllerApi controllerApi, ITokenProvider tokenProvider, CertificateProvider certificateProvider, ControllerUrl controllerUrl)
+    : IAsyncDisposable
 {
     private static readonly TimeSpan RenewBeforeExpiry = TimeSpan.FromMinutes(5);
     private const double ScheduleInterval = 3600;
 
     private readonly RetryTimer _retryTimer = new RetryTimerIncreasing((TimePassed)5d, (TimePassed)60d, RetryTimer.TimerState.Due);
     private readonly RetryTimer _scheduleTimer = new((TimePassed)ScheduleInterval, RetryTimer.TimerState.Due);
+
+    /// <summary>
+    /// Takes the session's public Logout, so a sign-out asked for here shows its message.
+    /// </summary>
+    public event Action<bool, ErrorMessage?>? OnLogout;
+
+    public event Func<Task<bool>>? OnCollectiveFailoverTriggeredAsync;
+
+    /// <summary>
+    /// Raised after new entitlement tokens came; true when the selected profile is tried again.
+    /// </summary>
+    public event Func<bool>? OnRefreshSelectedProfile;
+
+    public void ForceDeviceClaimUpdate()
+    {
+        _scheduleTimer.State = RetryTimer.TimerState.Due;
+        _retryTimer.State = RetryTimer.TimerState.Due;
+    }
+
+    public void ResetRetryTimer()
+    {
+        _retryTimer.ResetToDefault();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        try
+        {
+            await controllerApi.LogOutAsync().ConfigureAwait(false);
+        }
+        catch (Exception e) when (e is IOException or HttpException or CertificateInvalidException)
+        {
+            Log.Warn($"Signing out at the controller failed: {e.Message}");
+        }
+    }
 
     public async Task ProcessAsync(Time currentTime)
     {
@@ -53,6 +93,10 @@ public class ControllerLogic(ControllerApi controllerApi, ITokenProvider tokenPr
                 tokenProvider.AuthorizationData?.Tokens.Exists(token => IsNearExpiry(token.TokenInfo.ExpirationTime)) == true)
             {
                 await controllerApi.UpdateEntitlementTokensAsync().ConfigureAwait(false);
+                if (OnRefreshSelectedProfile?.Invoke() == true)
+                {
+                    return;
+                }
             }
 
             if (_scheduleTimer.IsDue(currentTime))
@@ -69,9 +113,18 @@ public class ControllerLogic(ControllerApi controllerApi, ITokenProvider tokenPr
                 return;
             }
         }
+        catch (HttpUnauthorizedException)
+        {
+            Log.Warn("The controller no longer takes the session's tokens.");
+            OnLogout?.Invoke(false, new ErrorMessage(DisplayMessages.InvalidClaimsToken));
+        }
         catch (Exception e) when (e is IOException or HttpException or CertificateInvalidException)
         {
             Log.Warn($"Request to the controller failed: {e.Message}");
+            if (e is IOException && OnCollectiveFailoverTriggeredAsync != null && await OnCollectiveFailoverTriggeredAsync.InvokeAsync().ConfigureAwait(false))
+            {
+                return;
+            }
         }
 
         _retryTimer.Start(currentTime);

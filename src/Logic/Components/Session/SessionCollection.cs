@@ -17,6 +17,21 @@ public class SessionCollection
 
     public event Action? OnStartProfileSwitch;
 
+    /// <summary>
+    /// Raised with the incoming session before it becomes current.
+    /// </summary>
+    public event Action<ISessionLogic?>? OnSessionChanging;
+
+    public ISessionLogic? CurrentSessionLogic
+    {
+        get;
+        set
+        {
+            OnSessionChanging?.Invoke(value);
+            field = value;
+        }
+    }
+
     public List<ISessionLogic> SessionLogics { get; } = [];
 
     /// <summary>
@@ -58,6 +73,8 @@ public class SessionCollection
         }
     }
 
+    public bool HasQueuedSessionSelections() => !_sessionSelections.IsEmpty;
+
     public bool TryDequeueSessionAddition(out Profile? profile)
     {
         return _sessionAdditions.TryDequeue(out profile);
@@ -87,5 +104,25 @@ public class SessionCollection
         sessions = SessionLogics.Where(session => session.Profile?.ExtractedId == profile.ExtractedId ||
                                                   (profile.Grouping != null && session.Profile?.Grouping?.GroupId == profile.Grouping.GroupId)).ToList();
         return sessions.Count > 0;
+    }
+
+    /// <summary>
+    /// The selected profile, else the best-weighted one, never the excluded one.
+    /// </summary>
+    public Profile? GetFirstPrioritizedProfile(Profile? excluded = null)
+    {
+        var candidates = _profiles.Where(profile => profile.ExtractedId != excluded?.ExtractedId).ToList();
+        return candidates.FirstOrDefault(profile => profile.ExtractedId == SelectedProfile?.ExtractedId) ??
+               candidates.OrderByDescending(profile => profile.Grouping?.Weight ?? 0).FirstOrDefault();
+    }
+
+    public async Task ClearSessionsAsync()
+    {
+        CurrentSessionLogic = null;
+        foreach (var session in SessionLogics.ToList())
+        {
+            SessionLogics.Remove(session);
+            await session.DisposeAsync().ConfigureAwait(false);
+        }
     }
 }

@@ -482,7 +482,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
                 if (!_controllerLoginApi.IsControllerInitialized())
                 {
-                    await _controllerLoginApi.InitializeControllerAsync(_loginData.ControllerUrl, null, _loginData.IdentityProvider.Name)
+                    await _controllerLoginApi.InitializeControllerAsync(_loginData.ControllerUrl, null, _loginData.IdentityProvider.Name, null)
                         .ConfigureAwait(false);
                 }
                 else
@@ -1195,7 +1195,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
     public async Task LogExtraInfoAsync(string systemTempDir)
     {
-        var entitlementsJson = SessionDetailsHandler.GetEntitlementsContracts().ToJson(Serializer.IndentedJson);
+        var entitlementsJson = SessionDetailsHandler.SiteEntitlements.ToJson(Serializer.IndentedJson);
         // Writes synchronously and overwrites any previous file.
         File.WriteAllText(Path.Combine(systemTempDir, "entitlements.json"), entitlementsJson);
 

@@ -1,6 +1,7 @@
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Debug;
 using Shared.Utility.Json;
 
@@ -66,6 +67,19 @@ public class Setup(string dataFolder, ISecureStorage secureStorage, SessionColle
     public void AcceptUserApproval()
     {
         Log.Info("The user approved the setup.");
+    }
+
+    /// <summary>
+    /// The profiles' sign-ins no longer keep their credentials.
+    /// </summary>
+    public Task ClearRememberMeAsync()
+    {
+        foreach (var provider in sessionCollection.Profiles.Select(profile => profile.IdentityProvider).OfType<CredentialProvider>())
+        {
+            provider.RememberMe = false;
+        }
+
+        return Task.CompletedTask;
     }
 
     public async Task<Profile?> FindProfileAsync(Uri controllerUrl, string? identityProviderName)

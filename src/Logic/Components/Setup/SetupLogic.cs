@@ -247,7 +247,7 @@ namespace Shared.Client.Logic.Components.Setup
                 var profileId = urlConfig.ProfileName ?? controllerUrl.Host + "-" + identityProvider?.Name;
                 // A next CA fingerprint returned by the controller takes precedence over the one
                 // in the URL.
-                var profile = new Profile(profileId, controllerUrlWithSpa, nextCaFingerprint ?? urlConfig.CaFingerprint, identityProvider);
+                var profile = new Profile(profileId, controllerUrlWithSpa, nextCaFingerprint ?? urlConfig.CaFingerprint, identityProvider) { Grouping = urlConfig.Grouping };
                 await _currentSetup.StoreProfileAsync(profile, deviceToken).ConfigureAwait(false);
                 // A successful creation restarts the headless retry interval from its default.
                 _headlessRetryRetryTimer.ResetToDefault();

@@ -263,7 +263,7 @@ namespace Shared.Client.Logic.Components.Ui
         public void Logout(bool clearCredentials)
         {
             Log.Debug("Logging out");
-            _sessionCollectionLogic?.Logout(clearCredentials);
+            _sessionCollectionLogic?.Logout(clearCredentials, null);
             
             // A reload postponed by ReloadWebProfiles during a connection runs here once. The flag
             // is cleared first so a later logout does not repeat it.

@@ -24,6 +24,13 @@ public class VpnDriverLogic : ITextMessageCommunicationFactory, IAsyncDisposable
     private Task? _deploying;
 
     /// <param name="onNewVpnStatus">Told whether any site is up, with the device's addresses.</param>
+    /// <summary>
+    /// Seconds without traffic through the device; the proxy device does not report them.
+    /// </summary>
+    public event Action<uint>? OnNetworkIdleStatus;
+
+    public LogicStatus Status => _deploying is { IsCompleted: false } ? LogicStatus.Working : LogicStatus.Idle;
+
     public VpnDriverLogic(IVpnDevice device, SiteStatusProvider siteStatusProvider, Action<bool, string?, string?> onNewVpnStatus)
     {
         _device = device;
@@ -35,16 +42,17 @@ public class VpnDriverLogic : ITextMessageCommunicationFactory, IAsyncDisposable
     }
 
     /// <summary>
-    /// A deployment runs in the background, as the device returns only once a site connected.
+    /// A deployment runs in the background, as the device returns only once a site connected; a
+    /// suspension does not wait for it, as the session processes the driver once when it suspends.
     /// </summary>
     public Task ProcessAsync(Time currentTime)
     {
-        if (_deploying is { IsCompleted: false })
+        var config = _siteStatusProvider.Suspended ? null : _siteStatusProvider.SiteConfig;
+        if (_deploying is { IsCompleted: false } && config != null)
         {
             return Task.CompletedTask;
         }
 
-        var config = _siteStatusProvider.Suspended ? null : _siteStatusProvider.SiteConfig;
         if (config == _deployed)
         {
             return Task.CompletedTask;
@@ -75,6 +83,12 @@ public class VpnDriverLogic : ITextMessageCommunicationFactory, IAsyncDisposable
         }
 
         return channel;
+    }
+
+    public Task LogExtraInfoAsync()
+    {
+        Log.Info($"VPN device: {(_deployed == null ? "nothing deployed" : "sites deployed")}, sites up: {string.Join(", ", _upSites)}.");
+        return Task.CompletedTask;
     }
 
     public ValueTask DisposeAsync()

@@ -26,5 +26,7 @@ public interface ICertificateProvider
 
     Task<string> RetrieveCaCertificateAsync(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher, ISecureStorage storage, bool throwIfNotStoredInSystem);
 
+    Task RemoveClientCertificateAsync(ControllerUrl controllerUrl);
+
     Task<bool> RetrieveVpnCertificateAsync(IVpnCertificateFetcher fetcher, ISecureStorage? storage, string? storageName);
 }

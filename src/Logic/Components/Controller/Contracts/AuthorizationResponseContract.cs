@@ -26,4 +26,12 @@ public class AuthorizationResponseContract
     public string? HelpUrl { get; set; }
 
     public string? MessageOfTheDay { get; set; }
+
+    public DnsSettingsContract DnsSettings { get; set; } = new();
+
+    public bool BlockLocalDnsRequests { get; set; }
+
+    public string? ClientUpdateUrl { get; set; }
+
+    public bool ForceClientUpdate { get; set; }
 }

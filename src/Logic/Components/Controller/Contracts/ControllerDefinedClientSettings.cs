@@ -6,6 +6,10 @@ namespace Shared.Client.Logic.Components.Controller.Contracts;
 public record ControllerDefinedClientSettings
 {
     public Toggle KeepMeSignedIn { get; set; }
+
+    public Toggle SamlAutoSignIn { get; set; }
+
+    public Toggle AutoStart { get; set; }
 }
 
 public enum Toggle

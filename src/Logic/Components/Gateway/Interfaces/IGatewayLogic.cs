@@ -1,4 +1,5 @@
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Sites.Types;
 
 namespace Shared.Client.Logic.Components.Gateway.Interfaces;
 
@@ -9,10 +10,17 @@ public interface IGatewayLogic : IDisposable
 {
     string GatewayName { get; }
 
+    /// <summary>
+    /// Not connected, or with tokens or unreachable sites still to send.
+    /// </summary>
+    bool NeedsUpdate { get; }
+
     void Process(Time currentTime);
 
     /// <summary>
     /// Has the next pass log in again.
     /// </summary>
     void ForceReconnect();
+
+    void NotifySitesUnreachableUpdated(IEnumerable<SiteIdentifier> unreachableSites);
 }

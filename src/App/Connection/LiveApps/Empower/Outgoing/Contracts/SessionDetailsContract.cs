@@ -1,0 +1,25 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+
+/// <summary>
+/// The session panel: the signed-in user, the device's addresses and the session's flags.
+/// </summary>
+public class SessionDetailsContract
+{
+    public bool Connected { get; set; }
+
+    public string? Ip4 { get; set; }
+
+    public string? Ip6 { get; set; }
+
+    public string? Username { get; set; }
+
+    public bool RingfenceEnabled { get; set; }
+
+    public bool DeviceProxyEnabled { get; set; }
+
+    public bool Suspended { get; set; }
+
+    public bool SuspendedByPolicy { get; set; }
+
+    public bool PortalBannerShown { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.ClientApps.Types;
+
+/// <summary>
+/// What the UI needs to launch a remote session of an app.
+/// </summary>
+public class RemoteSessionLaunchInfo;
