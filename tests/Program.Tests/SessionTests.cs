@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Collective;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
@@ -213,5 +215,15 @@ public class SessionTests
         await client.SignInAsync("alice-password");
         Assert.True(await client.ConnectedAsync());
         Assert.Equal("fallback", client.Program.SettingsManager.Profile);
+
+        // After a logout the group is chosen again; asking a controller that never answers is aborted.
+        using var silent = new TcpListener(IPAddress.Loopback, new Uri(primary.Url).Port);
+        silent.Start();
+        client.Program.StatusProvider.Logout(false);
+        Assert.True(await UntilAsync(() => client.Program.StatusProvider.ProfileSelectionOngoing));
+        await Task.Delay(500);
+        client.Program.StatusProvider.AbortProfileSelection();
+        Assert.True(await UntilAsync(() => client.Program.StatusProvider.AppSettings.LastProfileSwitch?.SwitchingStatus == ProfileSwitching.Done, 3));
+        Assert.Equal("fallback", client.Program.SessionCollection.CurrentSessionLogic?.Profile?.ExtractedId);
     }
 }

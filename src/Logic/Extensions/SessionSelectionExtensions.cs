@@ -21,11 +21,17 @@ public static class SessionSelectionExtensions
             return group[0];
         }
 
+        // An abort ends the wait at once; the loop goes on on a pool thread, not on the aborting one.
+        var aborted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        await using var registration = cancellationToken.Register(() => aborted.TrySetResult());
         var byWeight = group.OrderByDescending(session => session.Profile?.Grouping?.Weight ?? 0).ToList();
         foreach (var session in byWeight.Where(session => now - session.UnavailableAt >= UnavailableFor))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var reachable = await session.IsControllerReachable(cancellationToken).WaitAsync(cancellationToken).ConfigureAwait(false);
+            var check = session.IsControllerReachable(cancellationToken);
+            await Task.WhenAny(check, aborted.Task).ConfigureAwait(false);
+            cancellationToken.ThrowIfCancellationRequested();
+            var reachable = await check.ConfigureAwait(false);
             if (reachable != false)
             {
                 return reachable == true ? session : byWeight[0];
