@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Setup;
@@ -27,6 +28,12 @@ public class AppSettings(Setup setup, ClientType clientType, ISettingsManager se
     public bool PinCaching { get; set; } = settingsManager.PinCaching;
 
     public string? BrowserHost { get; set; }
+
+    /// <summary>
+    /// A platform's key for the credentials it stores; the data folder's storage uses none.
+    /// </summary>
+    [JsonIgnore]
+    public string? CryptoKey { get; }
 }
 
 public class UpdateClientData

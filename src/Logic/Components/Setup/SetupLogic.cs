@@ -172,6 +172,7 @@ namespace Shared.Client.Logic.Components.Setup
 
         public Task AcceptUserApprovalAsync()
         {
+            OnSetupWillBeUpdated?.Invoke();
             var completionSource = new TaskCompletionSource();
             _taskProcessingQueue.Enqueue(() =>
             {

@@ -230,14 +230,14 @@ namespace Shared.Client.Logic.Components.Ui
                 ActionCenter.OnSendCurrentState -= SendCurrentState;
             }
             
-            SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+            SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             // A null session leaves everything detached and skips the web status refresh.
             if (sessionLogic == null)
             {
                 Log.Info("No session currently in use");
                 return;
             }
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             // Raised right after attaching so the interface picks up the new session's web status
             // without waiting for a change.
             OnWebStatusUpdated?.Invoke();
@@ -614,6 +614,11 @@ namespace Shared.Client.Logic.Components.Ui
             }
 
             OnSendSamlLink?.Invoke(url, instance);
+        }
+
+        private void NotifyOnWebStatusUpdated()
+        {
+            OnWebStatusUpdated?.Invoke();
         }
 
         private void NotifyOnSendWeblink(string url)

@@ -814,10 +814,9 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
 
         Log.Warn("Web Client attempted an API that is not allowed.");
 
-        // StreamJsonRpc passes a RemoteInvocationException back to the caller as a JSON-RPC error
-        // with this message and the code -10. The method name goes only in the inner exception;
-        // the warning above does not include it.
-        throw new RemoteInvocationException("Not allowed", -10,
-            new Exception($"Web Client attempted to invoke '{apiName}'"));
+        // StreamJsonRpc passes a LocalRpcException back to the caller as a JSON-RPC error with this
+        // message and the code -10. The method name goes only in the error's data; the warning
+        // above does not include it.
+        throw new LocalRpcException("Not allowed") { ErrorCode = -10, ErrorData = $"Web Client attempted to invoke '{apiName}'" };
     }
 }

@@ -1,0 +1,13 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class CancelLoginContractLogic(EmptyContract contract) : IncomingContractLogic<EmptyContract>(contract)
+{
+    public override Task<object?> ExecuteAsync(StatusProvider statusProvider)
+    {
+        LoginAction(statusProvider).CancelLogin();
+        return Task.FromResult<object?>(null);
+    }
+}

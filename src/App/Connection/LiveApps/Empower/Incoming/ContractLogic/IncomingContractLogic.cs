@@ -1,0 +1,33 @@
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
+using StreamJsonRpc.Protocol;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// One UI command with its payload. The result goes back to the UI as the JSON-RPC result; a
+/// JsonRpcException as the JSON-RPC error with its code.
+/// </summary>
+public abstract class IncomingContractLogic<TContract>(TContract contract)
+{
+    protected TContract Contract { get; } = contract;
+
+    public abstract Task<object?> ExecuteAsync(StatusProvider statusProvider);
+
+    /// <summary>
+    /// The current session's sign-in form; without one, signing in is not possible now.
+    /// </summary>
+    protected static AuthenticationLoginAction LoginAction(StatusProvider statusProvider)
+    {
+        return statusProvider.GetPendingConsumerActions().FindFirstLoginAction()
+               ?? throw new JsonRpcException(DisplayMessages.JsonRpcLoginStateInvalid, (int)JsonRpcErrorCode.InvocationError);
+    }
+
+    protected static Task<object?> NotImplemented()
+    {
+        throw new JsonRpcException(DisplayMessages.JsonRpcErrorNotImplemented, (int)JsonRpcErrorCode.MethodNotFound);
+    }
+}

@@ -1,0 +1,13 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class SetAutoSamlContractLogic(SetAutoSamlContract contract) : IncomingContractLogic<SetAutoSamlContract>(contract)
+{
+    public override Task<object?> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.SetAutoSaml(Contract.AutoSaml);
+        return Task.FromResult<object?>(null);
+    }
+}

@@ -1,0 +1,13 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class SetPinCachingContractLogic(SetPinCachingContract contract) : IncomingContractLogic<SetPinCachingContract>(contract)
+{
+    public override Task<object?> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.SetPinCaching(Contract.PinCaching);
+        return Task.FromResult<object?>(null);
+    }
+}

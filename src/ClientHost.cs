@@ -1,0 +1,62 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Service;
+using Shared.Http.Server;
+
+namespace Shared.Client;
+
+/// <summary>
+/// The running program as the start builds it: the composition over the data folder, the UI
+/// listener on 127.0.0.1, the OIDC and SAML listeners, and the business loop on its own thread.
+/// </summary>
+public sealed class ClientHost : IAsyncDisposable
+{
+    private readonly IServiceListener _listener;
+    private readonly HttpServer _oidcServer;
+    private readonly HttpServer _samlServer;
+    private readonly TaskCompletionSource _quit = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private Task _loop = Task.CompletedTask;
+
+    private ClientHost(ClientComposition composition, StartSettings settings)
+    {
+        Composition = composition;
+        var statusProvider = composition.StatusProvider;
+        statusProvider.OnShutdown += () => _quit.TrySetResult();
+        var liveAppFactory = new EmpowerLiveAppFactory(statusProvider, new EmpowerIncomingContractLogic(statusProvider), settings.ClientType == ClientType.Web);
+        _listener = new TcpServiceListener(liveAppFactory, settings.UiPort, false, settings.UiAuthToken);
+        _listener.OnShutdown += statusProvider.Shutdown;
+        var autoSaml = statusProvider.AppSettings.AutoSaml;
+        _oidcServer = new HttpServer(settings.OidcPort, new OidcService(autoSaml, Guid.NewGuid().ToString("N")));
+        _samlServer = new HttpServer(settings.SamlPort, new SamlService(autoSaml));
+    }
+
+    public ClientComposition Composition { get; }
+
+    /// <summary>
+    /// Completes when the UI asks the program to quit.
+    /// </summary>
+    public Task Quit => _quit.Task;
+
+    public static async Task<ClientHost> StartAsync(StartSettings settings)
+    {
+        var host = new ClientHost(await ClientComposition.CreateAsync(settings.DataFolder, settings.ClientType).ConfigureAwait(false), settings);
+        host._listener.Start();
+        host._oidcServer.Start();
+        host._samlServer.Start();
+        var businessLogic = host.Composition.BusinessLogic;
+        await businessLogic.WaitForReady().ConfigureAwait(false);
+        host._loop = Task.Factory.StartNew(businessLogic.StartAsync, TaskCreationOptions.LongRunning).Unwrap();
+        return host;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Composition.BusinessLogic.Shutdown();
+        await _loop.ConfigureAwait(false);
+        _listener.Dispose(true);
+        _oidcServer.Dispose();
+        _samlServer.Dispose();
+        await Composition.BusinessLogic.DisposeAsync().ConfigureAwait(false);
+    }
+}
