@@ -18,7 +18,7 @@ using Shared.Utility.Json;
 namespace Collective;
 
 /// <param name="ca">Shared by collectives that stand in for members of one profile group.</param>
-public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = null) : IAsyncDisposable
+public sealed partial class ControllerServer(CollectiveData data, CollectiveCa? ca = null) : IAsyncDisposable
 {
     private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
@@ -70,13 +70,13 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
         app.MapPost("/authentication", async (HttpRequest request) =>
         {
             var login = await ReadAsync<LoginContract>(request);
-            var (user, error) = CheckPassword(login);
+            var (user, error) = Authenticate(login, request);
             if (user == null)
             {
                 return error;
             }
 
-            if (user.OnBoardingOtp != null && _onBoardingCookies.GetValueOrDefault(login.OnBoardingCookie ?? "") != user.Username)
+            if ((user.OnBoardingOtp ?? user.Mfa) != null && _onBoardingCookies.GetValueOrDefault(login.OnBoardingCookie ?? "") != user.Username)
             {
                 return Json(new OnBoardingRestErrorContract { OtpRequired = true, OtpMessage = "Enter the one-time code of your account.", Username = user.Username },
                     StatusCodes.Status412PreconditionFailed);
@@ -86,18 +86,18 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
         });
 
         app.MapPost("/authentication/on-boarding/otp/initialize", async (HttpRequest request) =>
-            CheckPassword(await ReadAsync<LoginContract>(request)).Error ?? Json(new OtpInitializationResponseContract { Type = "Otp" }));
+            Authenticate(await ReadAsync<LoginContract>(request), request) is var (user, error) && user != null ? Json(OnBoardingSeed(user)) : error!);
 
         app.MapPost("/authentication/on-boarding/otp", async (HttpRequest request) =>
         {
             var login = await ReadAsync<LoginContract>(request);
-            var (user, error) = CheckPassword(login);
+            var (user, error) = Authenticate(login, request);
             if (user == null)
             {
                 return error;
             }
 
-            if (login.Otp?.Otp != user.OnBoardingOtp)
+            if (!await CheckOnBoardingAsync(user, login.Otp?.Otp, request))
             {
                 return Json(new AuthenticationErrorContract { FailureType = "Otp", Message = "The one-time code is wrong." }, StatusCodes.Status401Unauthorized);
             }
@@ -172,6 +172,8 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
             var parameters = await JsonNode.ParseAsync(request.Body);
             return Gateways.Where(gateway => gateway.Site.Name == site).Sum(gateway => gateway.Push(method, parameters)) > 0 ? Results.Ok() : Results.NotFound();
         });
+
+        MapSignInEndpoints(app);
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ public class SessionTests
 {
     private const string ProfileId = "127.0.0.1-local";
 
-    private sealed record StandIn(ControllerServer Server, string Url) : IAsyncDisposable
+    internal sealed record StandIn(ControllerServer Server, string Url) : IAsyncDisposable
     {
         public static async Task<StandIn> StartAsync(int inactivityTimeoutMinutes = 0, CollectiveCa? ca = null, bool gateways = true)
         {
@@ -39,12 +39,13 @@ public class SessionTests
 
         public IEnumerable<string> GatewayCalls => Server.Gateways.Single().Calls;
 
-        public string ProfileUrl(string extra = "") => CollectiveProgram.ProfileUrl(Url, Server.Ca.Fingerprint, "local") + extra;
+        public string ProfileUrl(string extra = "", string identityProvider = "local") =>
+            CollectiveProgram.ProfileUrl(Url, Server.Ca.Fingerprint, identityProvider) + extra;
 
         public ValueTask DisposeAsync() => Server.DisposeAsync();
     }
 
-    private sealed class Client : IAsyncDisposable
+    internal sealed class Client : IAsyncDisposable
     {
         private Task _loop = Task.CompletedTask;
 
@@ -75,11 +76,12 @@ public class SessionTests
         /// <summary>
         /// As the UI's loginCredentials does, once the session shows its login action.
         /// </summary>
-        public async Task<AuthenticationLoginAction> SignInAsync(string? password, bool rememberMe = false, bool useStoredCredentials = false)
+        public async Task<AuthenticationLoginAction> SignInAsync(string? password, bool rememberMe = false, bool useStoredCredentials = false,
+            string username = "alice")
         {
             Assert.True(await UntilAsync(() => LoginAction is { Processing: false }));
             var loginAction = LoginAction!;
-            loginAction.LoginCredentials(password == null ? null : "alice", password, rememberMe, useStoredCredentials);
+            loginAction.LoginCredentials(password == null ? null : username, password, rememberMe, useStoredCredentials);
             return loginAction;
         }
 
@@ -100,7 +102,7 @@ public class SessionTests
     /// <summary>
     /// Polls until the condition holds or the time is up, and returns the condition.
     /// </summary>
-    private static async Task<bool> UntilAsync(Func<bool> condition, double seconds = 20)
+    internal static async Task<bool> UntilAsync(Func<bool> condition, double seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition() && DateTime.UtcNow < end)

@@ -3,6 +3,7 @@ using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ClientIdle;
+using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
@@ -19,7 +20,7 @@ namespace Shared.Client.Logic.Factory;
 public class ClientComposition
 {
     private ClientComposition(string dataFolder, ClientType clientType, ProxyVpnDevice vpnDevice, Func<int> userSecondsIdle, int processLoopWait,
-        bool waitForReady, int connectionTimeout)
+        bool waitForReady, int connectionTimeout, int samlPort, int oidcPort)
     {
         SettingsManager = FileSettingsManager.Load(dataFolder);
         SecureStorage = new FileSecureStorage(dataFolder);
@@ -33,8 +34,10 @@ public class ClientComposition
         var versionUpdateLogic = new VersionUpdateLogic();
         StatusProvider = new StatusProvider(SetupLogic, logPackageHandler, SettingsManager, SecureStorage, systemInformationProvider, versionUpdateLogic,
             appSettings, SessionCollection);
+        SignInServices = new SignInServices(samlPort, oidcPort, appSettings.AutoSaml, SettingsManager.SmartCard, SettingsManager.SecurityKey);
+        StatusProvider.OnShutdown += SignInServices.Dispose;
         var sessionLogicFactory = new SessionLogicFactory(appConfiguration, appSettings, systemInformationProvider, logPackageHandler,
-            versionUpdateLogic, StatusProvider, vpnDevice, connectionTimeout);
+            versionUpdateLogic, StatusProvider, vpnDevice, connectionTimeout, SignInServices);
         SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection, new ClientIdleLogic(userSecondsIdle));
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
         BusinessLogic = BusinessLogic.CreateAsync(SetupLogic, StatusProvider, SessionCollectionLogic, processLoopWait, waitForReady);
@@ -45,6 +48,8 @@ public class ClientComposition
     public FileSecureStorage SecureStorage { get; }
 
     public SessionCollection SessionCollection { get; }
+
+    public SignInServices SignInServices { get; }
 
     public SetupLogic SetupLogic { get; }
 
@@ -59,10 +64,13 @@ public class ClientComposition
     /// <param name="processLoopWait">Milliseconds between two passes of the business loop.</param>
     /// <param name="waitForReady">Stay idle until the UI is ready.</param>
     /// <param name="connectionTimeout">Seconds a controller request may take.</param>
+    /// <param name="samlPort">Loopback port of the SAML listener; 0 for a free one.</param>
+    /// <param name="oidcPort">Loopback port of the OIDC listener; 0 for a free one.</param>
     public static async Task<ClientComposition> CreateAsync(string dataFolder, ClientType clientType = ClientType.Desktop, Func<int>? userSecondsIdle = null,
-        int processLoopWait = 100, bool waitForReady = true, int connectionTimeout = 10)
+        int processLoopWait = 100, bool waitForReady = true, int connectionTimeout = 10, int samlPort = 0, int oidcPort = 0)
     {
         var vpnDevice = await ProxyVpnDevice.CreateAsync().ConfigureAwait(false);
-        return new ClientComposition(dataFolder, clientType, vpnDevice, userSecondsIdle ?? (() => 0), processLoopWait, waitForReady, connectionTimeout);
+        return new ClientComposition(dataFolder, clientType, vpnDevice, userSecondsIdle ?? (() => 0), processLoopWait, waitForReady, connectionTimeout,
+            samlPort, oidcPort);
     }
 }

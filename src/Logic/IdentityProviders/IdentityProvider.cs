@@ -10,13 +10,21 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// </summary>
 [JsonDerivedType(typeof(CredentialProvider), "Credentials")]
 [JsonDerivedType(typeof(SamlProvider), "Saml")]
+[JsonDerivedType(typeof(OidcProvider), "Oidc")]
+[JsonDerivedType(typeof(CertificateIdentityProvider), "Certificate")]
 public abstract class IdentityProvider(string? name)
 {
     public string? Name { get; } = name;
 
     public static IdentityProvider CreateDefaultProviderFromContract(ProviderNameObject contract)
     {
-        return contract.Type == "Saml" ? new SamlProvider(contract.Name) : new CredentialProvider(contract.Name);
+        return contract.Type switch
+        {
+            "Saml" => new SamlProvider(contract.Name),
+            "Oidc" => new OidcProvider(contract.Name),
+            "Certificate" => new CertificateIdentityProvider(contract.Name),
+            _ => new CredentialProvider(contract.Name),
+        };
     }
 
     public virtual LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)

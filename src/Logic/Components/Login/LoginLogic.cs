@@ -1,4 +1,8 @@
+using System.Buffers.Text;
+using System.Security.Cryptography;
+using System.Text;
 using Shared.Base.Types;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -6,26 +10,38 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
+using Shared.Client.Service;
 using Shared.Debug;
+using Shared.Http.Exceptions;
+using Shared.Logic.Exceptions;
+using static Shared.Client.Logic.Components.Ui.ProviderActions.AuthenticationLoginAction;
 
 namespace Shared.Client.Logic.Components.Login;
 
 /// <summary>
 /// One sign-in cycle of a session. It keeps the login action in the session's action center,
-/// starts a sign-in with what the UI gave it, or once with the stored credentials when auto-login
-/// is allowed, and runs the controller calls in the background: each pass only looks whether the
-/// sign-in has ended, so the business loop never waits for the controller.
+/// starts a sign-in with what the UI gave it, or once without the user when auto-login is allowed
+/// (stored credentials, auto SAML), and runs the controller calls in the background: each pass
+/// only looks whether the sign-in has ended, so the business loop never waits for the controller,
+/// the browser or the user. A controller that asks for on-boarding MFA gets it before the sign-in
+/// completes.
 /// </summary>
 public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actionCenter, ControllerLoginApi controllerLoginApi,
-    ISecureStorage secureStorage, ISettingsManager settingsManager, Func<bool> shouldAutoLogin) : IAsyncDisposable
+    ISecureStorage secureStorage, ISettingsManager settingsManager, AppSettings appSettings, SignInServices services,
+    Func<bool> shouldAutoLogin) : IAsyncDisposable
 {
     private AuthenticationLoginAction? _loginAction;
     private Task? _signIn;
-    private bool _cancelled;
+    private volatile bool _cancelled;
     private bool _autoLoginTried;
+    private (string ProfileId, Credentials Credentials)? _credentialsToStore;
+    private string? _externalToken;
+    private Guid? _liveAppInstance;
+    private bool _listening;
 
     /// <summary>
     /// True once the claims token, the entitlement tokens and the VPN certificate are in place.
@@ -35,18 +51,27 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
         if (_loginAction == null)
         {
             _loginAction = new AuthenticationLoginAction();
+            loginData.OnBoardingOtpSeed = null;
+            if (loginData.IdentityProvider is CertificateIdentityProvider)
+            {
+                _loginAction.Certificates = services.Certificates.Read();
+            }
+
             await actionCenter.AddActionAsync(_loginAction).ConfigureAwait(false);
         }
 
         if (logoutErrorMessage != null)
         {
-            _loginAction.ErrorMessage = logoutErrorMessage;
-            actionCenter.SendCurrentState();
+            ShowError(logoutErrorMessage);
         }
 
-        if (_loginAction.TakeCancelRequest() && _signIn != null)
+        if (_loginAction.TakeCancelRequest())
         {
-            _cancelled = true;
+            _cancelled = _signIn != null;
+            Listen(false);
+            _externalToken = null;
+            EndMfa();
+            _loginAction.CertificatePinRequested = false;
             ShowProcessing(false);
         }
 
@@ -74,6 +99,7 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
             return false;
         }
 
+        var autoLogin = _loginAction.AutoLoginOngoing;
         ShowProcessing(false);
         try
         {
@@ -81,8 +107,7 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
         }
         catch (ErrorMessageException e)
         {
-            _loginAction.ErrorMessage = e.ErrorMessage;
-            actionCenter.SendCurrentState();
+            ShowError(e.ErrorMessage);
             return false;
         }
         catch (CollectiveFailoverPendingException)
@@ -90,29 +115,75 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
             Log.Info("Sign-in stopped: the profile group fails over.");
             return false;
         }
+        catch (HttpSeeOtherException e)
+        {
+            // The identity provider's link: the sign-in goes on when its redirect brings the token.
+            actionCenter.SendSamlLink(e.Body ?? "", _liveAppInstance);
+            _loginAction.AutoLoginOngoing = autoLogin;
+            ShowProcessing(true);
+            return false;
+        }
+        catch (OnBoardingOtpException e)
+        {
+            var seed = loginData.OnBoardingOtpSeed;
+            _loginAction.Mfa = seed switch { PushOtp => MfaKind.Push, FIDO2Otp => MfaKind.Fido2, _ => MfaKind.Code };
+            _loginAction.MfaMessage = e.OtpMessage ?? (seed is PushOtp ? DisplayMessages.DefaultOnBoardingOtpPushMessage : DisplayMessages.DefaultOnBoardingOtpMessage);
+            actionCenter.SendCurrentState();
+            return false;
+        }
+        catch (Exception e) when (e is OnBoardingLoginException or RadiusReinitializeException or NoEntitlementException)
+        {
+            // The controller wants the first step again; a SAML user without entitlements is no error.
+            EndMfa();
+            ShowError(e switch
+            {
+                OnBoardingLoginException => new ErrorMessage(DisplayMessages.OnBoardingLoginFailed),
+                RadiusReinitializeException radius => new ErrorMessage(radius.ChallengeErrorMessage ?? DisplayMessages.RadiusReEnter),
+                _ => null,
+            });
+            return false;
+        }
+
+        EndMfa();
+        if (_credentialsToStore is var (profileId, credentials))
+        {
+            await secureStorage.StoreCredentialsAsync(profileId, credentials).ConfigureAwait(false);
+        }
 
         await actionCenter.RemoveActionAsync(_loginAction).ConfigureAwait(false);
         return true;
     }
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public ValueTask DisposeAsync()
+    {
+        Listen(false);
+        return ValueTask.CompletedTask;
+    }
 
     /// <summary>
-    /// Null while there is nothing to sign in with. Each identity-provider kind takes its own input.
+    /// Null while there is nothing to sign in with. Each identity-provider kind takes its own input,
+    /// and the on-boarding MFA step its own.
     /// </summary>
     private async Task<Task?> StartSignInAsync(bool removeCredentialsOnLogout)
     {
+        var input = _loginAction!.TakeInput();
+        if (loginData.OnBoardingOtpSeed is { } seed)
+        {
+            return input is MfaInput mfa && mfa.Kind == _loginAction.Mfa ? StartMfa(seed, mfa.Code) : null;
+        }
+
         return loginData.IdentityProvider switch
         {
-            CredentialProvider provider => await StartCredentialsSignInAsync(provider, removeCredentialsOnLogout).ConfigureAwait(false),
+            CredentialProvider provider => await StartCredentialsSignInAsync(provider, input as CredentialsInput, removeCredentialsOnLogout).ConfigureAwait(false),
+            ExternalIdentityProvider provider => StartExternalSignIn(provider, input, removeCredentialsOnLogout),
+            CertificateIdentityProvider provider => StartCertificateSignIn(provider, input),
             _ => null
         };
     }
 
-    private async Task<Task?> StartCredentialsSignInAsync(CredentialProvider provider, bool removeCredentialsOnLogout)
+    private async Task<Task?> StartCredentialsSignInAsync(CredentialProvider provider, CredentialsInput? input, bool removeCredentialsOnLogout)
     {
         var profileId = settingsManager.Profile;
-        var input = _loginAction!.TakeCredentials();
         Credentials? credentials;
         if (input == null || input.UseStoredCredentials)
         {
@@ -130,7 +201,7 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
             }
 
             provider.RememberMe = true;
-            _loginAction.AutoLoginOngoing = autoLogin;
+            _loginAction!.AutoLoginOngoing = autoLogin;
         }
         else
         {
@@ -139,19 +210,152 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
         }
 
         provider.Credentials = credentials;
-        ShowProcessing(true);
         var remember = loginData.ForceKeepMeSignedIn switch { Toggle.Enabled => true, Toggle.Disabled => false, _ => provider.RememberMe };
+        _credentialsToStore = remember && profileId != null ? (profileId, credentials) : null;
+        return Run(SignInAsync);
+    }
+
+    /// <summary>
+    /// The first request brings the identity provider's link (a 303), the second the token its
+    /// redirect brought to the loopback listener.
+    /// </summary>
+    private Task? StartExternalSignIn(ExternalIdentityProvider provider, LoginInput? input, bool removeCredentialsOnLogout)
+    {
+        if (Interlocked.Exchange(ref _externalToken, null) is { } token)
+        {
+            Listen(false);
+            provider.Token = token;
+            return Run(SignInAsync);
+        }
+
+        var autoLogin = input == null && !_autoLoginTried && appSettings.AutoSaml && shouldAutoLogin() && !removeCredentialsOnLogout;
+        if (input is not ExternalInput && !autoLogin)
+        {
+            return null;
+        }
+
+        var external = input as ExternalInput;
+        _autoLoginTried = true;
+        _liveAppInstance = external?.LiveAppInstance;
+        provider.ForceAuthentication = external?.SwitchUser == true;
+        provider.RedirectUrl = provider is OidcProvider ? services.OidcRedirectUrl : services.SamlRedirectUrl;
+        if (provider is OidcProvider oidc)
+        {
+            services.Oidc.ExpectedState = oidc.State = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
+        }
+
+        Listen(true);
+        _loginAction!.AutoLoginOngoing = autoLogin;
+        return Run(SignInAsync);
+    }
+
+    private Task? StartCertificateSignIn(CertificateIdentityProvider provider, LoginInput? input)
+    {
+        switch (input)
+        {
+            case RefreshCertificatesInput:
+                _loginAction!.Certificates = services.Certificates.Read();
+                actionCenter.SendCurrentState();
+                return null;
+            case CertificateInput chosen:
+                var certificate = _loginAction!.Certificates?.Find(candidate => candidate.Thumbprint == chosen.Thumbprint);
+                if (certificate == null)
+                {
+                    ShowError(new ErrorMessage(DisplayMessages.CertificateNotFound));
+                    return null;
+                }
+
+                if (provider.SecureCertificate?.Certificate != certificate)
+                {
+                    provider.SecureCertificate = new SecureCertificate(certificate);
+                }
+
+                break;
+            case CertificatePinInput { Pin: null } when _loginAction!.CertificatePinRequested:
+                _loginAction.CertificatePinRequested = false;
+                ShowError(new ErrorMessage(DisplayMessages.CertificateCancelled));
+                return null;
+            case CertificatePinInput pin when _loginAction!.CertificatePinRequested:
+                provider.SecureCertificate!.Pin = pin.Pin;
+                break;
+            default:
+                return null;
+        }
+
+        var secureCertificate = provider.SecureCertificate;
+        if (secureCertificate.Certificate.OnSmartCard && secureCertificate.Pin == null)
+        {
+            _loginAction.CertificatePinRequested = true;
+            actionCenter.SendCurrentState();
+            return null;
+        }
+
+        return Run(async () =>
+        {
+            var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            try
+            {
+                var (pem, signature) = services.Certificates.Sign(secureCertificate.Certificate, Encoding.UTF8.GetBytes(timestamp.ToString()),
+                    secureCertificate.Pin);
+                provider.Signature = (pem, timestamp, Convert.ToBase64String(signature));
+            }
+            catch
+            {
+                secureCertificate.RemoveCertificatePin();
+                throw;
+            }
+
+            if (!appSettings.PinCaching)
+            {
+                secureCertificate.RemoveCertificatePin();
+            }
+
+            await SignInAsync().ConfigureAwait(false);
+        });
+    }
+
+    /// <summary>
+    /// The code the user typed, an approved push, or the FIDO2 key's answer (after its PIN when it
+    /// has one) completes the sign-in.
+    /// </summary>
+    private Task? StartMfa(IOtpSeed seed, string? code)
+    {
+        if (seed is FIDO2Otp && code == null && services.SecurityKey.RequiresPin)
+        {
+            _loginAction!.Fido2PinRequested = true;
+            actionCenter.SendCurrentState();
+            return null;
+        }
+
+        return Run(async () =>
+        {
+            var otp = seed is FIDO2Otp fido2 ? services.SecurityKey.GetAssertion(fido2, loginData.ControllerUrl.Url!.Host, code) : code ?? "";
+            await controllerLoginApi.LoginWithOnBoardingOtpAsync(loginData, otp, () => _cancelled).ConfigureAwait(false);
+        });
+    }
+
+    /// <summary>
+    /// Runs the sign-in in the background; a controller that asks for on-boarding MFA gets its seed
+    /// asked for there too.
+    /// </summary>
+    private Task Run(Func<Task> signIn)
+    {
+        ShowProcessing(true);
         return Task.Run(async () =>
         {
-            await SignInAsync(new AuthenticationDisplayMessages()).ConfigureAwait(false);
-            if (remember && profileId != null)
+            try
             {
-                await secureStorage.StoreCredentialsAsync(profileId, credentials).ConfigureAwait(false);
+                await signIn().ConfigureAwait(false);
+            }
+            catch (OnBoardingOtpException)
+            {
+                loginData.OnBoardingOtpSeed = await controllerLoginApi.InitializeOnBoardingOtpSeedAsync().ConfigureAwait(false);
+                throw;
             }
         });
     }
 
-    private async Task SignInAsync(AuthenticationDisplayMessages displayMessages)
+    private async Task SignInAsync()
     {
         if (!controllerLoginApi.IsControllerInitialized())
         {
@@ -159,7 +363,58 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
                 .ConfigureAwait(false);
         }
 
+        AuthenticationDisplayMessages displayMessages = loginData.IdentityProvider switch
+        {
+            SamlProvider => new SamlAuthenticationDisplayMessages(),
+            OidcProvider => new OidcAuthenticationDisplayMessages(),
+            CertificateIdentityProvider => new CertificateAuthenticationDisplayMessages(),
+            _ => new AuthenticationDisplayMessages(),
+        };
         await controllerLoginApi.LoginAsync(loginData, displayMessages).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The redirect's token is taken on the next pass.
+    /// </summary>
+    private void Listen(bool listen)
+    {
+        if (listen == _listening)
+        {
+            return;
+        }
+
+        _listening = listen;
+        if (listen)
+        {
+            services.Saml.OnSamlTokenReceivedAsync += ReceiveSamlResponseAsync;
+            services.Oidc.OnAuthCodeReceivedAsync += ReceiveTokenAsync;
+        }
+        else
+        {
+            services.Saml.OnSamlTokenReceivedAsync -= ReceiveSamlResponseAsync;
+            services.Oidc.OnAuthCodeReceivedAsync -= ReceiveTokenAsync;
+        }
+    }
+
+    private Task ReceiveSamlResponseAsync(SamlTokenContract contract) => ReceiveTokenAsync(contract.SAMLResponse!);
+
+    private Task ReceiveTokenAsync(string token)
+    {
+        Interlocked.Exchange(ref _externalToken, token);
+        return Task.CompletedTask;
+    }
+
+    private void EndMfa()
+    {
+        loginData.OnBoardingOtpSeed = null;
+        _loginAction!.Mfa = null;
+        _loginAction.Fido2PinRequested = false;
+    }
+
+    private void ShowError(ErrorMessage? errorMessage)
+    {
+        _loginAction!.ErrorMessage = errorMessage;
+        actionCenter.SendCurrentState();
     }
 
     private void ShowProcessing(bool processing)

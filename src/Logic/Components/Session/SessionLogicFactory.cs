@@ -27,7 +27,8 @@ public class SessionLogicFactory(
     IVersionUpdateLogic versionUpdateLogic,
     StatusProvider statusProvider,
     IVpnDevice vpnDevice,
-    int connectionTimeout)
+    int connectionTimeout,
+    SignInServices signInServices)
 {
     public async Task<ISessionLogic> CreateAsync(Profile profile)
     {
@@ -41,7 +42,8 @@ public class SessionLogicFactory(
         var sessionTelemetry = new SessionTelemetryScope();
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false, sessionTelemetry.Signin);
         var sessionDetailsHandler = new SessionDetailsHandler();
-        var loginLogicFactory = new LoginLogicFactory(profile, actionCenter, controllerLoginApi, secureStorage, appConfiguration.SettingsManager);
+        var loginLogicFactory = new LoginLogicFactory(profile, actionCenter, controllerLoginApi, secureStorage, appConfiguration.SettingsManager,
+            appSettings, signInServices);
         var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, deviceClaimsHandler, systemInformationProvider,
             logPackageHandler, sessionDetailsHandler.OnNewVpnStatus, vpnDevice);
 

@@ -76,6 +76,14 @@ public class ActionCenter : IActionCenter
     }
 
     /// <summary>
+    /// The identity provider's sign-in link for the browser of the UI with this instance (any UI for none).
+    /// </summary>
+    public void SendSamlLink(string url, Guid? liveAppInstance)
+    {
+        OnSendSamlLink?.Invoke(url, liveAppInstance);
+    }
+
+    /// <summary>
     /// An action's visible state changed.
     /// </summary>
     public void SendCurrentState()

@@ -13,6 +13,11 @@ public class HttpServer(int port, params IHttpService[] services) : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, port);
 
+    /// <summary>
+    /// The port listened on, once started (a free one for port 0).
+    /// </summary>
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
     public void Start()
     {
         _listener.Start();

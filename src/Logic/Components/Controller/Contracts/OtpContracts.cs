@@ -22,10 +22,15 @@ public class OtpInitializationResponseContract
 
     public string? State { get; set; }
 
+    /// <summary>
+    /// The FIDO2 challenge, base64url.
+    /// </summary>
+    public string? Challenge { get; set; }
+
     public IOtpSeed ToSeed() => Type switch
     {
         "Push" => new PushOtp(Timeout, SendPassword),
-        "Fido2" => new FIDO2Otp(Timeout),
+        "Fido2" => new FIDO2Otp(Timeout, Challenge),
         "Radius" => new RadiusChallenge(Timeout, State),
         _ => new OtpSeedWithTimeout(Timeout),
     };

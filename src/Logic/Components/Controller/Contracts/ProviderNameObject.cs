@@ -8,7 +8,7 @@ public class ProviderNameObject
     public string? Name { get; set; }
 
     /// <summary>
-    /// "Credentials" or "Saml".
+    /// "Credentials", "Saml", "Oidc" or "Certificate".
     /// </summary>
     public string? Type { get; set; }
 }

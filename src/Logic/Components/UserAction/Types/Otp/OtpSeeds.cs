@@ -21,7 +21,13 @@ public class PushOtp(int timeout, bool sendPassword) : OtpSeedWithTimeout(timeou
     public bool SendPassword { get; } = sendPassword;
 }
 
-public class FIDO2Otp(int timeout) : OtpSeedWithTimeout(timeout);
+/// <summary>
+/// A FIDO2 security-key challenge.
+/// </summary>
+public class FIDO2Otp(int timeout, string? challenge) : OtpSeedWithTimeout(timeout)
+{
+    public string? Challenge { get; } = challenge;
+}
 
 /// <summary>
 /// A RADIUS challenge; its state goes back with the answer.
