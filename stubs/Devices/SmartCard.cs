@@ -54,7 +54,4 @@ public sealed class SmartCard
 /// <summary>
 /// The device refused: no PIN was given where it needs one, or a wrong one.
 /// </summary>
-public class DevicePinException(bool pinRequired) : Exception(pinRequired ? "PIN required" : "Wrong PIN")
-{
-    public bool PinRequired { get; } = pinRequired;
-}
+public class DevicePinException(bool pinRequired) : Exception(pinRequired ? "PIN required" : "Wrong PIN");
