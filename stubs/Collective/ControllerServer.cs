@@ -18,13 +18,14 @@ using Shared.Utility.Json;
 namespace Collective;
 
 /// <param name="ca">Shared by collectives that stand in for members of one profile group.</param>
-public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = null) : IAsyncDisposable
+public sealed partial class ControllerServer(CollectiveData data, CollectiveCa? ca = null) : IAsyncDisposable
 {
     private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
     private readonly ConcurrentDictionary<string, string> _onBoardingCookies = new();
     private readonly ConcurrentDictionary<string, bool> _loggedOutTokenIds = new();
     private WebApplication? _app;
+    private string _plainUrl = "";
 
     public CollectiveData Data { get; } = data;
 
@@ -43,11 +44,17 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         var certificate = Ca.IssueServerCertificate("CN=Collective Stand-in Controller");
-        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate));
+            kestrel.Listen(IPAddress.Loopback, 0);
+        });
         _app = builder.Build();
         MapEndpoints(_app);
+        MapRemedyEndpoints(_app);
         await _app.StartAsync();
-        return _app.Urls.First();
+        _plainUrl = _app.Urls.First(url => url.StartsWith("http:"));
+        return _app.Urls.First(url => url.StartsWith("https:"));
     }
 
     public async ValueTask DisposeAsync()
@@ -82,7 +89,10 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
                     StatusCodes.Status412PreconditionFailed);
             }
 
-            return Json(new AuthenticationResponseContract { ClaimsToken = CreateClaimsToken(user), InactivityTimeoutMinutes = user.InactivityTimeoutMinutes });
+            return Json(new AuthenticationResponseContract
+            {
+                ClaimsToken = CreateClaimsToken(user), InactivityTimeoutMinutes = user.InactivityTimeoutMinutes, PasswordWarning = user.PasswordWarning
+            });
         });
 
         app.MapPost("/authentication/on-boarding/otp/initialize", async (HttpRequest request) =>
@@ -108,7 +118,7 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
         });
 
         app.MapGet("/authentication/refresh-token", (HttpRequest request) =>
-            Authorize(request) is { } bearer ? Json(new AuthenticationResponseContract { ClaimsToken = CreateClaimsToken(bearer.User) }) : Unauthorized());
+            Authorize(request) is { } bearer ? Json(new AuthenticationResponseContract { ClaimsToken = CreateClaimsToken(bearer.User, bearer.Claims.Claims) }) : Unauthorized());
 
         app.MapGet("/authorization", (HttpRequest request) =>
         {
@@ -122,7 +132,11 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
                 .Where(entitlement => entitlement.Site != null)
                 .Select(entitlement => CreateEntitlementToken(bearer.User, entitlement.Site!, entitlement.Policies))
                 .ToList();
-            return Json(new AuthorizationResponseContract { EntitlementTokens = tokens });
+            return Json(new AuthorizationResponseContract
+            {
+                EntitlementTokens = tokens, MessageOfTheDay = Data.MessageOfTheDay, ProfileSettings = Data.ProfileSettings,
+                ClientUpdateUrl = Data.ClientUpdate == null ? null : $"{_plainUrl}/client-update/{Data.ClientUpdate}"
+            });
         });
 
         app.MapPost("/certificate-authority/csr/client", async (HttpRequest request) =>
@@ -212,9 +226,11 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
         }
     }
 
-    private string CreateClaimsToken(CollectiveUser user)
+    /// <param name="claims">The claim suffixes remedies granted.</param>
+    private string CreateClaimsToken(CollectiveUser user, List<string>? claims = null)
     {
-        return Ca.SignJwt(new ClaimsTokenClaims(Guid.NewGuid().ToString(), Expiration(), user.Username, DistinguishedName(user)));
+        var expiration = DateTimeOffset.UtcNow.AddMinutes(user.ClaimsTokenMinutes).ToUnixTimeSeconds();
+        return Ca.SignJwt(new ClaimsTokenClaims(Guid.NewGuid().ToString(), expiration, user.Username, DistinguishedName(user), claims));
     }
 
     private string CreateEntitlementToken(CollectiveUser user, SiteInfo site, List<string> policies)
@@ -253,5 +269,5 @@ public sealed class ControllerServer(CollectiveData data, CollectiveCa? ca = nul
     /// <summary>
     /// The claims of a claims token.
     /// </summary>
-    public record ClaimsTokenClaims(string Jti, long Exp, string Username, string DistinguishedName);
+    public record ClaimsTokenClaims(string Jti, long Exp, string Username, string DistinguishedName, List<string>? Claims = null);
 }

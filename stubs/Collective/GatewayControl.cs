@@ -38,7 +38,8 @@ public sealed class GatewayControl
     public string PublicKeyPem { get; set; }
 
     /// <summary>
-    /// Each call answered, as "method outcome": ok or the error code, or the sites reported.
+    /// Each call answered, as "method outcome": ok (after update-tokens followed by the claims that
+    /// remedies granted) or the error code, or the sites reported.
     /// </summary>
     public ConcurrentQueue<string> Calls { get; } = new();
 
@@ -96,7 +97,8 @@ public sealed class GatewayControl
                 break;
             case ControlChannelCalls.UpdateTokens:
                 error = _sessions.GetValueOrDefault(tunnel) ? Check(tokens, false) : ControlChannelErrorCode.SessionNotFound;
-                outcome = error?.ToString() ?? "ok";
+                // With the claims that remedies granted.
+                outcome = error?.ToString() ?? string.Join(" ", ["ok", .. Verify<ControllerServer.ClaimsTokenClaims>(tokens.ClaimsToken)?.Claims ?? []]);
                 break;
             case ControlChannelCalls.UnreachableSites:
                 outcome = string.Join(", ", parameters?.Deserialize<UnreachableSitesContract>()?.Sites.Select(site => site.Name) ?? []);

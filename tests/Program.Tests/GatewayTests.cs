@@ -14,6 +14,7 @@ using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
@@ -75,7 +76,7 @@ public class GatewayTests
             var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
             await login.LoginAsync(loginData, new AuthenticationDisplayMessages());
 
-            var factory = new ConnectedLogicFactory(session.Tokens, certificates, api, deviceClaims, systemInformation, new LogPackageHandler(),
+            var factory = new ConnectedLogicFactory(session.Tokens, certificates, api, new ActionCenter(), FileSettingsManager.Load(dataFolder), deviceClaims, systemInformation, new LogPackageHandler(),
                 (connected, ip4, _) => session.VpnStatus = (connected, ip4), await ProxyVpnDevice.CreateAsync());
             session.SiteStatus = await factory.CreateSiteStatusProviderAsync(loginData);
             session._driver = factory.CreateVpnDriverLogic(session.SiteStatus);

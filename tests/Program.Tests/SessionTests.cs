@@ -21,7 +21,7 @@ public class SessionTests
 {
     private const string ProfileId = "127.0.0.1-local";
 
-    private sealed record StandIn(ControllerServer Server, string Url) : IAsyncDisposable
+    internal sealed record StandIn(ControllerServer Server, string Url) : IAsyncDisposable
     {
         public static async Task<StandIn> StartAsync(int inactivityTimeoutMinutes = 0, CollectiveCa? ca = null, bool gateways = true)
         {
@@ -44,7 +44,7 @@ public class SessionTests
         public ValueTask DisposeAsync() => Server.DisposeAsync();
     }
 
-    private sealed class Client : IAsyncDisposable
+    internal sealed class Client : IAsyncDisposable
     {
         private Task _loop = Task.CompletedTask;
 
@@ -100,7 +100,7 @@ public class SessionTests
     /// <summary>
     /// Polls until the condition holds or the time is up, and returns the condition.
     /// </summary>
-    private static async Task<bool> UntilAsync(Func<bool> condition, double seconds = 20)
+    internal static async Task<bool> UntilAsync(Func<bool> condition, double seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition() && DateTime.UtcNow < end)

@@ -51,5 +51,7 @@ public interface ISettingsManager
     /// </summary>
     void AddOrUpdateConfirmedMessageOfTheDay(string controllerHost, string message);
 
+    Dictionary<string, string> ConfirmedMessagesOfTheDay { get; }
+
     void Wipe();
 }

@@ -6,6 +6,7 @@ using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Updates.Logic.Download;
 using Shared.Proxy;
 
 namespace Shared.Client.Logic.Factory;
@@ -30,7 +31,7 @@ public class ClientComposition
         var setup = new Setup(dataFolder, SecureStorage, SessionCollection);
         var appSettings = new AppSettings(setup, clientType, SettingsManager);
         SetupLogic = new SetupLogic(setup, SettingsManager, () => ControllerLoginApiFactory.Create(SecureStorage, systemInformationProvider, setup, connectionTimeout));
-        var versionUpdateLogic = new VersionUpdateLogic();
+        var versionUpdateLogic = new VersionUpdateLogic(new UpdateDownloader(new HttpClient(), dataFolder));
         StatusProvider = new StatusProvider(SetupLogic, logPackageHandler, SettingsManager, SecureStorage, systemInformationProvider, versionUpdateLogic,
             appSettings, SessionCollection);
         var sessionLogicFactory = new SessionLogicFactory(appConfiguration, appSettings, systemInformationProvider, logPackageHandler,

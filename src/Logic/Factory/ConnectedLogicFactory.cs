@@ -1,3 +1,4 @@
+using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
@@ -23,6 +24,8 @@ public class ConnectedLogicFactory(
     ITokenProvider tokenProvider,
     CertificateProvider certificateProvider,
     ControllerApi controllerApi,
+    ActionCenter actionCenter,
+    ISettingsManager settingsManager,
     IDeviceClaimsTokenConsumer deviceClaimsTokenConsumer,
     ISystemInformationProvider systemInformationProvider,
     LogPackageHandler logPackageHandler,
@@ -48,7 +51,7 @@ public class ConnectedLogicFactory(
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
     {
-        return new UserActionLifeCycleLogic();
+        return new UserActionLifeCycleLogic(actionCenter, controllerApi, tokenProvider, loginData.IdentityProvider, settingsManager);
     }
 
     public SitesLogic CreateSitesLogic(ITokenProvider sessionTokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
@@ -59,7 +62,7 @@ public class ConnectedLogicFactory(
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider sessionTokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic)
     {
-        return new ClientAppLogic(sitesLogic);
+        return new ClientAppLogic(sitesLogic, actionCenter.AppShortcutStore);
     }
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)

@@ -5,9 +5,10 @@ using Shared.Client.Tokens;
 namespace Shared.Client.Logic.Components.ClientApps;
 
 /// <summary>
-/// The apps offered to the user: those the gateways of the sites that are up announced.
+/// The apps offered to the user: those the gateways of the sites that are up announced, kept as
+/// the session's app shortcuts.
 /// </summary>
-public class ClientAppLogic(SitesLogic sitesLogic) : IDisposable
+public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutStore) : IDisposable
 {
     public List<ClientApp> ClientApps { get; private set; } = [];
 
@@ -20,7 +21,7 @@ public class ClientAppLogic(SitesLogic sitesLogic) : IDisposable
 
     public void Dispose()
     {
-        ClientApps = [];
+        ClientApps = appShortcutStore.Shortcuts = [];
     }
 
     /// <summary>
@@ -28,7 +29,7 @@ public class ClientAppLogic(SitesLogic sitesLogic) : IDisposable
     /// </summary>
     public Task ProcessAsync()
     {
-        ClientApps = sitesLogic.ClientAppSources.SelectMany(source => source.ClientApps).ToList();
+        ClientApps = appShortcutStore.Shortcuts = sitesLogic.ClientAppSources.SelectMany(source => source.ClientApps).ToList();
         return Task.CompletedTask;
     }
 }

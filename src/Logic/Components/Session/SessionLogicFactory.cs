@@ -42,7 +42,8 @@ public class SessionLogicFactory(
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false, sessionTelemetry.Signin);
         var sessionDetailsHandler = new SessionDetailsHandler();
         var loginLogicFactory = new LoginLogicFactory(profile, actionCenter, controllerLoginApi, secureStorage, appConfiguration.SettingsManager);
-        var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, deviceClaimsHandler, systemInformationProvider,
+        var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter,
+            appConfiguration.SettingsManager, deviceClaimsHandler, systemInformationProvider,
             logPackageHandler, sessionDetailsHandler.OnNewVpnStatus, vpnDevice);
 
         return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory,

@@ -46,11 +46,13 @@ public class ActionCenter : IActionCenter
         return AsyncEvent.InvokeAsync(OnPendingConsumerActionsUpdatedAsync);
     }
 
-    public Task RemoveActionAsync(IAction action)
+    public Task RemoveActionAsync(IAction action) => RemoveActionsAsync(pending => pending == action);
+
+    public Task RemoveActionsAsync(Predicate<IAction> match)
     {
         lock (_actions)
         {
-            _actions.Remove(action);
+            _actions.RemoveAll(match);
         }
 
         return AsyncEvent.InvokeAsync(OnPendingConsumerActionsUpdatedAsync);
@@ -75,11 +77,52 @@ public class ActionCenter : IActionCenter
         }
     }
 
+    public void ConfirmMessageOfTheDay(string controllerHost, string message)
+    {
+        OnMessageOfTheDayConfirmed?.Invoke(controllerHost, message);
+    }
+
+    /// <summary>
+    /// A web app opens as a weblink, a remote session on the live app that asked for it; any other
+    /// shortcut fails. Either way the launch is recorded and reported.
+    /// </summary>
+    public async Task LaunchAppShortcutAsync(string id, Guid liveAppInstance)
+    {
+        var shortcut = AppShortcutStore.Shortcuts.Find(app => app.Id == id);
+        var uri = shortcut?.App.Uri;
+        var launched = Uri.IsWellFormedUriString(uri, UriKind.Absolute) && shortcut!.App.Type switch
+        {
+            "web" => Send(() => OnSendWeblink?.Invoke(uri!)),
+            "remote-session" => Send(() => OnSendRemoteSession?.Invoke(new RemoteSessionLaunchInfo(id, shortcut.App.Name, uri!), liveAppInstance)),
+            _ => false
+        };
+        Log.Info($"App shortcut '{id}' launched: {launched}");
+        AppShortcutStore.Launches.Add(new AppShortcutLaunch(id, uri, launched));
+        if (OnAppShortcutLaunchedAsync != null)
+        {
+            await OnAppShortcutLaunchedAsync(uri ?? id, shortcut?.SiteName ?? id, launched).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// The live app did not go on with the launch of that shortcut, or without an id with the last one.
+    /// </summary>
+    public void CancelAppShortcut(string? id)
+    {
+        AppShortcutStore.Launches.FindLast(launch => id == null || launch.Id == id)?.Cancelled = true;
+    }
+
     /// <summary>
     /// An action's visible state changed.
     /// </summary>
     public void SendCurrentState()
     {
         OnSendCurrentState?.Invoke();
+    }
+
+    private static bool Send(Action send)
+    {
+        send();
+        return true;
     }
 }

@@ -4,6 +4,7 @@ public enum UpdateClientState
 {
     Available,
     Downloading,
+    Downloaded,
     Error
 }
 

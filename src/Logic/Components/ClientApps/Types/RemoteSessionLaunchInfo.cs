@@ -3,4 +3,4 @@ namespace Shared.Client.Logic.Components.ClientApps.Types;
 /// <summary>
 /// What the UI needs to launch a remote session of an app.
 /// </summary>
-public class RemoteSessionLaunchInfo;
+public record RemoteSessionLaunchInfo(string AppId, string? Name, string Uri);

@@ -139,6 +139,15 @@ public class AppContract
 {
     [JsonPropertyName("name")]
     public string? Name { get; set; }
+
+    /// <summary>
+    /// "web" opens Uri as a weblink, "remote-session" hands it to the UI as a remote session.
+    /// </summary>
+    [JsonPropertyName("type")]
+    public string? Type { get; set; }
+
+    [JsonPropertyName("uri")]
+    public string? Uri { get; set; }
 }
 
 public class AppsContract

@@ -7,6 +7,8 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
+using Shared.Client.Updates.Extensions;
+using Shared.Client.Updates.Logic.Download;
 using Shared.Debug;
 using Shared.Extensions;
 

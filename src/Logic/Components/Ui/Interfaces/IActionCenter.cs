@@ -29,5 +29,15 @@ public interface IActionCenter
 
     Task CleanUpAsync();
 
+    /// <summary>
+    /// appTriggered: the app shortcut of that id, launched for that live app.
+    /// </summary>
+    Task LaunchAppShortcutAsync(string id, Guid liveAppInstance);
+
+    /// <summary>
+    /// appCancelled.
+    /// </summary>
+    void CancelAppShortcut(string? id);
+
     void ResetLoginActionProcessing();
 }

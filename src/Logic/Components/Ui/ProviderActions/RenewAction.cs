@@ -1,0 +1,54 @@
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+using Shared.Http;
+using Shared.Http.Exceptions;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// The claims token nears its end: the user signs in again with the session's identity provider,
+/// with the password (respondRenewCredentials), the certificate with or without its PIN
+/// (respondRenewCertificate, respondRenewCertificatePin) or externally (respondRenewExternal).
+/// </summary>
+public class RenewAction(ActionCenter actionCenter, IControllerApi controllerApi, IdentityProvider identityProvider)
+    : UserActionBase(actionCenter, NotificationMessages.ReauthenticateTitle, null)
+{
+    public Task RespondAsync(string? password = null, string? pin = null) => AnswerAsync(async () =>
+    {
+        if (identityProvider is CredentialProvider credentials)
+        {
+            credentials.Credentials = new Credentials { Username = credentials.Credentials?.Username, Password = password };
+        }
+        else if (pin != null && identityProvider is CertificateIdentityProvider { SecureCertificate: { } certificate })
+        {
+            certificate.Pin = pin;
+        }
+
+        try
+        {
+            await controllerApi.UpdateClaimsTokenAsync(identityProvider).ConfigureAwait(false);
+            return null;
+        }
+        catch (ErrorMessageException e)
+        {
+            return e.ErrorMessage;
+        }
+        catch (HttpException e) when (HttpResponseCode.IsHttpErrorInvalidInput(e.StatusCode))
+        {
+            return new ErrorMessage(identityProvider switch
+            {
+                CredentialProvider => DisplayMessages.CredentialsFailed,
+                CertificateIdentityProvider => DisplayMessages.CertificateFailed,
+                _ => DisplayMessages.SamlFailed
+            });
+        }
+        catch (Exception e) when (e is IOException or HttpException)
+        {
+            return new ErrorMessage(DisplayMessages.ControllerConnectionError);
+        }
+    });
+}
