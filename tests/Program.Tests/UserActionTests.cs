@@ -110,7 +110,7 @@ public class UserActionTests
         await using var session = await Session.StartAsync();
         await session.PushAsync("otp-authentication", new { message = "Your code", claimSuffix = "otp", providerId = CodeProvider });
         var otp = await session.ActionAsync<OtpAction>(action => action.Seed != null);
-        Assert.IsType<OtpSeedWithTimeout>(otp.Seed);
+        Assert.Equal("code", otp.Kind);
         await otp.RespondCodeAsync("000000");
         Assert.StartsWith(DisplayMessages.InvalidOtp, otp.ErrorMessage!.Message);
         Assert.Contains(otp, session.Actions<OtpAction>());
@@ -125,7 +125,7 @@ public class UserActionTests
         Assert.Empty(session.Actions<OtpAction>());
 
         await session.PushAsync("otp-authentication", new { claimSuffix = "fido2", providerId = Fido2Provider });
-        var fido2 = await session.ActionAsync<OtpAction>(action => action.Seed is FIDO2Otp);
+        var fido2 = await session.ActionAsync<OtpAction>(action => action.Kind == "fido2");
         await fido2.RespondFido2Async();
         Assert.StartsWith(DisplayMessages.FIDO2IncorrectKeyError, fido2.ErrorMessage!.Message);
         await fido2.RespondFido2Async("4321");

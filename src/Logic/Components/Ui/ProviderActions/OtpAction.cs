@@ -22,6 +22,11 @@ public class OtpAction(ActionCenter actionCenter, IRemedyActionHandler remedyAct
 
     public IOtpSeed? Seed { get; private set; }
 
+    /// <summary>
+    /// How the UI answers the seed: "code", "push" or "fido2"; null until it is there.
+    /// </summary>
+    public string? Kind => Seed switch { null => null, PushOtp => "push", FIDO2Otp => "fido2", _ => "code" };
+
     public Task RespondCodeAsync(string code) => ValidateAsync(code, false, false);
 
     public Task RespondPushAsync() => ValidateAsync(null, true, false);
