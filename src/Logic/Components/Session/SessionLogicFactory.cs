@@ -44,7 +44,8 @@ public class SessionLogicFactory(
         var sessionDetailsHandler = new SessionDetailsHandler();
         var loginLogicFactory = new LoginLogicFactory(profile, actionCenter, controllerLoginApi, secureStorage, appConfiguration.SettingsManager,
             appSettings, signInServices);
-        var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, deviceClaimsHandler, systemInformationProvider,
+        var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter,
+            appConfiguration.SettingsManager, deviceClaimsHandler, systemInformationProvider,
             logPackageHandler, sessionDetailsHandler.OnNewVpnStatus, vpnDevice);
 
         return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory,
