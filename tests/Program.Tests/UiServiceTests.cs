@@ -20,7 +20,7 @@ public class UiServiceTests
 {
     private const string Token = "ui-token";
 
-    private sealed class Ui : IAsyncDisposable
+    internal sealed class Ui : IAsyncDisposable
     {
         private readonly ClientWebSocket _socket = new();
         private readonly List<(string Method, JsonElement[] Arguments)> _received = [];
@@ -78,7 +78,7 @@ public class UiServiceTests
     /// The stand-in's example data, its gateways on free ports; the profile URL it prints. The program
     /// keeps one CA per controller host, so collectives on 127.0.0.1 share theirs.
     /// </summary>
-    private static async Task<(ControllerServer Server, string ProfileUrl)> StartCollectiveAsync(CollectiveCa? ca = null)
+    internal static async Task<(ControllerServer Server, string ProfileUrl)> StartCollectiveAsync(CollectiveCa? ca = null)
     {
         var data = CollectiveData.Load(Path.Combine(AppContext.BaseDirectory, "collective.json"));
         data.Sites.ForEach(site => site.Gateways!.ForEach(gateway => gateway.Host = "127.0.0.1"));
@@ -88,13 +88,13 @@ public class UiServiceTests
         return (server, CollectiveProgram.ProfileUrl(url, server.Ca.Fingerprint, "local"));
     }
 
-    private static StartSettings Settings(ClientType clientType = ClientType.Desktop) => new()
+    internal static StartSettings Settings(ClientType clientType = ClientType.Desktop) => new()
     {
         UiPort = FreePort(), OidcPort = FreePort(), SamlPort = FreePort(), UiAuthToken = Token,
         DataFolder = Directory.CreateTempSubdirectory().FullName, ClientType = clientType
     };
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -103,7 +103,7 @@ public class UiServiceTests
         return port;
     }
 
-    private static async Task<bool> UntilAsync(Func<bool> condition, double seconds = 20)
+    internal static async Task<bool> UntilAsync(Func<bool> condition, double seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition() && DateTime.UtcNow < end)
@@ -114,11 +114,11 @@ public class UiServiceTests
         return condition();
     }
 
-    private static JsonElement? SignInForm(JsonElement state) =>
+    internal static JsonElement? SignInForm(JsonElement state) =>
         state.GetProperty("PendingActions").EnumerateArray().Where(action => action.GetProperty("Type").GetString() == "AuthenticationLoginAction")
             .Select(action => (JsonElement?)action.GetProperty("Action")).FirstOrDefault();
 
-    private static string? Selected(JsonElement state) =>
+    internal static string? Selected(JsonElement state) =>
         state.GetProperty("AppSettings").GetProperty("Setup").GetProperty("SelectedProfile") is { ValueKind: JsonValueKind.Object } profile
             ? profile.GetProperty("ExtractedId").GetString() : null;
 
