@@ -4,40 +4,68 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Collective;
+using Shared.Client;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Resources;
 using Xunit;
-using static Program.Tests.SessionTests;
+using static Program.Tests.UiServiceTests;
+using StandIn = Program.Tests.SessionTests.StandIn;
 
 namespace Program.Tests;
 
 /// <summary>
-/// The sign-in kinds beside the password, through the program as its start builds it, against the
-/// collective stand-in, which also plays the identity providers; a browser of the test's follows
-/// their redirects to the program's loopback listeners.
+/// The sign-in kinds beside the password, driven over the websocket as the UI drives them, the
+/// program started as Main starts it, against the collective stand-in, which also plays the identity
+/// providers; a browser of the test's follows their redirects to the program's loopback listeners.
 /// </summary>
 [Collection("VPN device")]
 public class SignInKindsTests
 {
-    private readonly HttpClient _browser = new(new HttpClientHandler
-    {
-        AllowAutoRedirect = false,
-        ServerCertificateCustomValidationCallback = (_, _, _, _) => true,
-    });
+    private readonly HttpClient _browser = new(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
 
-    private static async Task<Client> StartAsync(StandIn collective, string identityProvider, string? dataFolder = null, object? settings = null)
+    /// <summary>
+    /// A ready UI; given a profile URL, it adds the profile and waits for its sign-in form.
+    /// </summary>
+    private static async Task<Ui> ReadyAsync(StartSettings settings, string? profileUrl = null)
     {
-        dataFolder ??= Directory.CreateTempSubdirectory().FullName;
-        if (settings != null)
+        var ui = await Ui.ConnectAsync(settings);
+        await ui.CallAsync("ready", true);
+        if (profileUrl != null)
         {
-            File.WriteAllText(Path.Combine(dataFolder, "settings.json"), JsonSerializer.Serialize(settings));
+            await ui.CallAsync("setProvidedUrl", profileUrl);
+            Assert.True(await FormAsync(ui, "Processing", false));
         }
 
-        var client = await Client.StartAsync(dataFolder);
-        await client.Program.SetupLogic.CreateNewProfileAsync(collective.ProfileUrl(identityProvider: identityProvider));
-        Assert.True(await UntilAsync(() => client.LoginAction != null));
-        return client;
+        return ui;
+    }
+
+    private static StartSettings WithDevices(object devices)
+    {
+        var settings = Settings();
+        File.WriteAllText(Path.Combine(settings.DataFolder, "settings.json"), JsonSerializer.Serialize(devices));
+        return settings;
+    }
+
+    private static Task<bool> FormAsync(Ui ui, Func<JsonElement, bool> condition) =>
+        ui.StateAsync(state => SignInForm(state) is { } form && condition(form));
+
+    private static Task<bool> FormAsync(Ui ui, string flag, bool value = true) => FormAsync(ui, form => Flag(form, flag) == value);
+
+    private static bool Flag(JsonElement form, string name) => form.GetProperty(name).GetBoolean();
+
+    /// <summary>
+    /// The error shown, with the controller's detail after it where there is one.
+    /// </summary>
+    private static Task<bool> ErrorAsync(Ui ui, string message) => FormAsync(ui, form => !Flag(form, "Processing") &&
+        form.GetProperty("ErrorMessage") is { ValueKind: JsonValueKind.Object } error && error.GetProperty("Message").GetString()!.StartsWith(message));
+
+    private static Task<bool> ConnectedAsync(Ui ui, double seconds = 20) =>
+        UntilAsync(() => ui.State?.GetProperty("ConnectionStatus").GetString() == "Connected", seconds);
+
+    private static async Task<string> LinkAsync(Ui ui, int count = 1)
+    {
+        Assert.True(await UntilAsync(() => ui.Received(UiNotifications.SendSamlLink).Count >= count));
+        return ui.Received(UiNotifications.SendSamlLink)[count - 1][0].GetString()!;
     }
 
     /// <summary>
@@ -46,87 +74,73 @@ public class SignInKindsTests
     private async Task<HttpStatusCode> PostSamlResponseAsync(string link)
     {
         var form = Regex.Match(await _browser.GetStringAsync(link), "action=\"([^\"]*)\".*value=\"([^\"]*)\"");
-        var post = new FormUrlEncodedContent(new Dictionary<string, string> { ["SAMLResponse"] = form.Groups[2].Value });
-        return (await _browser.PostAsync(WebUtility.HtmlDecode(form.Groups[1].Value), post)).StatusCode;
+        return (await _browser.PostAsync(WebUtility.HtmlDecode(form.Groups[1].Value), SamlResponse(form.Groups[2].Value))).StatusCode;
     }
 
-    private async Task<HttpStatusCode> FollowOidcRedirectAsync(string link)
-    {
-        return (await _browser.GetAsync((await _browser.GetAsync(link)).Headers.Location)).StatusCode;
-    }
+    private static FormUrlEncodedContent SamlResponse(string value) => new(new Dictionary<string, string> { ["SAMLResponse"] = value });
 
-    private static Task<bool> ConnectedSoonAsync(Client client) => UntilAsync(() => client.Status == ConnectionStatus.Connected, 2);
-
-    /// <summary>
-    /// The error shown, with the controller's detail after it where there is one.
-    /// </summary>
-    private static Task<bool> ErrorAsync(AuthenticationLoginAction loginAction, string message) =>
-        UntilAsync(() => !loginAction.Processing && loginAction.ErrorMessage?.Message.StartsWith(message) == true);
+    private async Task<HttpStatusCode> FollowOidcRedirectAsync(string link) =>
+        (await _browser.GetAsync((await _browser.GetAsync(link)).Headers.Location)).StatusCode;
 
     [Fact]
-    public async Task SamlSendsItsLinkToTheCallingUiTakesTheResponsePostedToTheListenerSwitchesUserAndSignsInByItselfWithAutoSaml()
+    public async Task SamlSendsItsLinkToTheUiTakesThePostedResponseSwitchesUserAndSignsInByItselfAfterARestartUntilCancelled()
     {
         await using var collective = await StandIn.StartAsync();
-        var dataFolder = Directory.CreateTempSubdirectory().FullName;
-        (string Url, Guid? Instance)? link = null;
-        await using (var client = await StartAsync(collective, "saml", dataFolder))
+        var settings = Settings();
+        await using (var program = await ClientHost.StartAsync(settings))
+        await using (var ui = await ReadyAsync(settings, collective.ProfileUrl(identityProvider: "saml")))
         {
-            var loginAction = client.LoginAction!;
-            client.Program.StatusProvider.OnSendSamlLink += (url, instance) => link = (url, instance);
-            var listener = client.Program.SignInServices.SamlRedirectUrl;
-            var empty = new FormUrlEncodedContent(new Dictionary<string, string> { ["SAMLResponse"] = "" });
-            Assert.Equal(HttpStatusCode.BadRequest, (await _browser.PostAsync(listener, empty)).StatusCode);
-
-            var ui = Guid.NewGuid();
-            loginAction.LoginExternal(ui, switchUser: false);
-            Assert.True(await UntilAsync(() => link != null));
-            Assert.Equal(ui, link!.Value.Instance);
-            Assert.True(loginAction.Processing);
-            Assert.Equal(HttpStatusCode.OK, await PostSamlResponseAsync(link.Value.Url + "&username=alice"));
-            Assert.True(await client.ConnectedAsync());
+            var empty = await _browser.PostAsync($"http://127.0.0.1:{settings.SamlPort}/saml", SamlResponse(""));
+            Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+            await ui.CallAsync("loginSaml");
+            var link = await LinkAsync(ui);
+            Assert.True(await FormAsync(ui, "Processing"));
+            Assert.Equal(HttpStatusCode.OK, await PostSamlResponseAsync(link + "&username=alice"));
+            Assert.True(await ConnectedAsync(ui));
 
             // Switching the user makes the identity provider ask again despite its session.
-            client.Program.StatusProvider.SetAutoSaml(true);
-            client.Program.StatusProvider.Logout(false);
-            Assert.True(await UntilAsync(() => client.LoginAction != null));
-            link = null;
-            client.LoginAction!.LoginExternal(ui, switchUser: true);
-            Assert.True(await UntilAsync(() => link != null));
-            Assert.Equal(HttpStatusCode.Unauthorized, (await _browser.GetAsync(link!.Value.Url)).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, await PostSamlResponseAsync(link.Value.Url + "&username=alice"));
-            Assert.True(await client.ConnectedAsync());
+            await ui.CallAsync("setAutoSaml", true);
+            await ui.CallAsync("logout");
+            Assert.True(await FormAsync(ui, "Processing", false));
+            await ui.CallAsync("switchUserExternal");
+            link = await LinkAsync(ui, 2);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _browser.GetAsync(link)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, await PostSamlResponseAsync(link + "&username=alice"));
+            Assert.True(await ConnectedAsync(ui));
         }
 
-        // After a restart auto SAML sends the link by itself, to the first UI; cancelling it leaves the redirect unanswered.
-        link = null;
-        await using var restarted = await Client.StartAsync(dataFolder);
-        restarted.Program.StatusProvider.OnSendSamlLink += (url, instance) => link = (url, instance);
-        Assert.True(await UntilAsync(() => link != null));
-        Assert.Null(link!.Value.Instance);
-        Assert.True(restarted.LoginAction!.AutoLoginOngoing);
-        restarted.LoginAction.CancelLogin();
-        Assert.True(await UntilAsync(() => !restarted.LoginAction.Processing && !restarted.LoginAction.AutoLoginOngoing));
-        Assert.Equal(HttpStatusCode.NotFound, await PostSamlResponseAsync(link.Value.Url));
-        Assert.False(await ConnectedSoonAsync(restarted));
+        // Auto SAML sends the link to the UIs without a click; cancelAutoLogin leaves the redirect unanswered.
+        var restart = Settings() with { DataFolder = settings.DataFolder };
+        await using var restarted = await ClientHost.StartAsync(restart);
+        await using var first = await ReadyAsync(restart);
+        var auto = await LinkAsync(first);
+        Assert.True(await FormAsync(first, "AutoLoginOngoing"));
+        await first.CallAsync("cancelAutoLogin");
+        Assert.True(await FormAsync(first, form => !Flag(form, "Processing") && !Flag(form, "AutoLoginOngoing")));
+        Assert.Equal(HttpStatusCode.NotFound, await PostSamlResponseAsync(auto));
+        Assert.False(await ConnectedAsync(first, 2));
     }
 
     [Fact]
-    public async Task OidcRefusesAWrongStateAndTheProvidersErrorThenTheRedirectWithCodeAndStateSignsIn()
+    public async Task OidcRefusesAWrongStateAndTheProvidersErrorStopsWithCancelLoginAndSignsInWithTheRedirectsCodeAndState()
     {
         await using var collective = await StandIn.StartAsync();
-        string? link = null;
-        await using var client = await StartAsync(collective, "oidc");
-        var loginAction = client.LoginAction!;
-        client.Program.StatusProvider.OnSendSamlLink += (url, _) => link = url;
-        loginAction.LoginExternal(Guid.Empty, switchUser: false);
-        Assert.True(await UntilAsync(() => link != null));
+        var settings = Settings();
+        await using var program = await ClientHost.StartAsync(settings);
+        await using var ui = await ReadyAsync(settings, collective.ProfileUrl(identityProvider: "oidc"));
+        await ui.CallAsync("loginSaml");
+        var link = await LinkAsync(ui);
 
-        var wrongState = $"{client.Program.SignInServices.OidcRedirectUrl}?state=wrong&code=code";
-        Assert.Equal(HttpStatusCode.BadRequest, (await _browser.GetAsync(wrongState)).StatusCode);
+        var wrongState = await _browser.GetAsync($"http://127.0.0.1:{settings.OidcPort}/oidc?state=wrong&code=code");
+        Assert.Equal(HttpStatusCode.BadRequest, wrongState.StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, await FollowOidcRedirectAsync(link + "&username=nobody"));
-        Assert.True(loginAction.Processing);
-        Assert.Equal(HttpStatusCode.OK, await FollowOidcRedirectAsync(link + "&username=alice"));
-        Assert.True(await client.ConnectedAsync());
+        await ui.CallAsync("cancelLogin");
+        Assert.True(await FormAsync(ui, "Processing", false));
+        Assert.Equal(HttpStatusCode.NotFound, await FollowOidcRedirectAsync(link + "&username=alice"));
+
+        await ui.CallAsync("loginSaml");
+        Assert.Equal(HttpStatusCode.OK, await FollowOidcRedirectAsync(await LinkAsync(ui, 2) + "&username=alice"));
+        Assert.True(await ConnectedAsync(ui));
     }
 
     [Fact]
@@ -141,55 +155,54 @@ public class SignInKindsTests
         store.Add(stored);
         try
         {
-            var dataFolder = Directory.CreateTempSubdirectory().FullName;
-            var cardFile = Path.Combine(dataFolder, "card.json");
-            await using var client = await StartAsync(collective, "certificate", dataFolder, new { SmartCard = cardFile });
-            var loginAction = client.LoginAction!;
-            Assert.Contains(loginAction.Certificates!, certificate => certificate.Thumbprint == stored.Thumbprint && !certificate.OnSmartCard);
-            Assert.DoesNotContain(loginAction.Certificates!, certificate => certificate.OnSmartCard);
+            var cardFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "card.json");
+            var settings = WithDevices(new { SmartCard = cardFile });
+            await using var program = await ClientHost.StartAsync(settings);
+            await using var ui = await ReadyAsync(settings, collective.ProfileUrl(identityProvider: "certificate"));
+            bool Listed(JsonElement form, string thumbprint, bool onSmartCard) => form.GetProperty("Certificates").EnumerateArray()
+                .Any(certificate => certificate.GetProperty("Thumbprint").GetString() == thumbprint && Flag(certificate, "OnSmartCard") == onSmartCard);
+            Assert.True(await FormAsync(ui, form => Listed(form, stored.Thumbprint, false)));
+            Assert.Equal(DisplayMessages.JsonRpcLoginStateInvalid, (await ui.FailsAsync("loginCertificatePin", "1234")).Message);
 
             // A card is put in the reader, and the list read again.
             using var cardKey = RSA.Create(2048);
             using var card = collective.Server.Ca.IssueCertificate("CN=alice", cardKey, false).CopyWithPrivateKey(cardKey);
             File.WriteAllText(cardFile, JsonSerializer.Serialize(new { Pin = "1234", Pkcs12 = Convert.ToBase64String(card.Export(X509ContentType.Pkcs12)) }));
-            loginAction.RefreshCertificates();
-            Assert.True(await UntilAsync(() => loginAction.Certificates!.Any(certificate => certificate.OnSmartCard && certificate.Thumbprint == card.Thumbprint)));
+            await ui.CallAsync("loginCertificateRefresh");
+            Assert.True(await FormAsync(ui, form => Listed(form, card.Thumbprint, true)));
 
-            loginAction.LoginCertificate("unknown");
-            Assert.True(await ErrorAsync(loginAction, DisplayMessages.CertificateNotFound));
-            loginAction.LoginCertificate(card.Thumbprint);
-            Assert.True(await UntilAsync(() => loginAction.CertificatePinRequested));
-            loginAction.LoginCertificatePin(null);
-            Assert.True(await ErrorAsync(loginAction, DisplayMessages.CertificateCancelled));
-            Assert.False(loginAction.CertificatePinRequested);
+            await ui.CallAsync("loginCertificate", "unknown");
+            Assert.True(await ErrorAsync(ui, DisplayMessages.CertificateNotFound));
+            await ui.CallAsync("loginCertificate", card.Thumbprint);
+            Assert.True(await FormAsync(ui, "CertificatePinRequested"));
+            await ui.CallAsync("loginCertificatePinCancel");
+            Assert.True(await ErrorAsync(ui, DisplayMessages.CertificateCancelled));
 
-            client.Program.StatusProvider.SetPinCaching(true);
-            loginAction.LoginCertificate(card.Thumbprint);
-            Assert.True(await UntilAsync(() => loginAction.CertificatePinRequested));
-            loginAction.LoginCertificatePin("0000");
-            Assert.True(await ErrorAsync(loginAction, DisplayMessages.InvalidCertificatePinError));
-            loginAction.LoginCertificatePin("1234");
-            Assert.True(await client.ConnectedAsync());
+            await ui.CallAsync("setPinCaching", true);
+            await ui.CallAsync("loginCertificate", card.Thumbprint);
+            Assert.True(await FormAsync(ui, "CertificatePinRequested"));
+            await ui.CallAsync("loginCertificatePin", "0000");
+            Assert.True(await ErrorAsync(ui, DisplayMessages.InvalidCertificatePinError));
+            await ui.CallAsync("loginCertificatePin", "1234");
+            Assert.True(await ConnectedAsync(ui));
 
             // The cached PIN signs in again without a prompt until caching is turned off.
-            async Task<AuthenticationLoginAction> SignInAgainAsync(string thumbprint)
+            async Task SignInAgainAsync(string thumbprint)
             {
-                client.Program.StatusProvider.Logout(false);
-                Assert.True(await UntilAsync(() => client.LoginAction is { Certificates: not null }));
-                client.LoginAction!.LoginCertificate(thumbprint);
-                return client.LoginAction;
+                await ui.CallAsync("logout");
+                Assert.True(await FormAsync(ui, "Processing", false));
+                await ui.CallAsync("loginCertificate", thumbprint);
             }
 
             await SignInAgainAsync(card.Thumbprint);
-            Assert.True(await client.ConnectedAsync());
-            client.Program.StatusProvider.SetPinCaching(false);
-            var prompted = await SignInAgainAsync(card.Thumbprint);
-            Assert.True(await UntilAsync(() => prompted.CertificatePinRequested));
-
-            prompted.CancelLogin();
-            Assert.True(await UntilAsync(() => !prompted.CertificatePinRequested));
-            prompted.LoginCertificate(stored.Thumbprint);
-            Assert.True(await client.ConnectedAsync());
+            Assert.True(await ConnectedAsync(ui));
+            await ui.CallAsync("setPinCaching", false);
+            await SignInAgainAsync(card.Thumbprint);
+            Assert.True(await FormAsync(ui, "CertificatePinRequested"));
+            await ui.CallAsync("cancelLogin");
+            Assert.True(await FormAsync(ui, "CertificatePinRequested", false));
+            await ui.CallAsync("loginCertificate", stored.Thumbprint);
+            Assert.True(await ConnectedAsync(ui));
         }
         finally
         {
@@ -198,58 +211,64 @@ public class SignInKindsTests
     }
 
     [Fact]
-    public async Task OnBoardingAsksForTheCodeThePushOrTheFido2KeyWithItsPinBeforeTheFirstSignIn()
+    public async Task OnBoardingAsksForTheCodeThePushOrTheFido2KeyWithItsPinAndRememberedCredentialsSignInAfterARestart()
     {
         await using var collective = await StandIn.StartAsync();
         using var fido2Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var users = collective.Server.Data.Users;
         users.Add(new CollectiveUser { Username = "erin", Password = "erin-password", Mfa = "Fido2", Fido2PublicKey = fido2Key.ExportSubjectPublicKeyInfoPem(), Sites = users[0].Sites });
         users.Add(new CollectiveUser { Username = "frank", Password = "frank-password", Mfa = "Push", Sites = users[0].Sites });
-        var dataFolder = Directory.CreateTempSubdirectory().FullName;
-        var keyFile = Path.Combine(dataFolder, "security-key.json");
+        var keyFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "security-key.json");
         File.WriteAllText(keyFile, JsonSerializer.Serialize(new { PrivateKey = fido2Key.ExportPkcs8PrivateKeyPem(), Pin = "4321" }));
-        await using var client = await StartAsync(collective, "local", dataFolder, new { SecurityKey = keyFile });
-
-        async Task<AuthenticationLoginAction> OnBoardAsync(string username, MfaKind kind)
+        var settings = WithDevices(new { SecurityKey = keyFile });
+        async Task OnBoardAsync(Ui ui, string username, string kind, bool rememberMe = false)
         {
-            var loginAction = await client.SignInAsync(username + "-password", username: username);
-            Assert.True(await UntilAsync(() => loginAction.Mfa == kind && !loginAction.Processing));
-            return loginAction;
+            await ui.CallAsync("loginCredentials", username, username + "-password", rememberMe);
+            Assert.True(await FormAsync(ui, form => form.GetProperty("Mfa").GetString() == kind && !Flag(form, "Processing")));
         }
 
-        var code = await OnBoardAsync("bob", MfaKind.Code);
-        Assert.Equal("Enter the one-time code of your account.", code.MfaMessage);
-        code.LoginMfa(MfaKind.Code, "000000");
-        Assert.True(await ErrorAsync(code, DisplayMessages.InvalidOtp));
-        code.LoginMfa(MfaKind.Code, "123456");
-        Assert.True(await client.ConnectedAsync());
+        await using (var program = await ClientHost.StartAsync(settings))
+        await using (var ui = await ReadyAsync(settings, collective.ProfileUrl()))
+        {
+            await OnBoardAsync(ui, "bob", "Code", rememberMe: true);
+            Assert.Equal("Enter the one-time code of your account.", SignInForm(ui.State!.Value)!.Value.GetProperty("MfaMessage").GetString());
+            Assert.Equal(DisplayMessages.JsonRpcLoginStateInvalid, (await ui.FailsAsync("loginMfaPush")).Message);
+            await ui.CallAsync("loginMfaCode", "000000");
+            Assert.True(await ErrorAsync(ui, DisplayMessages.InvalidOtp));
+            await ui.CallAsync("loginMfaCode", "123456");
+            Assert.True(await ConnectedAsync(ui));
+        }
+
+        // The remembered credentials sign in by themselves after a restart.
+        var restart = Settings() with { DataFolder = settings.DataFolder };
+        await using var restarted = await ClientHost.StartAsync(restart);
+        await using var next = await ReadyAsync(restart);
+        Assert.True(await ConnectedAsync(next));
+        async Task LogoutAndOnBoardAsync(string username, string kind)
+        {
+            await next.CallAsync("logout");
+            Assert.True(await FormAsync(next, "Processing", false));
+            await OnBoardAsync(next, username, kind);
+            await next.CallAsync("loginMfa" + kind);
+        }
 
         // A push waits for the phone; cancelled, its approval comes too late.
-        async Task<AuthenticationLoginAction> PushAsync(string username)
-        {
-            client.Program.StatusProvider.Logout(false);
-            var push = await OnBoardAsync(username, MfaKind.Push);
-            push.LoginMfa(MfaKind.Push);
-            Assert.True(await UntilAsync(() => push.Processing));
-            return push;
-        }
-
-        var cancelled = await PushAsync("frank");
-        cancelled.CancelLogin();
-        Assert.True(await UntilAsync(() => cancelled.Mfa == null && !cancelled.Processing));
+        await LogoutAndOnBoardAsync("frank", "Push");
+        Assert.True(await FormAsync(next, "Processing"));
+        await next.CallAsync("cancelLogin");
+        Assert.True(await FormAsync(next, form => form.GetProperty("Mfa").ValueKind == JsonValueKind.Null && !Flag(form, "Processing")));
         Assert.True((await _browser.PostAsync(collective.Url + "/test/approve/frank", null)).IsSuccessStatusCode);
-        Assert.False(await ConnectedSoonAsync(client));
-        await PushAsync("dave");
+        Assert.False(await ConnectedAsync(next, 2));
+        await LogoutAndOnBoardAsync("dave", "Push");
+        Assert.True(await FormAsync(next, "Processing"));
         Assert.True((await _browser.PostAsync(collective.Url + "/test/approve/dave", null)).IsSuccessStatusCode);
-        Assert.True(await client.ConnectedAsync());
+        Assert.True(await ConnectedAsync(next));
 
-        client.Program.StatusProvider.Logout(false);
-        var fido2 = await OnBoardAsync("erin", MfaKind.Fido2);
-        fido2.LoginMfa(MfaKind.Fido2);
-        Assert.True(await UntilAsync(() => fido2.Fido2PinRequested));
-        fido2.LoginMfa(MfaKind.Fido2, "0000");
-        Assert.True(await ErrorAsync(fido2, DisplayMessages.FIDO2InvalidPinError));
-        fido2.LoginMfa(MfaKind.Fido2, "4321");
-        Assert.True(await client.ConnectedAsync());
+        await LogoutAndOnBoardAsync("erin", "Fido2");
+        Assert.True(await FormAsync(next, "Fido2PinRequested"));
+        await next.CallAsync("loginMfaFido2Pin", "0000");
+        Assert.True(await ErrorAsync(next, DisplayMessages.FIDO2InvalidPinError));
+        await next.CallAsync("loginMfaFido2Pin", "4321");
+        Assert.True(await ConnectedAsync(next));
     }
 }

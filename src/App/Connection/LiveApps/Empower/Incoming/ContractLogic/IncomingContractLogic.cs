@@ -18,12 +18,14 @@ public abstract class IncomingContractLogic<TContract>(TContract contract)
     public abstract Task<object?> ExecuteAsync(StatusProvider statusProvider);
 
     /// <summary>
-    /// The current session's sign-in form; without one, signing in is not possible now.
+    /// The current session's sign-in form; without one, or not at the step the call answers,
+    /// signing in is not possible now.
     /// </summary>
-    protected static AuthenticationLoginAction LoginAction(StatusProvider statusProvider)
+    protected static AuthenticationLoginAction LoginAction(StatusProvider statusProvider, Func<AuthenticationLoginAction, bool>? atStep = null)
     {
-        return statusProvider.GetPendingConsumerActions().FindFirstLoginAction()
-               ?? throw new JsonRpcException(DisplayMessages.JsonRpcLoginStateInvalid, (int)JsonRpcErrorCode.InvocationError);
+        return statusProvider.GetPendingConsumerActions().FindFirstLoginAction() is { } loginAction && atStep?.Invoke(loginAction) != false
+            ? loginAction
+            : throw new JsonRpcException(DisplayMessages.JsonRpcLoginStateInvalid, (int)JsonRpcErrorCode.InvocationError);
     }
 
     protected static Task<object?> NotImplemented()
