@@ -77,6 +77,11 @@ public sealed partial class ControllerServer
 
         var username = kind == "Certificate" ? CertificateUser(login) : AssertedUser(token!, kind.ToLowerInvariant());
         var user = Data.Users.Find(candidate => candidate.Username == username);
+        if (kind == "Certificate" && user != null)
+        {
+            _signInCertificates[user.Username] = login.Certificate!;
+        }
+
         return user != null
             ? (user, null)
             : (null, Json(new AuthenticationErrorContract { FailureType = "Login", Message = "The sign-in was not accepted." }, StatusCodes.Status401Unauthorized));
@@ -155,6 +160,14 @@ public sealed partial class ControllerServer
             return otp == user.OnBoardingOtp;
         }
 
+        return IsFido2Assertion(user, otp, request.Host.Host);
+    }
+
+    /// <summary>
+    /// An assertion of the user's registered FIDO2 key over the user's last challenge, for this host.
+    /// </summary>
+    private bool IsFido2Assertion(CollectiveUser user, string? otp, string host)
+    {
         try
         {
             var assertion = JsonNode.Parse(otp!)!;
@@ -163,7 +176,7 @@ public sealed partial class ControllerServer
             using var key = ECDsa.Create();
             key.ImportFromPem(user.Fido2PublicKey);
             return JsonNode.Parse(clientData)!["challenge"]!.GetValue<string>() == _fido2Challenges.GetValueOrDefault(user.Username)
-                   && authenticatorData.AsSpan(0, 32).SequenceEqual(SHA256.HashData(Encoding.UTF8.GetBytes(request.Host.Host)))
+                   && authenticatorData.AsSpan(0, 32).SequenceEqual(SHA256.HashData(Encoding.UTF8.GetBytes(host)))
                    && key.VerifyData((byte[])[.. authenticatorData, .. SHA256.HashData(clientData)], Base64Url.DecodeFromChars(assertion["signature"]!.GetValue<string>()),
                        HashAlgorithmName.SHA256);
         }

@@ -77,7 +77,7 @@ public class GatewayTests
             await login.LoginAsync(loginData, new AuthenticationDisplayMessages());
 
             var factory = new ConnectedLogicFactory(session.Tokens, certificates, api, new ActionCenter(), FileSettingsManager.Load(dataFolder), deviceClaims, systemInformation, new LogPackageHandler(),
-                (connected, ip4, _) => session.VpnStatus = (connected, ip4), await ProxyVpnDevice.CreateAsync());
+                (connected, ip4, _) => session.VpnStatus = (connected, ip4), await ProxyVpnDevice.CreateAsync(), null!);
             session.SiteStatus = await factory.CreateSiteStatusProviderAsync(loginData);
             session._driver = factory.CreateVpnDriverLogic(session.SiteStatus);
             var userActions = factory.CreateUserActionLifeCycleLogic(loginData);

@@ -1,192 +1,251 @@
 using System.IO.Compression;
+using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using Collective;
-using Shared.Client.App;
+using Shared.Client;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
-using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Resources;
 using Xunit;
-using static Program.Tests.SessionTests;
+using static Program.Tests.UiServiceTests;
+using StandIn = Program.Tests.SessionTests.StandIn;
 
 namespace Program.Tests;
 
 /// <summary>
-/// What a signed-in session asks of the user, and the user's answers as the UI's calls give them,
-/// against the collective stand-in: its gateway's pushes, its controller's remedies.
+/// What a signed-in session asks of the user, as the UI sees it in the state and answers it over the
+/// websocket, the program started as Main starts it; the collective stand-in beside it sends what its
+/// gateway sends (its push call) and answers the remedies as controller.
 /// </summary>
 [Collection("VPN device")]
 public class UserActionTests
 {
     private static readonly Guid CodeProvider = Guid.NewGuid(), PushProvider = Guid.NewGuid(), Fido2Provider = Guid.NewGuid();
 
-    private static readonly HttpClient Http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+    private static readonly HttpClient Browser = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+
+    private static string Id(JsonElement action) => action.GetProperty("Id").GetString()!;
+
+    private static Func<JsonElement, bool> Kind(string kind) => action => action.GetProperty("Kind").GetString() == kind;
+
+    private static bool SignInReady(JsonElement state) => SignInForm(state) is { } form && !form.GetProperty("Processing").GetBoolean();
 
     /// <summary>
-    /// Alice signed in with her site up, on a collective with a code, a push and a FIDO2 provider.
+    /// Alice signed in with her site up, on a collective with a code, a push and a FIDO2 provider: by
+    /// credentials, or as signIn drives the login action (the other sign-in kinds are not this file's).
     /// </summary>
-    private sealed record Session(StandIn Collective, Client Client, string DataFolder) : IAsyncDisposable
+    private sealed record Session(StandIn Collective, ClientHost Program, Ui Ui, string DataFolder) : IAsyncDisposable
     {
-        public static async Task<Session> StartAsync(Action<StandIn>? configure = null)
+        public static async Task<Session> StartAsync(Action<StandIn>? configure = null, object? programSettings = null, string identityProvider = "local",
+            Func<Session, AuthenticationLoginAction, Task>? signIn = null)
         {
             var collective = await StandIn.StartAsync();
             collective.Server.Data.OtpProviders =
-            [
-                new() { Id = CodeProvider, Code = "123456" },
-                new() { Id = PushProvider, Type = "Push", SendPassword = true },
-                new() { Id = Fido2Provider, Type = "Fido2", Code = "4321" }
-            ];
+                [new() { Id = CodeProvider, Code = "123456" }, new() { Id = PushProvider, Type = "Push", SendPassword = true }, new() { Id = Fido2Provider, Type = "Fido2" }];
             configure?.Invoke(collective);
-            var dataFolder = Directory.CreateTempSubdirectory().FullName;
-            var session = new Session(collective, await Client.StartAsync(dataFolder, collective), dataFolder);
-            await session.SignInAsync();
+            var settings = Settings();
+            File.WriteAllText(Path.Combine(settings.DataFolder, "settings.json"), JsonSerializer.Serialize(programSettings ?? new { }));
+            var program = await ClientHost.StartAsync(settings);
+            var session = new Session(collective, program, await Ui.ConnectAsync(settings), settings.DataFolder);
+            await session.Ui.CallAsync("ready", true);
+            await session.Ui.CallAsync("setProvidedUrl", collective.ProfileUrl(identityProvider: identityProvider));
+            Assert.True(await session.Ui.StateAsync(SignInReady));
+            await (signIn?.Invoke(session, program.Composition.StatusProvider.GetPendingConsumerActions().FindFirstLoginAction()!)
+                   ?? session.Ui.CallAsync("loginCredentials", "alice", "alice-password"));
+            Assert.True(await session.GatewayGotAsync("login ok"));
             return session;
         }
 
-        public StatusProvider Status => Client.Program.StatusProvider;
+        public IEnumerable<JsonElement> Actions(string? type = null) => Ui.State?.GetProperty("PendingActions").EnumerateArray()
+            .Where(action => type == null || action.GetProperty("Type").GetString() == type).Select(action => action.GetProperty("Action")) ?? [];
 
-        public List<T> Actions<T>() => Status.GetPendingConsumerActions().OfType<T>().ToList();
-
-        public async Task<T> ActionAsync<T>(Func<T, bool>? match = null)
+        public async Task<JsonElement> ActionAsync(string type, Func<JsonElement, bool>? match = null)
         {
-            Assert.True(await UntilAsync(() => Actions<T>().Exists(action => match?.Invoke(action) ?? true)));
-            return Actions<T>().First(action => match?.Invoke(action) ?? true);
+            Assert.True(await UntilAsync(() => Actions(type).Any(match ?? (_ => true))));
+            return Actions(type).First(match ?? (_ => true));
         }
+
+        public async Task<bool> CompletesAsync(string method, string id, params object?[] arguments)
+        {
+            await Ui.CallAsync(method, [id, .. arguments]);
+            return await UntilAsync(() => Actions().All(action => Id(action) != id));
+        }
+
+        public async Task<bool> ShowsErrorAsync(string error, string method, string id, params object?[] arguments)
+        {
+            await Ui.CallAsync(method, [id, .. arguments]);
+            return await ShowsErrorAsync(id, error);
+        }
+
+        public Task<bool> ShowsErrorAsync(string id, string error) => UntilAsync(() => Actions().Any(action => Id(action) == id &&
+            action.GetProperty("ErrorMessage") is { ValueKind: JsonValueKind.Object } shown && shown.GetProperty("Message").GetString()!.StartsWith(error)));
 
         public Task<bool> GatewayGotAsync(string call) => UntilAsync(() => Collective.GatewayCalls.Contains(call));
 
-        public async Task SignInAsync()
-        {
-            await Client.SignInAsync("alice-password");
-            Assert.True(await Client.ConnectedAsync());
-            Assert.True(await GatewayGotAsync("login ok"));
-        }
+        public async Task PushAsync(string method, object parameters) =>
+            (await Browser.PostAsJsonAsync($"{Collective.Url}/test/push/Site%20A/{method}", parameters)).EnsureSuccessStatusCode();
 
-        public async Task PushAsync(string method, object parameters)
+        /// <summary>
+        /// The browser opens the identity provider's nth link as the user and posts its form to the program's listener.
+        /// </summary>
+        public async Task<HttpStatusCode> SignInAtProviderAsync(int links, string username)
         {
-            (await Http.PostAsJsonAsync($"{Collective.Url}/test/push/Site%20A/{method}", parameters)).EnsureSuccessStatusCode();
+            Assert.True(await UntilAsync(() => Ui.Received(UiNotifications.SendSamlLink).Count == links));
+            var page = await Browser.GetStringAsync(Ui.Received(UiNotifications.SendSamlLink)[^1][0].GetString() + "&username=" + username);
+            var form = Regex.Match(page, "action=\"([^\"]*)\".*value=\"([^\"]*)\"").Groups;
+            return (await Browser.PostAsync(WebUtility.HtmlDecode(form[1].Value), new FormUrlEncodedContent([new("SAMLResponse", form[2].Value)]))).StatusCode;
         }
 
         public async ValueTask DisposeAsync()
         {
-            await Client.DisposeAsync();
+            await Ui.DisposeAsync();
+            await Program.DisposeAsync();
             await Collective.DisposeAsync();
         }
     }
 
     [Fact]
-    public async Task AGatewaysMessageIsAcknowledgedAndItsPasswordAndReasonRemediesGrantClaimsTheGatewayTakes()
+    public async Task AGatewaysMessagePasswordAndReasonRemediesAndTheRenewalPromptAreAnsweredByTheUiAndTheGatewayTakesTheNewClaims()
     {
-        await using var session = await Session.StartAsync();
+        await using var session = await Session.StartAsync(collective => collective.Server.Data.Users[0].ClaimsTokenMinutes = 8);
         await session.PushAsync("display-message", new { message = "Maintenance tonight" });
-        var message = await session.ActionAsync<MessageAction>();
-        Assert.Equal((NotificationMessages.DisplayMessageTitle, "Maintenance tonight"), (message.Title, message.Message));
-        await message.RespondAsync();
-        Assert.Empty(session.Actions<MessageAction>());
+        var message = await session.ActionAsync("MessageAction", action => action.GetProperty("Message").GetString() == "Maintenance tonight");
+        var unknown = await session.Ui.FailsAsync("respondMessage", "unknown");
+        Assert.Equal((DisplayMessages.JsonRpcUaRequestNotFound, -32000), (unknown.Message, unknown.ErrorCode));
+        Assert.True(await session.CompletesAsync("respondMessage", Id(message)));
 
         await session.PushAsync("password-authentication", new { message = "Your password again", claimSuffix = "password", providerId = Guid.NewGuid() });
-        var enterPassword = await session.ActionAsync<EnterPasswordAction>();
-        await enterPassword.RespondAsync(password: "wrong");
-        Assert.Equal(DisplayMessages.InvalidPassword, enterPassword.ErrorMessage!.Message);
-        await enterPassword.RespondAsync(password: "alice-password");
-        Assert.Empty(session.Actions<EnterPasswordAction>());
+        var enterPassword = Id(await session.ActionAsync("EnterPasswordAction"));
+        Assert.True(await session.ShowsErrorAsync(DisplayMessages.InvalidPassword, "respondEnterPassword", enterPassword, "wrong"));
+        Assert.True(await session.CompletesAsync("respondEnterPassword", enterPassword, "alice-password"));
         Assert.True(await session.GatewayGotAsync("update-tokens ok password"));
 
         await session.PushAsync("reason", new { message = "Why?", claimSuffix = "reason" });
-        var reason = await session.ActionAsync<ReasonAction>();
-        await reason.RespondAsync(" ");
-        Assert.Equal(DisplayMessages.InvalidPassword, reason.ErrorMessage!.Message);
-        await reason.RespondAsync("Release night");
-        Assert.Empty(session.Actions<ReasonAction>());
+        var reason = Id(await session.ActionAsync("ReasonAction"));
+        Assert.True(await session.ShowsErrorAsync(DisplayMessages.InvalidPassword, "respondReason", reason, " "));
+        Assert.True(await session.CompletesAsync("respondReason", reason, "Release night"));
         Assert.True(await session.GatewayGotAsync("update-tokens ok password reason"));
+
+        // The claims token ends within 10 minutes until the renewal brings one of an hour.
+        var renew = Id(await session.ActionAsync("RenewAction"));
+        Assert.True(await session.ShowsErrorAsync(DisplayMessages.CredentialsFailed, "respondRenewCredentials", renew, "wrong"));
+        session.Collective.Server.Data.Users[0].ClaimsTokenMinutes = 60;
+        Assert.True(await session.CompletesAsync("respondRenewCredentials", renew, "alice-password"));
     }
 
     [Fact]
-    public async Task AnOtpRemedyTakesACodeAPushOrAFido2PinAsItsSeedFromTheControllerSaysAndAWrongCodeKeepsIt()
+    public async Task AnOtpRemedyIsAnsweredAsItsKindSaysAWrongCodeKeepsItWithTheOtpErrorAndAnAlternativeOfAGroupIsChosenByActivatingIt()
     {
-        await using var session = await Session.StartAsync();
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var keyFile = Path.GetTempFileName();
+        File.WriteAllText(keyFile, JsonSerializer.Serialize(new { PrivateKey = key.ExportPkcs8PrivateKeyPem(), Pin = "4321" }));
+        await using var session = await Session.StartAsync(collective => collective.Server.Data.Users[0].Fido2PublicKey = key.ExportSubjectPublicKeyInfoPem(),
+            new { SecurityKey = keyFile });
         await session.PushAsync("otp-authentication", new { message = "Your code", claimSuffix = "otp", providerId = CodeProvider });
-        var otp = await session.ActionAsync<OtpAction>(action => action.Seed != null);
-        Assert.Equal("code", otp.Kind);
-        await otp.RespondCodeAsync("000000");
-        Assert.StartsWith(DisplayMessages.InvalidOtp, otp.ErrorMessage!.Message);
-        Assert.Contains(otp, session.Actions<OtpAction>());
-        await otp.RespondCodeAsync("123456");
-        Assert.Empty(session.Actions<OtpAction>());
+        var code = Id(await session.ActionAsync("OtpAction", Kind("code")));
+        Assert.True(await session.ShowsErrorAsync(DisplayMessages.InvalidOtp, "respondMfaCode", code, "000000"));
+        Assert.True(await session.CompletesAsync("respondMfaCode", code, "123456"));
         Assert.True(await session.GatewayGotAsync("update-tokens ok otp"));
 
-        // The push seed asks for the password, which the controller checks.
+        // The push sends the password, which the controller checks.
         await session.PushAsync("otp-authentication", new { claimSuffix = "push", providerId = PushProvider });
-        var push = await session.ActionAsync<OtpAction>(action => action.Seed is PushOtp { SendPassword: true });
-        await push.RespondPushAsync();
-        Assert.Empty(session.Actions<OtpAction>());
+        Assert.True(await session.CompletesAsync("respondMfaPush", Id(await session.ActionAsync("OtpAction", Kind("push")))));
 
         await session.PushAsync("otp-authentication", new { claimSuffix = "fido2", providerId = Fido2Provider });
-        var fido2 = await session.ActionAsync<OtpAction>(action => action.Kind == "fido2");
-        await fido2.RespondFido2Async();
-        Assert.StartsWith(DisplayMessages.FIDO2IncorrectKeyError, fido2.ErrorMessage!.Message);
-        await fido2.RespondFido2Async("4321");
-        Assert.Empty(session.Actions<OtpAction>());
+        var fido2 = await session.ActionAsync("OtpAction", Kind("fido2"));
+        Assert.True(fido2.GetProperty("Fido2PinRequested").GetBoolean());
+        Assert.True(await session.ShowsErrorAsync(DisplayMessages.FIDO2InvalidPinError, "respondMfaFido2", Id(fido2)));
+        Assert.True(await session.CompletesAsync("respondMfaFido2Pin", Id(fido2), "4321"));
         Assert.True(await session.GatewayGotAsync("update-tokens ok otp push fido2"));
-    }
 
-    [Fact]
-    public async Task AOneOfAlternativeStartsWhenChosenGoesBackToTheChoiceAndItsAnswerCompletesTheGroup()
-    {
-        await using var session = await Session.StartAsync();
+        // Alternatives: the one chosen is activated, goes back to the choice, and an answer completes the group.
         await session.PushAsync("remedy-actions-one-of", new
         {
             groupId = "access", displayName = "Access to Site A",
             actions = new object[] { new { type = "otp-authentication", claimSuffix = "otp", providerId = CodeProvider }, new { type = "reason", claimSuffix = "reason" } }
         });
-        var otp = await session.ActionAsync<OtpAction>();
-        var reason = await session.ActionAsync<ReasonAction>();
-        Assert.Equal(("access", "access"), (otp.GroupId, reason.GroupId));
-        Assert.False(await UntilAsync(() => otp.Seed != null, 1));
+        var otp = Id(await session.ActionAsync("OtpAction", action => action.GetProperty("GroupId").GetString() == "access"));
+        var reason = Id(await session.ActionAsync("ReasonAction", action => action.GetProperty("GroupId").GetString() == "access"));
+        string Shown() => string.Join(" ", session.Actions().Select(action => $"{action.GetProperty("Active")}/{(action.TryGetProperty("Kind", out var kind) ? kind : "")}"));
+        Assert.False(await UntilAsync(() => Shown() != "False/ False/", 1));
 
-        otp.Activate();
-        Assert.True(await UntilAsync(() => otp.Seed != null));
-        reason.Activate();
-        Assert.Equal((false, true), (otp.Active, reason.Active));
-        reason.Deactivate();
-        Assert.False(reason.Active);
+        await session.Ui.CallAsync("activateUserAction", otp);
+        Assert.True(await UntilAsync(() => Shown() == "True/code False/"));
+        await session.Ui.CallAsync("activateUserAction", reason);
+        Assert.True(await UntilAsync(() => Shown() == "False/code True/"));
+        await session.Ui.CallAsync("deactivateUserAction", reason);
+        Assert.True(await UntilAsync(() => Shown() == "False/code False/"));
 
-        otp.Activate();
-        await otp.RespondCodeAsync("000000");
-        otp.Back();
-        Assert.Equal((false, null, null), (otp.Active, otp.Seed, otp.ErrorMessage));
+        await session.Ui.CallAsync("activateUserAction", otp);
+        Assert.True(await session.ShowsErrorAsync(DisplayMessages.InvalidOtp, "respondMfaCode", otp, "000000"));
+        await session.Ui.CallAsync("triggerUserActionBack", otp);
+        Assert.True(await UntilAsync(() => Shown() == "False/ False/" && session.Actions().All(action => action.GetProperty("ErrorMessage").ValueKind == JsonValueKind.Null)));
 
-        await reason.RespondAsync("Release night");
-        Assert.Empty(session.Actions<UserActionBase>());
-        Assert.True(await session.GatewayGotAsync("update-tokens ok reason"));
+        Assert.True(await session.CompletesAsync("respondReason", reason, "Release night"));
+        Assert.Empty(session.Actions());
+        Assert.True(await session.GatewayGotAsync("update-tokens ok otp push fido2 reason"));
     }
 
     [Fact]
-    public async Task NearTheEndOfItsClaimsTokenTheSessionAsksToSignInAgainUntilANewTokenMovesTheEndAway()
+    public async Task ACertificateSessionRenewsAndAnswersAPasswordRemedyWithItsSmartCardBehindThePinTheUiGives()
     {
-        await using var session = await Session.StartAsync(collective => collective.Server.Data.Users[0].ClaimsTokenMinutes = 8);
-        var alice = session.Collective.Server.Data.Users[0];
-        var renew = await session.ActionAsync<RenewAction>();
-        Assert.Equal(NotificationMessages.ReauthenticateTitle, renew.Title);
-        await renew.RespondAsync(password: "wrong");
-        Assert.Equal(DisplayMessages.CredentialsFailed, renew.ErrorMessage!.Message);
+        using var rsa = RSA.Create(2048);
+        var cardFile = Path.GetTempFileName();
+        await using var session = await Session.StartAsync(collective =>
+        {
+            collective.Server.Data.Users[0].ClaimsTokenMinutes = 8;
+            using var card = collective.Server.Ca.IssueCertificate("CN=alice", rsa, false).CopyWithPrivateKey(rsa);
+            File.WriteAllText(cardFile, JsonSerializer.Serialize(new { Pin = "1234", Pkcs12 = Convert.ToBase64String(card.Export(X509ContentType.Pkcs12)) }));
+        }, new { SmartCard = cardFile }, "certificate", async (_, login) =>
+        {
+            login.LoginCertificate(login.Certificates!.Single(certificate => certificate.OnSmartCard).Thumbprint);
+            Assert.True(await UntilAsync(() => login.CertificatePinRequested));
+            login.LoginCertificatePin("1234");
+        });
 
-        // The controller logic renews the token the gateway dropped, for an hour: the prompt goes.
-        alice.ClaimsTokenMinutes = 60;
-        await session.PushAsync("session-removed", new { reason = "test" });
-        Assert.True(await UntilAsync(() => session.Actions<RenewAction>().Count == 0));
+        var renew = Id(await session.ActionAsync("RenewAction"));
+        Assert.True(await session.ShowsErrorAsync(DisplayMessages.InvalidCertificatePinError, "respondRenewCertificate", renew));
+        session.Collective.Server.Data.Users[0].ClaimsTokenMinutes = 60;
+        Assert.True(await session.CompletesAsync("respondRenewCertificatePin", renew, "1234"));
 
-        alice.ClaimsTokenMinutes = 8;
-        await session.PushAsync("session-removed", new { reason = "test" });
-        renew = await session.ActionAsync<RenewAction>();
-        alice.ClaimsTokenMinutes = 60;
-        var updates = session.Collective.GatewayCalls.Count(call => call == "update-tokens ok");
-        await renew.RespondAsync(password: "alice-password");
-        Assert.True(await UntilAsync(() => session.Collective.GatewayCalls.Count(call => call == "update-tokens ok") > updates));
-        Assert.False(await UntilAsync(() => session.Actions<RenewAction>().Count > 0, 1));
+        await session.PushAsync("password-authentication", new { claimSuffix = "password", providerId = Guid.NewGuid() });
+        var enterPassword = Id(await session.ActionAsync("EnterPasswordAction"));
+        Assert.True(await session.ShowsErrorAsync(DisplayMessages.InvalidCertificatePinError, "respondEnterPasswordCertificate", enterPassword));
+        Assert.True(await session.CompletesAsync("respondEnterPasswordCertificate", enterPassword, "1234"));
+        Assert.True(await session.GatewayGotAsync("update-tokens ok password"));
+    }
+
+    [Fact]
+    public async Task AnExternalSessionRenewsAndAnswersAPasswordRemedyThroughTheIdentityProviderInTheUisBrowser()
+    {
+        await using var session = await Session.StartAsync(collective => collective.Server.Data.Users[0].ClaimsTokenMinutes = 8, identityProvider: "saml",
+            signIn: async (session, login) =>
+            {
+                login.LoginExternal(Guid.Empty, false);
+                Assert.Equal(HttpStatusCode.OK, await session.SignInAtProviderAsync(1, "alice"));
+            });
+
+        var renew = Id(await session.ActionAsync("RenewAction"));
+        session.Collective.Server.Data.Users[0].ClaimsTokenMinutes = 60;
+        await session.Ui.CallAsync("respondRenewExternal", renew);
+        Assert.Equal(HttpStatusCode.OK, await session.SignInAtProviderAsync(2, "alice"));
+        Assert.True(await UntilAsync(() => !session.Actions("RenewAction").Any()));
+
+        // Bob signs in at the identity provider instead of alice.
+        await session.PushAsync("password-authentication", new { claimSuffix = "password", providerId = Guid.NewGuid() });
+        var enterPassword = Id(await session.ActionAsync("EnterPasswordAction"));
+        await session.Ui.CallAsync("respondEnterPasswordExternal", enterPassword);
+        await session.SignInAtProviderAsync(3, "bob");
+        Assert.True(await session.ShowsErrorAsync(enterPassword, DisplayMessages.SamlFailed));
+        await session.Ui.CallAsync("respondEnterPasswordExternal", enterPassword);
+        Assert.Equal(HttpStatusCode.OK, await session.SignInAtProviderAsync(4, "alice"));
+        Assert.True(await session.GatewayGotAsync("update-tokens ok password"));
     }
 
     [Fact]
@@ -197,23 +256,21 @@ public class UserActionTests
             collective.Server.Data.MessageOfTheDay = "Welcome";
             collective.Server.Data.Users[0].PasswordWarning = new PasswordWarningContract { Message = "Your password expires soon", Expires = new DateTime(2030, 1, 1) };
         });
-        var motd = await session.ActionAsync<MotdAction>();
-        var warning = await session.ActionAsync<PasswordWarningAction>();
-        Assert.Equal(("Welcome", true, "Your password expires soon"), (motd.Message, motd.FullScreen, warning.Message));
-        await motd.RespondAsync();
-        await warning.RespondAsync();
-        Assert.Empty(session.Actions<MessageAction>());
-        Assert.Equal("Welcome", session.Client.Program.SettingsManager.ConfirmedMessagesOfTheDay["127.0.0.1"]);
+        var motd = await session.ActionAsync("MotdAction");
+        var warning = Id(await session.ActionAsync("PasswordWarningAction", action => action.GetProperty("Expires").GetDateTime().Year == 2030));
+        Assert.Equal(("Welcome", true), (motd.GetProperty("Message").GetString(), motd.GetProperty("FullScreen").GetBoolean()));
+        Assert.True(await session.CompletesAsync("respondMotd", Id(motd)));
+        Assert.True(await session.CompletesAsync("respondMessage", warning));
 
-        session.Status.Logout(false);
-        Assert.True(await UntilAsync(() => session.Client.LoginAction != null));
-        await session.SignInAsync();
-        await session.ActionAsync<PasswordWarningAction>();
-        Assert.Empty(session.Actions<MotdAction>());
+        await session.Ui.CallAsync("logout");
+        Assert.True(await session.Ui.StateAsync(SignInReady));
+        await session.Ui.CallAsync("loginCredentials", "alice", "alice-password");
+        await session.ActionAsync("PasswordWarningAction");
+        Assert.Empty(session.Actions("MotdAction"));
     }
 
     [Fact]
-    public async Task AppsOfTheGatewayLaunchAsWeblinkOrRemoteSessionOfTheCallingLiveAppAndAFailedLaunchBecomesAnUnsupportedShortcut()
+    public async Task AppsOfTheGatewayLaunchAsWeblinkOrRemoteSessionOfTheCallingUiAFailedLaunchBecomesAnUnsupportedShortcutAndTheLogsKeepTheLaunches()
     {
         await using var session = await Session.StartAsync();
         await session.PushAsync("app-update", new
@@ -221,43 +278,25 @@ public class UserActionTests
             apps = new Dictionary<string, object>
             {
                 ["wiki"] = new { name = "Wiki", type = "web", uri = "https://wiki.example/" },
-                ["desk"] = new { name = "Desktop", type = "remote-session", uri = "rdp://10.10.0.5" },
-                ["tool"] = new { name = "Tool", type = "applet", uri = "https://tool.example/app.jar" }
+                ["desk"] = new { name = "Desk", type = "remote-session", uri = "rdp://10.10.0.5" },
+                ["tool"] = new { name = "Tool", type = "applet", uri = "https://tool.example/" }
             }
         });
-        var store = session.Status.AppShortcutStore;
-        Assert.True(await UntilAsync(() => store.Shortcuts.Count == 3));
-        var (weblinks, remoteSessions, liveApp) = (new List<string>(), new List<(RemoteSessionLaunchInfo, Guid?)>(), Guid.NewGuid());
-        session.Status.OnSendWeblink += weblinks.Add;
-        session.Status.OnSendRemoteSession += (info, instance) => remoteSessions.Add((info, instance));
+        Assert.True(await session.Ui.StateAsync(state => state.GetProperty("AppShortcuts").GetProperty("Shortcuts").GetArrayLength() == 3));
+        await session.Ui.CallAsync("appTriggered", "wiki");
+        await session.Ui.CallAsync("appTriggered", "desk");
+        await session.Ui.CallAsync("appCancelled");
+        Assert.True(await UntilAsync(() => session.Ui.Received(UiNotifications.SendRemoteSession).Count == 1));
+        Assert.Equal("\"https://wiki.example/\"", session.Ui.Received(UiNotifications.SendWeblink).Single()[0].GetRawText());
+        Assert.Equal("""{"AppId":"desk","Name":"Desk","Uri":"rdp://10.10.0.5"}""", session.Ui.Received(UiNotifications.SendRemoteSession).Single()[0].GetRawText());
 
-        await session.Status.ActionCenter.LaunchAppShortcutAsync("wiki", liveApp);
-        await session.Status.ActionCenter.LaunchAppShortcutAsync("desk", liveApp);
-        session.Status.ActionCenter.CancelAppShortcut(null);
-        Assert.Equal(["https://wiki.example/"], weblinks);
-        Assert.Equal((new RemoteSessionLaunchInfo("desk", "Desktop", "rdp://10.10.0.5"), liveApp), Assert.Single(remoteSessions));
-        Assert.Empty(session.Actions<UnsupportedShortcutAction>());
-
-        await session.Status.ActionCenter.LaunchAppShortcutAsync("tool", liveApp);
-        var unsupported = await session.ActionAsync<UnsupportedShortcutAction>();
-        Assert.Equal("Site A", unsupported.Source);
-        await unsupported.RespondAsync();
-        Assert.Empty(session.Actions<UnsupportedShortcutAction>());
-        Assert.Equal([("wiki", true, false), ("desk", true, true), ("tool", false, false)], store.Launches.Select(launch => (launch.Id, launch.Succeeded, launch.Cancelled)));
-    }
-
-    [Fact]
-    public async Task SavedLogsHoldTheEntitlementsAndAppShortcutsAndAGatewaysSendLogsUploadsThemToTheController()
-    {
-        await using var session = await Session.StartAsync();
-        Assert.Equal(["Developers"], session.Status.SessionDetailsHandler.SiteEntitlements.Single().Entitlements.Single().PolicyNames);
-
-        var path = await session.Status.SaveLogsAsync();
-        using (var zip = ZipFile.OpenRead(path))
-        {
-            Assert.Contains("Developers", new StreamReader(zip.GetEntry("entitlements.json")!.Open()).ReadToEnd());
-            Assert.NotNull(zip.GetEntry("app-shortcuts.json"));
-        }
+        await session.Ui.CallAsync("appTriggered", "tool");
+        var unsupported = await session.ActionAsync("UnsupportedShortcutAction", action => action.GetProperty("Source").GetString() == "Site A");
+        Assert.True(await session.CompletesAsync("respondUnsupportedShortcut", Id(unsupported)));
+        using var zip = ZipFile.OpenRead((await session.Ui.CallAsync("saveLogs")).GetString()!);
+        Assert.Contains("Developers", new StreamReader(zip.GetEntry("entitlements.json")!.Open()).ReadToEnd());
+        Assert.Equal(["wiki True False", "desk True True", "tool False False"], JsonDocument.Parse(zip.GetEntry("app-shortcuts.json")!.Open()).RootElement
+            .GetProperty("Launches").EnumerateArray().Select(launch => $"{launch.GetProperty("Id")} {launch.GetProperty("Succeeded")} {launch.GetProperty("Cancelled")}"));
 
         var id = Guid.NewGuid().ToString();
         await session.PushAsync("send-logs", new { id, hostname = "gateway-a1" });
@@ -265,73 +304,61 @@ public class UserActionTests
     }
 
     [Fact]
-    public async Task TheUpdateOfTheEntitlementsIsDownloadedWhenTheUserAcceptsAndARefusedDownloadShowsItsError()
+    public async Task TheUpdateOfTheEntitlementsIsDownloadedWhenTheUiAcceptsItARefusedDownloadShowsItsErrorAndAnAdministratorsProfileConfigurationIsAppliedOnTheAnswer()
     {
-        await using var session = await Session.StartAsync(collective => collective.Server.Data.ClientUpdate = "client-2.0.pkg");
-        var update = session.Status.AppSettings.UpdateClientData;
-        Assert.True(await UntilAsync(() => session.Status.HasPendingVersionUpdate));
-        Assert.EndsWith("/client-update/client-2.0.pkg", update.UpdateLink);
+        await using var session = await Session.StartAsync(collective =>
+        {
+            collective.Server.Data.ClientUpdate = "client-2.0.pkg";
+            collective.Server.Data.ProfileSettings = new ProfileSettingsContract { ControlledByAdmin = true, Profiles = [collective.ProfileUrl(), collective.ProfileUrl("&profileName=second")] };
+        });
+        JsonElement AppSettings() => session.Ui.State!.Value.GetProperty("AppSettings");
+        Assert.True(await session.Ui.StateAsync(state => state.GetProperty("HasPendingVersionUpdate").GetBoolean()));
+        Assert.EndsWith("/client-update/client-2.0.pkg", AppSettings().GetProperty("UpdateClientData").GetProperty("UpdateLink").GetString());
 
         session.Collective.Server.Data.ClientUpdate = "client-2.1.pkg";
-        var (started, error) = await session.Status.StartUpdatingAsync();
-        Assert.Equal((false, DisplayMessages.ClientUpdateServiceError, true, false), (started, error!.Message, update.HasError, update.IsClientUpdating));
-
+        Assert.Equal(DisplayMessages.ClientUpdateServiceError, (await session.Ui.CallAsync("respondClientUpdate")).GetString());
+        Assert.True(await UntilAsync(() => AppSettings().GetProperty("UpdateClientData").GetProperty("ErrorMessage").GetString() == DisplayMessages.ClientUpdateServiceError));
         session.Collective.Server.Data.ClientUpdate = "client-2.0.pkg";
-        Assert.True((await session.Status.StartUpdatingAsync()).Success);
-        Assert.Equal((false, false, true), (update.HasError, update.IsDownloading, update.IsClientUpdating));
-        Assert.Equal("Installer client-2.0.pkg", File.ReadAllText(Path.Combine(session.DataFolder, "client-2.0.pkg")));
+        Assert.Equal(JsonValueKind.Null, (await session.Ui.CallAsync("respondClientUpdate")).ValueKind);
+        Assert.True(await UntilAsync(() => AppSettings().GetProperty("UpdateClientData") is var update && !update.GetProperty("HasError").GetBoolean() &&
+                                           update.GetProperty("IsClientUpdating").GetBoolean()));
+        Assert.True(File.Exists(Path.Combine(session.DataFolder, "client-2.0.pkg")));
+
+        bool HasSecond() => AppSettings().GetProperty("Setup").GetProperty("Profiles").EnumerateArray().Any(profile => profile.GetProperty("ExtractedId").GetString() == "second");
+        var configuration = Id(await session.ActionAsync("ProfileConfigurationUpdateAction"));
+        Assert.False(HasSecond());
+        Assert.True(await session.CompletesAsync("respondProfileConfigurationUpdate", configuration));
+        Assert.True(await UntilAsync(HasSecond));
     }
 
     [Fact]
-    public async Task AnAdministratorsProfileConfigurationWaitsForTheUserAndIsAppliedOnTheAnswer()
-    {
-        await using var session = await Session.StartAsync(collective => collective.Server.Data.ProfileSettings = new ProfileSettingsContract
-        {
-            ControlledByAdmin = true, Profiles = [collective.ProfileUrl(), collective.ProfileUrl("&profileName=second")]
-        });
-        var update = await session.ActionAsync<ProfileConfigurationUpdateAction>();
-        Assert.DoesNotContain(session.Client.Program.SessionCollection.Profiles, profile => profile.ExtractedId == "second");
-
-        await update.RespondAsync();
-        Assert.Contains(session.Client.Program.SessionCollection.Profiles, profile => profile.ExtractedId == "second");
-        Assert.Empty(session.Actions<ProfileConfigurationUpdateAction>());
-    }
-
-    [Fact]
-    public async Task OnTheFallbackTheUserStaysOrReconnectsToTheGroupsNormalProfile()
+    public async Task OnTheFallbackTheUiStaysOrReconnectsToTheGroupsNormalProfile()
     {
         await using var fallback = await StandIn.StartAsync();
         var primary = await StandIn.StartAsync(ca: fallback.Server.Ca, gateways: false);
-        await using var client = await Client.StartAsync();
-        var status = client.Program.StatusProvider;
-        var toasts = new List<(bool, ToastNotificationType)>();
-        status.OnSendToastNotification += (success, type) => toasts.Add((success, type));
-        await client.Program.SetupLogic.CreateNewProfileAsync(primary.ProfileUrl("&profileName=primary&groupId=g&groupWeight=2"));
-        await client.Program.SetupLogic.CreateNewProfileAsync(fallback.ProfileUrl("&profileName=fallback&groupId=g&groupWeight=0"));
+        var settings = Settings();
+        await using var program = await ClientHost.StartAsync(settings);
+        await using var ui = await Ui.ConnectAsync(settings);
+        await ui.CallAsync("ready", true);
+        await ui.CallAsync("setMimeUrl", fallback.ProfileUrl("&profileName=fallback&groupId=g&groupWeight=0"), true);
+        await ui.CallAsync("setMimeUrl", primary.ProfileUrl("&profileName=primary&groupId=g&groupWeight=2"), true);
         await Task.Delay(1000);
-        Assert.True(await UntilAsync(() => status.AppSettings.LastProfileSwitch?.SwitchingStatus == ProfileSwitching.Done));
-        Assert.Equal("primary", client.Program.SessionCollection.CurrentSessionLogic?.Profile?.ExtractedId);
+        Assert.True(await ui.StateAsync(state => Selected(state) == "primary" && SignInReady(state)));
         var port = new Uri(primary.Url).Port;
         await primary.DisposeAsync();
-        await client.SignInAsync("alice-password");
-        Assert.True(await UntilAsync(() => client.Program.SessionCollection.CurrentSessionLogic?.Profile?.ExtractedId == "fallback"));
-        await client.SignInAsync("alice-password");
-        Assert.True(await client.ConnectedAsync());
-        Assert.Equal((true, true), (status.IsSessionFallback(), status.CollectiveFailoverJustCompleted));
+        await ui.CallAsync("loginCredentials", "alice", "alice-password");
+        Assert.True(await ui.StateAsync(state => state.GetProperty("IsSessionFallback").GetBoolean() && SignInReady(state)));
+        await ui.CallAsync("loginCredentials", "alice", "alice-password");
+        Assert.True(await ui.StateAsync(state => state.GetProperty("ConnectionStatus").GetString() == "Connected" && state.GetProperty("CollectiveFailoverJustCompleted").GetBoolean()));
 
-        // respondCancelReconnectFallbackProfile
-        status.ClearCollectiveFailoverJustCompleted();
-        Assert.False(status.CollectiveFailoverJustCompleted);
+        await ui.CallAsync("respondCancelReconnectFallbackProfile");
+        Assert.True(await ui.StateAsync(state => !state.GetProperty("CollectiveFailoverJustCompleted").GetBoolean()));
 
-        // respondReconnectFallbackProfile, once the normal profile's collective is back
+        // The normal profile's collective is back.
         await using var back = new ControllerServer(CollectiveData.Load(Path.Combine(AppContext.BaseDirectory, "collective.json")), fallback.Server.Ca);
         await back.StartAsync(port);
-        status.ManuallyTriggeredFallback();
-        status.ShouldAutoLogin = true;
-        status.SetupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
-        status.SetupLogic.RefreshSelectedProfile();
-        status.ClearCollectiveFailoverJustCompleted();
-        Assert.True(await UntilAsync(() => client.Program.SessionCollection.CurrentSessionLogic?.Profile?.ExtractedId == "primary"));
-        Assert.Equal([(true, ToastNotificationType.ProfileSwitchFailed)], toasts);
+        await ui.CallAsync("respondReconnectFallbackProfile");
+        Assert.True(await ui.StateAsync(state => !state.GetProperty("IsSessionFallback").GetBoolean()));
+        Assert.True(await UntilAsync(() => ui.Received(UiNotifications.SendToastNotification).Count == 1));
     }
 }

@@ -30,7 +30,8 @@ public class ConnectedLogicFactory(
     ISystemInformationProvider systemInformationProvider,
     LogPackageHandler logPackageHandler,
     Action<bool, string?, string?> onNewVpnStatus,
-    IVpnDevice vpnDevice)
+    IVpnDevice vpnDevice,
+    SignInServices signInServices)
 {
     private VpnDriverLogic? _vpnDriverLogic;
 
@@ -51,7 +52,8 @@ public class ConnectedLogicFactory(
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
     {
-        return new UserActionLifeCycleLogic(actionCenter, controllerApi, tokenProvider, loginData.IdentityProvider, settingsManager);
+        return new UserActionLifeCycleLogic(actionCenter, controllerApi, tokenProvider, loginData.IdentityProvider, settingsManager, signInServices,
+            loginData.ControllerUrl.Url!.Host);
     }
 
     public SitesLogic CreateSitesLogic(ITokenProvider sessionTokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)
@@ -62,7 +64,7 @@ public class ConnectedLogicFactory(
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider sessionTokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic)
     {
-        return new ClientAppLogic(sitesLogic, actionCenter.AppShortcutStore);
+        return new ClientAppLogic(sitesLogic, actionCenter.AppShortcutStore, actionCenter.SendCurrentState);
     }
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)

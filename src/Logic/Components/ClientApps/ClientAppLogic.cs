@@ -6,9 +6,9 @@ namespace Shared.Client.Logic.Components.ClientApps;
 
 /// <summary>
 /// The apps offered to the user: those the gateways of the sites that are up announced, kept as
-/// the session's app shortcuts.
+/// the session's app shortcuts; the UI is told when they change.
 /// </summary>
-public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutStore) : IDisposable
+public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutStore, Action onShortcutsChanged) : IDisposable
 {
     public List<ClientApp> ClientApps { get; private set; } = [];
 
@@ -29,7 +29,13 @@ public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutS
     /// </summary>
     public Task ProcessAsync()
     {
-        ClientApps = appShortcutStore.Shortcuts = sitesLogic.ClientAppSources.SelectMany(source => source.ClientApps).ToList();
+        var clientApps = sitesLogic.ClientAppSources.SelectMany(source => source.ClientApps).ToList();
+        if (!clientApps.SequenceEqual(ClientApps))
+        {
+            ClientApps = appShortcutStore.Shortcuts = clientApps;
+            onShortcutsChanged();
+        }
+
         return Task.CompletedTask;
     }
 }

@@ -46,7 +46,7 @@ public class SessionLogicFactory(
             appSettings, signInServices);
         var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, actionCenter,
             appConfiguration.SettingsManager, deviceClaimsHandler, systemInformationProvider,
-            logPackageHandler, sessionDetailsHandler.OnNewVpnStatus, vpnDevice);
+            logPackageHandler, sessionDetailsHandler.OnNewVpnStatus, vpnDevice, signInServices);
 
         return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory,
             appConfiguration, versionUpdateLogic, statusProvider, sessionDetailsHandler, certificateProvider, appSettings.ClientType, controllerApi,

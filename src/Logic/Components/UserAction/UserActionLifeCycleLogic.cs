@@ -16,8 +16,9 @@ namespace Shared.Client.Logic.Components.UserAction;
 /// and the session's consumables, and a prompt to sign in again while the claims token nears its
 /// end. Disposed, it takes its actions away.
 /// </summary>
+/// <param name="controllerHost">The relying party of the FIDO2 key's assertions.</param>
 public class UserActionLifeCycleLogic(ActionCenter actionCenter, ControllerApi controllerApi, ITokenProvider tokenProvider,
-    IdentityProvider identityProvider, ISettingsManager settingsManager) : IRemedyConsumer, IAsyncDisposable
+    IdentityProvider identityProvider, ISettingsManager settingsManager, SignInServices services, string controllerHost) : IRemedyConsumer, IAsyncDisposable
 {
     private static readonly TimeSpan RenewBefore = TimeSpan.FromMinutes(10);
 
@@ -27,8 +28,8 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, ControllerApi c
         UserActionBase? action = consumable switch
         {
             RemedyDisplayMessage message => new MessageAction(actionCenter, NotificationMessages.DisplayMessageTitle, message.Message, message.GroupId),
-            RemedyOtp otp => new OtpAction(actionCenter, controllerApi, identityProvider, otp),
-            RemedyEnterPassword enterPassword => new EnterPasswordAction(actionCenter, controllerApi, enterPassword),
+            RemedyOtp otp => new OtpAction(actionCenter, controllerApi, identityProvider, services, controllerHost, otp),
+            RemedyEnterPassword enterPassword => new EnterPasswordAction(actionCenter, controllerApi, identityProvider, services, enterPassword),
             RemedyReason reason => new ReasonAction(actionCenter, controllerApi, reason),
             MotdConsumable motd when settingsManager.ConfirmedMessagesOfTheDay.GetValueOrDefault(motd.ControllerHost!) != motd.MessageOfTheDay =>
                 new MotdAction(actionCenter, motd),
@@ -68,7 +69,7 @@ public class UserActionLifeCycleLogic(ActionCenter actionCenter, ControllerApi c
         var nearEnd = end - DateTimeOffset.UtcNow < RenewBefore;
         if (nearEnd && renew == null)
         {
-            await actionCenter.AddActionAsync(new RenewAction(actionCenter, controllerApi, identityProvider)).ConfigureAwait(false);
+            await actionCenter.AddActionAsync(new RenewAction(actionCenter, controllerApi, identityProvider, services)).ConfigureAwait(false);
         }
         else if (!nearEnd && renew is { Processing: false })
         {

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
@@ -13,19 +15,27 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// <summary>
 /// A gateway's otp-authentication. The seed the controller initialises for its provider tells the
 /// UI how to answer: a code (respondMfaCode), a push (respondMfaPush) or a FIDO2 key, with or
-/// without its PIN (respondMfaFido2, respondMfaFido2Pin).
+/// without its PIN (respondMfaFido2, respondMfaFido2Pin), whose assertion for the controller's host
+/// is sent as the OTP.
 /// </summary>
-public class OtpAction(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler, IdentityProvider identityProvider, RemedyOtp remedy)
+public class OtpAction(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler, IdentityProvider identityProvider, SignInServices services,
+    string controllerHost, RemedyOtp remedy)
     : UserActionBase(actionCenter, NotificationMessages.OtpTitle, remedy.Message, remedy.GroupId)
 {
     private Task? _seeding;
 
+    [JsonIgnore]
     public IOtpSeed? Seed { get; private set; }
 
     /// <summary>
     /// How the UI answers the seed: "code", "push" or "fido2"; null until it is there.
     /// </summary>
     public string? Kind => Seed switch { null => null, PushOtp => "push", FIDO2Otp => "fido2", _ => "code" };
+
+    /// <summary>
+    /// The FIDO2 key in use asks for its PIN: respondMfaFido2Pin answers.
+    /// </summary>
+    public bool Fido2PinRequested => Seed is FIDO2Otp && services.SecurityKey.RequiresPin;
 
     public Task RespondCodeAsync(string code) => ValidateAsync(code, false, false);
 
@@ -59,17 +69,17 @@ public class OtpAction(ActionCenter actionCenter, IRemedyActionHandler remedyAct
 
     private Task ValidateAsync(string? otp, bool push, bool fido2) => AnswerAsync(async () =>
     {
-        var info = new OtpRequestInformation(remedy.Properties)
-        {
-            Otp = otp,
-            State = (Seed as RadiusChallenge)?.State,
-            Timeout = (Seed as OtpSeedWithTimeout)?.Timeout ?? 0,
-            SendPassword = push && Seed is PushOtp { SendPassword: true },
-            Push = push,
-            FIDO2 = fido2
-        };
         try
         {
+            var info = new OtpRequestInformation(remedy.Properties)
+            {
+                Otp = fido2 && Seed is FIDO2Otp challenge ? services.SecurityKey.GetAssertion(challenge, controllerHost, otp) : otp,
+                State = (Seed as RadiusChallenge)?.State,
+                Timeout = (Seed as OtpSeedWithTimeout)?.Timeout ?? 0,
+                SendPassword = push && Seed is PushOtp { SendPassword: true },
+                Push = push,
+                FIDO2 = fido2
+            };
             await remedyActionHandler.ValidateOtpAsync(identityProvider, info, () => Cancelled).ConfigureAwait(false);
             return null;
         }

@@ -1,4 +1,6 @@
+using System.Text;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Exceptions;
@@ -12,24 +14,37 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// <summary>
 /// The claims token nears its end: the user signs in again with the session's identity provider,
 /// with the password (respondRenewCredentials), the certificate with or without its PIN
-/// (respondRenewCertificate, respondRenewCertificatePin) or externally (respondRenewExternal).
+/// (respondRenewCertificate, respondRenewCertificatePin) or externally (respondRenewExternal): the
+/// identity provider's link goes to the UI and the token its redirect brings signs in.
 /// </summary>
-public class RenewAction(ActionCenter actionCenter, IControllerApi controllerApi, IdentityProvider identityProvider)
+public class RenewAction(ActionCenter actionCenter, IControllerApi controllerApi, IdentityProvider identityProvider, SignInServices services)
     : UserActionBase(actionCenter, NotificationMessages.ReauthenticateTitle, null)
 {
-    public Task RespondAsync(string? password = null, string? pin = null) => AnswerAsync(async () =>
+    /// <param name="pin">A smart card's PIN; without it the cached one.</param>
+    public Task RespondAsync(string? password = null, string? pin = null) => identityProvider is ExternalIdentityProvider external
+        ? RespondExternalAsync(external, controllerApi, services, token =>
+        {
+            external.Token = token;
+            return SignInAsync(null, null);
+        })
+        : SignInAsync(password, pin);
+
+    private Task SignInAsync(string? password, string? pin) => AnswerAsync(async () =>
     {
         if (identityProvider is CredentialProvider credentials)
         {
             credentials.Credentials = new Credentials { Username = credentials.Credentials?.Username, Password = password };
         }
-        else if (pin != null && identityProvider is CertificateIdentityProvider { SecureCertificate: { } certificate })
-        {
-            certificate.Pin = pin;
-        }
 
         try
         {
+            if (identityProvider is CertificateIdentityProvider { SecureCertificate: { } certificate } provider)
+            {
+                var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                var (pem, signature) = services.Certificates.Sign(certificate.Certificate, Encoding.UTF8.GetBytes(timestamp.ToString()), pin ?? certificate.Pin);
+                provider.Signature = (pem, timestamp, Convert.ToBase64String(signature));
+            }
+
             await controllerApi.UpdateClaimsTokenAsync(identityProvider).ConfigureAwait(false);
             return null;
         }

@@ -1,6 +1,13 @@
+using System.Buffers.Text;
+using System.Security.Cryptography;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Service;
+using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
@@ -10,6 +17,8 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public abstract class UserActionBase(ActionCenter actionCenter, string? title, string? message, string? groupId = null) : IUserAction
 {
+    private Action? _stopListening;
+
     protected ActionCenter ActionCenter { get; } = actionCenter;
 
     public string Id { get; } = Guid.NewGuid().ToString();
@@ -56,10 +65,51 @@ public abstract class UserActionBase(ActionCenter actionCenter, string? title, s
     /// </summary>
     public virtual void Back()
     {
+        _stopListening?.Invoke();
         Cancelled = true;
         Active = false;
         ErrorMessage = null;
         ActionCenter.SendCurrentState();
+    }
+
+    /// <summary>
+    /// The browser round trip of an external identity provider: the controller answers a sign-in
+    /// without a token with the provider's link, which goes to the UI; the token that the provider's
+    /// redirect brings to the loopback listener is answered with, once.
+    /// </summary>
+    protected async Task RespondExternalAsync(ExternalIdentityProvider provider, IControllerApi controllerApi, SignInServices services, Func<string, Task> answer)
+    {
+        provider.Token = null;
+        provider.RedirectUrl = provider is OidcProvider ? services.OidcRedirectUrl : services.SamlRedirectUrl;
+        if (provider is OidcProvider oidc)
+        {
+            services.Oidc.ExpectedState = oidc.State = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
+        }
+
+        try
+        {
+            await controllerApi.UpdateClaimsTokenAsync(provider).ConfigureAwait(false);
+        }
+        catch (HttpSeeOtherException e)
+        {
+            _stopListening?.Invoke();
+            Func<SamlTokenContract, Task> saml = contract => ReceiveAsync(contract.SAMLResponse!);
+            Func<string, Task> oidcCode = ReceiveAsync;
+            services.Saml.OnSamlTokenReceivedAsync += saml;
+            services.Oidc.OnAuthCodeReceivedAsync += oidcCode;
+            _stopListening = () =>
+            {
+                services.Saml.OnSamlTokenReceivedAsync -= saml;
+                services.Oidc.OnAuthCodeReceivedAsync -= oidcCode;
+            };
+            ActionCenter.SendSamlLink(e.Body ?? "", null);
+        }
+
+        Task ReceiveAsync(string token)
+        {
+            _stopListening?.Invoke();
+            return answer(token);
+        }
     }
 
     /// <summary>

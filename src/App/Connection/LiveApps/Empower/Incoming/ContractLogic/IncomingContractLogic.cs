@@ -26,6 +26,15 @@ public abstract class IncomingContractLogic<TContract>(TContract contract)
                ?? throw new JsonRpcException(DisplayMessages.JsonRpcLoginStateInvalid, (int)JsonRpcErrorCode.InvocationError);
     }
 
+    /// <summary>
+    /// The current session's pending user action of that id, of the type the call answers.
+    /// </summary>
+    protected static T UserAction<T>(StatusProvider statusProvider, string? id) where T : class
+    {
+        return statusProvider.GetUserActionFromId(id!) as T
+               ?? throw new JsonRpcException(DisplayMessages.JsonRpcUaRequestNotFound, (int)JsonRpcErrorCode.InvocationError);
+    }
+
     protected static Task<object?> NotImplemented()
     {
         throw new JsonRpcException(DisplayMessages.JsonRpcErrorNotImplemented, (int)JsonRpcErrorCode.MethodNotFound);
