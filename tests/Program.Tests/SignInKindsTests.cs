@@ -8,6 +8,7 @@ using Shared.Client;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Resources;
 using Xunit;
+using static Program.Tests.SessionTests;
 using static Program.Tests.UiServiceTests;
 using StandIn = Program.Tests.SessionTests.StandIn;
 

@@ -57,7 +57,7 @@ public class UiServiceTests
         public async Task<RemoteInvocationException> FailsAsync(string method, params object?[] arguments) =>
             await Assert.ThrowsAsync<RemoteInvocationException>(() => CallAsync(method, arguments));
 
-        public Task<bool> StateAsync(Func<JsonElement, bool> condition) => UntilAsync(() => State is { } state && condition(state));
+        public Task<bool> StateAsync(Func<JsonElement, bool> condition) => SessionTests.UntilAsync(() => State is { } state && condition(state));
 
         public ValueTask DisposeAsync()
         {
@@ -103,17 +103,6 @@ public class UiServiceTests
         return port;
     }
 
-    internal static async Task<bool> UntilAsync(Func<bool> condition, double seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition() && DateTime.UtcNow < end)
-        {
-            await Task.Delay(20);
-        }
-
-        return condition();
-    }
-
     internal static JsonElement? SignInForm(JsonElement state) =>
         state.GetProperty("PendingActions").EnumerateArray().Where(action => action.GetProperty("Type").GetString() == "AuthenticationLoginAction")
             .Select(action => (JsonElement?)action.GetProperty("Action")).FirstOrDefault();
@@ -134,7 +123,7 @@ public class UiServiceTests
         Assert.True(await ui.StateAsync(state => state.GetProperty("ConnectionStatus").GetString() == "Idle"));
         var states = ui.Received(UiNotifications.SendCurrentState).Count;
         await ui.CallAsync("readyAsync", false, """{"kept":"by the UI"}""");
-        Assert.True(await UntilAsync(() => ui.Received(UiNotifications.SendCurrentState).Count > states));
+        Assert.True(await SessionTests.UntilAsync(() => ui.Received(UiNotifications.SendCurrentState).Count > states));
         Assert.Contains("by the UI", await File.ReadAllTextAsync(Path.Combine(settings.DataFolder, "secure-storage.json")));
 
         var statusProvider = program.Composition.StatusProvider;
@@ -142,7 +131,7 @@ public class UiServiceTests
         statusProvider.SendToastNotification(false, ToastNotificationType.ProfileSwitchFailed);
         statusProvider.SendUiNavigation(UiNavigationType.ConnectionLost);
         statusProvider.SendOsNotification(OsNotificationType.ConnectionLost);
-        Assert.True(await UntilAsync(() => ui.Received(UiNotifications.SendOsNotification).Count == 1));
+        Assert.True(await SessionTests.UntilAsync(() => ui.Received(UiNotifications.SendOsNotification).Count == 1));
         Assert.Equal(["\"blob\"", "false \"ProfileSwitchFailed\"", "\"ConnectionLost\""],
             new[] { UiNotifications.SendStoredSettings, UiNotifications.SendToastNotification, UiNotifications.SendUiNavigation }
                 .Select(method => string.Join(" ", ui.Received(method).Single().Select(argument => argument.GetRawText()))));
@@ -223,7 +212,7 @@ public class UiServiceTests
         Assert.True(await ui.StateAsync(state => state.GetProperty("ConnectionStatus").GetString() == "Connected" &&
                                                  state.GetProperty("Sites").EnumerateArray().Any(site => site.GetProperty("Connected").GetBoolean())));
         Assert.Equal("alice", ui.State!.Value.GetProperty("SessionDetails").GetProperty("Username").GetString());
-        Assert.True(await UntilAsync(() => ui.Received(UiNotifications.SendWebStatus).Any(status => status[0].GetProperty("LoggedIn").GetBoolean())));
+        Assert.True(await SessionTests.UntilAsync(() => ui.Received(UiNotifications.SendWebStatus).Any(status => status[0].GetProperty("LoggedIn").GetBoolean())));
         Assert.Equal("Site A", (await ui.CallAsync("getEntitlements"))[0].GetProperty("Name").GetString());
         Assert.True(File.Exists((await ui.CallAsync("saveLogs")).GetString()));
         Assert.Equal("Sign-in is not possible in the current state.", (await ui.FailsAsync("cancelLogin")).Message);

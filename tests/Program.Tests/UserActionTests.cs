@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Resources;
 using Xunit;
+using static Program.Tests.SessionTests;
 using static Program.Tests.UiServiceTests;
 using StandIn = Program.Tests.SessionTests.StandIn;
 

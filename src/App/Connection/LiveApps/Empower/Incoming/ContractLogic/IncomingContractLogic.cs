@@ -36,9 +36,4 @@ public abstract class IncomingContractLogic<TContract>(TContract contract)
         return statusProvider.GetUserActionFromId(id!) as T
                ?? throw new JsonRpcException(DisplayMessages.JsonRpcUaRequestNotFound, (int)JsonRpcErrorCode.InvocationError);
     }
-
-    protected static Task<object?> NotImplemented()
-    {
-        throw new JsonRpcException(DisplayMessages.JsonRpcErrorNotImplemented, (int)JsonRpcErrorCode.MethodNotFound);
-    }
 }
