@@ -10,7 +10,6 @@ using Shared.Client;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.Extensions;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Resources;
 using Xunit;
 using static Program.Tests.SessionTests;
@@ -39,12 +38,12 @@ public class UserActionTests
 
     /// <summary>
     /// Alice signed in with her site up, on a collective with a code, a push and a FIDO2 provider: by
-    /// credentials, or as signIn drives the login action (the other sign-in kinds are not this file's).
+    /// credentials, or as signIn calls the UI's sign-in (the other sign-in kinds are not this file's).
     /// </summary>
     private sealed record Session(StandIn Collective, ClientHost Program, Ui Ui, string DataFolder) : IAsyncDisposable
     {
         public static async Task<Session> StartAsync(Action<StandIn>? configure = null, object? programSettings = null, string identityProvider = "local",
-            Func<Session, AuthenticationLoginAction, Task>? signIn = null)
+            Func<Session, Task>? signIn = null)
         {
             var collective = await StandIn.StartAsync();
             collective.Server.Data.OtpProviders =
@@ -57,8 +56,7 @@ public class UserActionTests
             await session.Ui.CallAsync("ready", true);
             await session.Ui.CallAsync("setProvidedUrl", collective.ProfileUrl(identityProvider: identityProvider));
             Assert.True(await session.Ui.StateAsync(SignInReady));
-            await (signIn?.Invoke(session, program.Composition.StatusProvider.GetPendingConsumerActions().FindFirstLoginAction()!)
-                   ?? session.Ui.CallAsync("loginCredentials", "alice", "alice-password"));
+            await (signIn?.Invoke(session) ?? session.Ui.CallAsync("loginCredentials", "alice", "alice-password"));
             Assert.True(await session.GatewayGotAsync("login ok"));
             return session;
         }
@@ -203,11 +201,13 @@ public class UserActionTests
             collective.Server.Data.Users[0].ClaimsTokenMinutes = 8;
             using var card = collective.Server.Ca.IssueCertificate("CN=alice", rsa, false).CopyWithPrivateKey(rsa);
             File.WriteAllText(cardFile, JsonSerializer.Serialize(new { Pin = "1234", Pkcs12 = Convert.ToBase64String(card.Export(X509ContentType.Pkcs12)) }));
-        }, new { SmartCard = cardFile }, "certificate", async (_, login) =>
+        }, new { SmartCard = cardFile }, "certificate", async session =>
         {
-            login.LoginCertificate(login.Certificates!.Single(certificate => certificate.OnSmartCard).Thumbprint);
-            Assert.True(await UntilAsync(() => login.CertificatePinRequested));
-            login.LoginCertificatePin("1234");
+            var form = SignInForm(session.Ui.State!.Value)!.Value;
+            await session.Ui.CallAsync("loginCertificate", form.GetProperty("Certificates").EnumerateArray()
+                .Single(certificate => certificate.GetProperty("OnSmartCard").GetBoolean()).GetProperty("Thumbprint").GetString());
+            Assert.True(await session.Ui.StateAsync(state => SignInForm(state)?.GetProperty("CertificatePinRequested").GetBoolean() == true));
+            await session.Ui.CallAsync("loginCertificatePin", "1234");
         });
 
         var renew = Id(await session.ActionAsync("RenewAction"));
@@ -226,9 +226,9 @@ public class UserActionTests
     public async Task AnExternalSessionRenewsAndAnswersAPasswordRemedyThroughTheIdentityProviderInTheUisBrowser()
     {
         await using var session = await Session.StartAsync(collective => collective.Server.Data.Users[0].ClaimsTokenMinutes = 8, identityProvider: "saml",
-            signIn: async (session, login) =>
+            signIn: async session =>
             {
-                login.LoginExternal(Guid.Empty, false);
+                await session.Ui.CallAsync("loginSaml");
                 Assert.Equal(HttpStatusCode.OK, await session.SignInAtProviderAsync(1, "alice"));
             });
 
