@@ -24,7 +24,7 @@ public static class CollectiveProgram
 
         controller.Gateways.ForEach(gateway => Console.WriteLine($"Gateway of {gateway.Site.Name}: 127.0.0.1:{gateway.Server.Port}"));
         Console.WriteLine("Stop with Ctrl+C.");
-        await Task.Delay(Timeout.Infinite);
+        await controller.WaitForShutdownAsync();
         return 0;
     }
 

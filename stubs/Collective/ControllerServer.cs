@@ -8,6 +8,7 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
@@ -56,6 +57,11 @@ public sealed partial class ControllerServer(CollectiveData data, CollectiveCa? 
         _plainUrl = _app.Urls.First(url => url.StartsWith("http:"));
         return _app.Urls.First(url => url.StartsWith("https:"));
     }
+
+    /// <summary>
+    /// Completes once the host stops, on Ctrl+C or SIGTERM.
+    /// </summary>
+    public Task WaitForShutdownAsync() => _app!.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync()
     {
