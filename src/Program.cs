@@ -16,7 +16,8 @@ public static class Program
         await using (var host = await ClientHost.StartAsync(settings))
         {
             Console.WriteLine($"UI: ws://127.0.0.1:{settings.UiPort}/?token={settings.UiAuthToken}");
-            Console.WriteLine($"OIDC: http://127.0.0.1:{settings.OidcPort}/oidc, SAML: http://127.0.0.1:{settings.SamlPort}/saml");
+            var signIn = host.Composition.SignInServices;
+            Console.WriteLine($"OIDC: {signIn.OidcRedirectUrl}, SAML: {signIn.SamlRedirectUrl}");
             await host.Quit;
         }
 

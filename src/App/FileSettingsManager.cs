@@ -10,8 +10,6 @@ namespace Shared.Client.App;
 public class FileSettingsManager : ISettingsManager
 {
     private string? _path;
-    private string? _profile;
-    private IReadOnlyList<string> _profilesControlledByAdminCollectives = [];
 
     public static FileSettingsManager Load(string dataFolder)
     {
@@ -22,15 +20,7 @@ public class FileSettingsManager : ISettingsManager
         return settings;
     }
 
-    public string? Profile
-    {
-        get => _profile;
-        set
-        {
-            _profile = value;
-            Save();
-        }
-    }
+    public string? Profile { get; set { field = value; Save(); } }
 
     public bool IsService { get; init; }
 
@@ -40,15 +30,7 @@ public class FileSettingsManager : ISettingsManager
 
     public Uri? ControllerUrl { get; init; }
 
-    public IReadOnlyList<string> ProfilesControlledByAdminCollectives
-    {
-        get => _profilesControlledByAdminCollectives;
-        set
-        {
-            _profilesControlledByAdminCollectives = value;
-            Save();
-        }
-    }
+    public IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; set { field = value; Save(); } } = [];
 
     public bool AutoSaml { get; set { field = value; Save(); } }
 

@@ -21,13 +21,9 @@ public enum SigninResult
 /// </summary>
 public class SigninTelemetryScope
 {
-    public async Task RunControllerPhaseAsync(SigninControllerPhase phase, Func<Task> action, Func<Exception, bool>? isExpectedException = null)
+    public Task RunControllerPhaseAsync(SigninControllerPhase phase, Func<Task> action, Func<Exception, bool>? isExpectedException = null)
     {
-        await RunControllerPhaseAsync(phase, async () =>
-        {
-            await action().ConfigureAwait(false);
-            return true;
-        }, isExpectedException).ConfigureAwait(false);
+        return RunControllerPhaseAsync(phase, WithResult(action), isExpectedException);
     }
 
     public Task<T> RunControllerPhaseAsync<T>(SigninControllerPhase phase, Func<Task<T>> action, Func<Exception, bool>? isExpectedException = null)
@@ -35,13 +31,9 @@ public class SigninTelemetryScope
         return RunAsync("signin.controller." + phase.ToString().ToLowerInvariant(), action, isExpectedException);
     }
 
-    public async Task RunControllerMfaChallengeAsync(Func<Task> action)
+    public Task RunControllerMfaChallengeAsync(Func<Task> action)
     {
-        await RunControllerMfaChallengeAsync(async () =>
-        {
-            await action().ConfigureAwait(false);
-            return true;
-        }).ConfigureAwait(false);
+        return RunControllerMfaChallengeAsync(WithResult(action));
     }
 
     public Task<T> RunControllerMfaChallengeAsync<T>(Func<Task<T>> action)
@@ -70,12 +62,14 @@ public class SigninTelemetryScope
 
     public Task RunSignoutAsync(Func<Task> action)
     {
-        return RunAsync("signout", async () =>
-        {
-            await action().ConfigureAwait(false);
-            return true;
-        }, null);
+        return RunAsync("signout", WithResult(action), null);
     }
+
+    private static Func<Task<bool>> WithResult(Func<Task> action) => async () =>
+    {
+        await action().ConfigureAwait(false);
+        return true;
+    };
 
     private static async Task<T> RunAsync<T>(string name, Func<Task<T>> action, Func<Exception, bool>? isExpectedException)
     {

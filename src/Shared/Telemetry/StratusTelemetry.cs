@@ -3,8 +3,8 @@ using System.Diagnostics;
 namespace Shared.Telemetry;
 
 /// <summary>
-/// The program's activity source. Activities reach OpenTelemetry when the start registers a
-/// tracer provider for this source; without one they cost nothing.
+/// The program's activity source. Activities reach OpenTelemetry once a tracer provider is
+/// registered for this source; the start registers none, so they cost nothing.
 /// </summary>
 public static class StratusTelemetry
 {

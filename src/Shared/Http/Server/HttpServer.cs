@@ -1,8 +1,9 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
+using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
 using Shared.Http.Header;
+using Shared.Ssl.Server;
 
 namespace Shared.Http.Server;
 
@@ -11,42 +12,26 @@ namespace Shared.Http.Server;
 /// </summary>
 public class HttpServer(int port, params IHttpService[] services) : IDisposable
 {
-    private readonly TcpListener _listener = new(IPAddress.Loopback, port);
+    private readonly TcpSocketListener _listener = new(port, "HTTP", false);
 
     /// <summary>
     /// The port listened on, once started (a free one for port 0).
     /// </summary>
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+    public int Port => _listener.Port;
 
     public void Start()
     {
+        _listener.OnConnectionOpen += connection => _ = Task.Run(() => ServeAsync(connection));
         _listener.Start();
-        _ = AcceptAsync();
     }
 
-    private async Task AcceptAsync()
+    private async Task ServeAsync(ICommunication connection)
     {
-        try
-        {
-            while (true)
-            {
-                var client = await _listener.AcceptTcpClientAsync().ConfigureAwait(false);
-                _ = Task.Run(() => ServeAsync(client));
-            }
-        }
-        catch (Exception e) when (e is SocketException or ObjectDisposedException)
-        {
-            Log.Debug($"HTTP server on port {port} stopped: {e.Message}");
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client)
-    {
-        using (client)
+        using (connection)
         {
             try
             {
-                var stream = client.GetStream();
+                var stream = connection.Stream;
                 var reader = new StreamReader(stream, Encoding.UTF8);
                 var requestLine = (await reader.ReadLineAsync().ConfigureAwait(false) ?? "").Split(' ');
                 var contentLength = 0;
@@ -77,10 +62,10 @@ public class HttpServer(int port, params IHttpService[] services) : IDisposable
             }
             catch (Exception e)
             {
-                Log.Warn($"HTTP request on port {port} failed: {e.Message}");
+                Log.Warn($"HTTP request on port {Port} failed: {e.Message}");
             }
         }
     }
 
-    public void Dispose() => _listener.Stop();
+    public void Dispose() => _listener.Dispose();
 }

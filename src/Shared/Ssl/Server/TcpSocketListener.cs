@@ -14,6 +14,8 @@ public class TcpSocketListener(int port, string name, bool quitOnConnectionLost)
 
     public event Action<ICommunication>? OnConnectionOpen;
 
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
     public void Start()
     {
         _listener.Start();

@@ -106,22 +106,18 @@ public sealed class EmpowerLiveApp : IDisposable
 
     private void SendWebStatus() => Notify(UiNotifications.SendWebStatus, _statusProvider.SessionDetailsHandler.WebStatus);
 
-    /// <summary>
-    /// A link meant for another UI instance is left to that one.
-    /// </summary>
-    private void SendSamlLink(string url, Guid? instance)
-    {
-        if (instance == null || instance == _liveAppInstance)
-        {
-            Notify(UiNotifications.SendSamlLink, url);
-        }
-    }
+    private void SendSamlLink(string url, Guid? instance) => NotifyInstance(instance, UiNotifications.SendSamlLink, url);
 
-    private void SendRemoteSession(RemoteSessionLaunchInfo info, Guid? instance)
+    private void SendRemoteSession(RemoteSessionLaunchInfo info, Guid? instance) => NotifyInstance(instance, UiNotifications.SendRemoteSession, info);
+
+    /// <summary>
+    /// What is meant for another UI instance is left to that one.
+    /// </summary>
+    private void NotifyInstance(Guid? instance, string method, object argument)
     {
         if (instance == null || instance == _liveAppInstance)
         {
-            Notify(UiNotifications.SendRemoteSession, info);
+            Notify(method, argument);
         }
     }
 
