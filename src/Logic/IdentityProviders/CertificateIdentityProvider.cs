@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json.Serialization;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -18,6 +19,16 @@ public class CertificateIdentityProvider(string? name) : IdentityProvider(name)
     /// </summary>
     [JsonIgnore]
     public (string Certificate, long Timestamp, string SignedData)? Signature { get; set; }
+
+    /// <summary>
+    /// Signs the sign-in time with the chosen certificate; a smart card with the given PIN.
+    /// </summary>
+    public void SignTimestamp(ClientCertificateStore certificates, string? pin)
+    {
+        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var (pem, signature) = certificates.Sign(SecureCertificate!.Certificate, Encoding.UTF8.GetBytes(timestamp.ToString()), pin);
+        Signature = (pem, timestamp, Convert.ToBase64String(signature));
+    }
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
     {

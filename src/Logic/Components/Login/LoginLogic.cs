@@ -1,6 +1,3 @@
-using System.Buffers.Text;
-using System.Security.Cryptography;
-using System.Text;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
@@ -14,7 +11,6 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
-using Shared.Client.Service;
 using Shared.Debug;
 using Shared.Http.Exceptions;
 using Shared.Logic.Exceptions;
@@ -41,7 +37,7 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
     private (string ProfileId, Credentials Credentials)? _credentialsToStore;
     private string? _externalToken;
     private Guid? _liveAppInstance;
-    private bool _listening;
+    private Action? _stopListening;
 
     /// <summary>
     /// True once the claims token, the entitlement tokens and the VPN certificate are in place.
@@ -238,12 +234,7 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
         _autoLoginTried = true;
         _liveAppInstance = external?.LiveAppInstance;
         provider.ForceAuthentication = external?.SwitchUser == true;
-        provider.RedirectUrl = provider is OidcProvider ? services.OidcRedirectUrl : services.SamlRedirectUrl;
-        if (provider is OidcProvider oidc)
-        {
-            services.Oidc.ExpectedState = oidc.State = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
-        }
-
+        services.PrepareRedirect(provider);
         Listen(true);
         _loginAction!.AutoLoginOngoing = autoLogin;
         return Run(SignInAsync);
@@ -292,12 +283,9 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
 
         return Run(async () =>
         {
-            var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             try
             {
-                var (pem, signature) = services.Certificates.Sign(secureCertificate.Certificate, Encoding.UTF8.GetBytes(timestamp.ToString()),
-                    secureCertificate.Pin);
-                provider.Signature = (pem, timestamp, Convert.ToBase64String(signature));
+                provider.SignTimestamp(services.Certificates, secureCertificate.Pin);
             }
             catch
             {
@@ -378,25 +366,14 @@ public class LoginLogic(LoginData loginData, Profile profile, ActionCenter actio
     /// </summary>
     private void Listen(bool listen)
     {
-        if (listen == _listening)
+        if (listen == (_stopListening != null))
         {
             return;
         }
 
-        _listening = listen;
-        if (listen)
-        {
-            services.Saml.OnSamlTokenReceivedAsync += ReceiveSamlResponseAsync;
-            services.Oidc.OnAuthCodeReceivedAsync += ReceiveTokenAsync;
-        }
-        else
-        {
-            services.Saml.OnSamlTokenReceivedAsync -= ReceiveSamlResponseAsync;
-            services.Oidc.OnAuthCodeReceivedAsync -= ReceiveTokenAsync;
-        }
+        _stopListening?.Invoke();
+        _stopListening = listen ? services.ListenForTokens(ReceiveTokenAsync) : null;
     }
-
-    private Task ReceiveSamlResponseAsync(SamlTokenContract contract) => ReceiveTokenAsync(contract.SAMLResponse!);
 
     private Task ReceiveTokenAsync(string token)
     {

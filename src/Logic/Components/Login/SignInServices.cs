@@ -1,3 +1,6 @@
+using System.Buffers.Text;
+using System.Security.Cryptography;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Service;
 using Shared.Http.Server;
@@ -39,6 +42,35 @@ public sealed class SignInServices : IDisposable
     public ClientCertificateStore Certificates { get; }
 
     public Fido2Authenticator SecurityKey { get; }
+
+    /// <summary>
+    /// Points the provider's redirect at its loopback listener; an OIDC sign-in gets a new state,
+    /// which the listener expects.
+    /// </summary>
+    public void PrepareRedirect(ExternalIdentityProvider provider)
+    {
+        provider.RedirectUrl = provider is OidcProvider ? OidcRedirectUrl : SamlRedirectUrl;
+        if (provider is OidcProvider oidc)
+        {
+            Oidc.ExpectedState = oidc.State = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
+        }
+    }
+
+    /// <summary>
+    /// Hands each redirect's token, a SAML response or an OIDC code, to receive until the returned
+    /// action stops it.
+    /// </summary>
+    public Action ListenForTokens(Func<string, Task> receive)
+    {
+        Func<SamlTokenContract, Task> saml = contract => receive(contract.SAMLResponse!);
+        Saml.OnSamlTokenReceivedAsync += saml;
+        Oidc.OnAuthCodeReceivedAsync += receive;
+        return () =>
+        {
+            Saml.OnSamlTokenReceivedAsync -= saml;
+            Oidc.OnAuthCodeReceivedAsync -= receive;
+        };
+    }
 
     public void Dispose()
     {

@@ -58,15 +58,7 @@ public class ActionCenter : IActionCenter
         return AsyncEvent.InvokeAsync(OnPendingConsumerActionsUpdatedAsync);
     }
 
-    public Task CleanUpAsync()
-    {
-        lock (_actions)
-        {
-            _actions.Clear();
-        }
-
-        return AsyncEvent.InvokeAsync(OnPendingConsumerActionsUpdatedAsync);
-    }
+    public Task CleanUpAsync() => RemoveActionsAsync(_ => true);
 
     public void ResetLoginActionProcessing()
     {

@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
@@ -24,8 +23,7 @@ public class OtpAction(ActionCenter actionCenter, IRemedyActionHandler remedyAct
 {
     private Task? _seeding;
 
-    [JsonIgnore]
-    public IOtpSeed? Seed { get; private set; }
+    private IOtpSeed? Seed { get; set; }
 
     /// <summary>
     /// How the UI answers the seed: "code", "push" or "fido2"; null until it is there.

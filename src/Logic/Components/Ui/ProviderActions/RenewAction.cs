@@ -1,4 +1,3 @@
-using System.Text;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -40,9 +39,7 @@ public class RenewAction(ActionCenter actionCenter, IControllerApi controllerApi
         {
             if (identityProvider is CertificateIdentityProvider { SecureCertificate: { } certificate } provider)
             {
-                var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                var (pem, signature) = services.Certificates.Sign(certificate.Certificate, Encoding.UTF8.GetBytes(timestamp.ToString()), pin ?? certificate.Pin);
-                provider.Signature = (pem, timestamp, Convert.ToBase64String(signature));
+                provider.SignTimestamp(services.Certificates, pin ?? certificate.Pin);
             }
 
             await controllerApi.UpdateClaimsTokenAsync(identityProvider).ConfigureAwait(false);

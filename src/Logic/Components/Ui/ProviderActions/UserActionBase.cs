@@ -1,12 +1,9 @@
-using System.Buffers.Text;
-using System.Security.Cryptography;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.IdentityProviders;
-using Shared.Client.Service;
 using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -80,12 +77,7 @@ public abstract class UserActionBase(ActionCenter actionCenter, string? title, s
     protected async Task RespondExternalAsync(ExternalIdentityProvider provider, IControllerApi controllerApi, SignInServices services, Func<string, Task> answer)
     {
         provider.Token = null;
-        provider.RedirectUrl = provider is OidcProvider ? services.OidcRedirectUrl : services.SamlRedirectUrl;
-        if (provider is OidcProvider oidc)
-        {
-            services.Oidc.ExpectedState = oidc.State = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
-        }
-
+        services.PrepareRedirect(provider);
         try
         {
             await controllerApi.UpdateClaimsTokenAsync(provider).ConfigureAwait(false);
@@ -93,22 +85,12 @@ public abstract class UserActionBase(ActionCenter actionCenter, string? title, s
         catch (HttpSeeOtherException e)
         {
             _stopListening?.Invoke();
-            Func<SamlTokenContract, Task> saml = contract => ReceiveAsync(contract.SAMLResponse!);
-            Func<string, Task> oidcCode = ReceiveAsync;
-            services.Saml.OnSamlTokenReceivedAsync += saml;
-            services.Oidc.OnAuthCodeReceivedAsync += oidcCode;
-            _stopListening = () =>
+            _stopListening = services.ListenForTokens(token =>
             {
-                services.Saml.OnSamlTokenReceivedAsync -= saml;
-                services.Oidc.OnAuthCodeReceivedAsync -= oidcCode;
-            };
+                _stopListening?.Invoke();
+                return answer(token);
+            });
             ActionCenter.SendSamlLink(e.Body ?? "", null);
-        }
-
-        Task ReceiveAsync(string token)
-        {
-            _stopListening?.Invoke();
-            return answer(token);
         }
     }
 
