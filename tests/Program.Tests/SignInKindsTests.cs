@@ -22,7 +22,7 @@ namespace Program.Tests;
 [Collection("VPN device")]
 public class SignInKindsTests
 {
-    private readonly HttpClient _browser = new(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+    private static readonly HttpClient _browser = new(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
 
     /// <summary>
     /// A ready UI; given a profile URL, it adds the profile and waits for its sign-in form.
@@ -72,7 +72,7 @@ public class SignInKindsTests
     /// <summary>
     /// The browser opens the SAML link and posts the provider's form to the program's listener.
     /// </summary>
-    private async Task<HttpStatusCode> PostSamlResponseAsync(string link)
+    internal static async Task<HttpStatusCode> PostSamlResponseAsync(string link)
     {
         var form = Regex.Match(await _browser.GetStringAsync(link), "action=\"([^\"]*)\".*value=\"([^\"]*)\"");
         return (await _browser.PostAsync(WebUtility.HtmlDecode(form.Groups[1].Value), SamlResponse(form.Groups[2].Value))).StatusCode;

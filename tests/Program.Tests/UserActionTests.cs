@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Collective;
 using Shared.Client;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
@@ -96,9 +95,7 @@ public class UserActionTests
         public async Task<HttpStatusCode> SignInAtProviderAsync(int links, string username)
         {
             Assert.True(await UntilAsync(() => Ui.Received(UiNotifications.SendSamlLink).Count == links));
-            var page = await Browser.GetStringAsync(Ui.Received(UiNotifications.SendSamlLink)[^1][0].GetString() + "&username=" + username);
-            var form = Regex.Match(page, "action=\"([^\"]*)\".*value=\"([^\"]*)\"").Groups;
-            return (await Browser.PostAsync(WebUtility.HtmlDecode(form[1].Value), new FormUrlEncodedContent([new("SAMLResponse", form[2].Value)]))).StatusCode;
+            return await SignInKindsTests.PostSamlResponseAsync(Ui.Received(UiNotifications.SendSamlLink)[^1][0].GetString() + "&username=" + username);
         }
 
         public async ValueTask DisposeAsync()
