@@ -72,6 +72,18 @@ public sealed class CollectiveCa
     }
 
     /// <summary>
+    /// Whether the certificate chains to this CA.
+    /// </summary>
+    public bool Issued(X509Certificate2 certificate)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(Certificate);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return chain.Build(certificate);
+    }
+
+    /// <summary>
     /// An RS256 JWT of the payload, in the claim names the program reads.
     /// </summary>
     public string SignJwt(object payload)

@@ -108,14 +108,10 @@ public sealed partial class ControllerServer
         try
         {
             using var certificate = X509Certificate2.CreateFromPem(login.Certificate);
-            using var chain = new X509Chain
-            {
-                ChainPolicy = { TrustMode = X509ChainTrustMode.CustomRootTrust, RevocationMode = X509RevocationMode.NoCheck, CustomTrustStore = { Ca.Certificate } },
-            };
             using var key = certificate.GetRSAPublicKey()!;
             var signed = key.VerifyData(Encoding.UTF8.GetBytes(login.Timestamp.ToString()), Convert.FromBase64String(login.SignedData!),
                 HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            return signed && chain.Build(certificate) && Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - login.Timestamp) < 300
+            return signed && Ca.Issued(certificate) && Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - login.Timestamp) < 300
                 ? certificate.GetNameInfo(X509NameType.SimpleName, false)
                 : null;
         }

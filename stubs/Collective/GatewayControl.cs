@@ -53,7 +53,7 @@ public sealed class GatewayControl
         {
             foreach (var gateway in site.Gateways ?? [])
             {
-                var server = new GatewayServer(controller.Ca.Certificate, Math.Max(new Uri("tls://" + gateway.Host).Port, 0));
+                var server = new GatewayServer(controller.Ca, Math.Max(new Uri("tls://" + gateway.Host).Port, 0));
                 gateway.Host = $"127.0.0.1:{server.Port}";
                 controller.Gateways.Add(new GatewayControl(server, site, controller.Ca.PublicKeyPem));
             }

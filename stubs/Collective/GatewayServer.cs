@@ -5,33 +5,25 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Collective;
 
 public sealed class GatewayServer : IDisposable
 {
-    private readonly X509Certificate2 _ca;
+    private readonly CollectiveCa _ca;
     private readonly X509Certificate2 _certificate;
     private readonly TcpListener _listener;
     private readonly List<GatewayTunnel> _tunnels = [];
 
     /// <summary>
     /// Starts listening on 127.0.0.1 (port 0: a free one) with a server certificate for 127.0.0.1
-    /// issued from ca, which must hold its private key.
+    /// issued by the CA.
     /// </summary>
-    public GatewayServer(X509Certificate2 ca, int port = 0)
+    public GatewayServer(CollectiveCa ca, int port = 0)
     {
         _ca = ca;
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddIpAddress(IPAddress.Loopback);
-        request.CertificateExtensions.Add(names.Build());
-        var signer = ca.GetECDsaPrivateKey() is { } ecKey ? X509SignatureGenerator.CreateForECDsa(ecKey) : X509SignatureGenerator.CreateForRSA(ca.GetRSAPrivateKey()!, RSASignaturePadding.Pkcs1);
-        using var issued = request.Create(ca.SubjectName, signer, ca.NotBefore, ca.NotAfter, RandomNumberGenerator.GetBytes(8));
-        _certificate = X509CertificateLoader.LoadPkcs12(issued.CopyWithPrivateKey(key).Export(X509ContentType.Pkcs12), null);
+        _certificate = ca.IssueServerCertificate("CN=Collective Stand-in Gateway");
         _listener = new TcpListener(IPAddress.Loopback, port);
         _listener.Start();
         _ = AcceptAsync();
@@ -77,7 +69,7 @@ public sealed class GatewayServer : IDisposable
             {
                 ServerCertificate = _certificate,
                 ClientCertificateRequired = true,
-                RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate is X509Certificate2 issued && IsIssuedByCa(issued),
+                RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate is X509Certificate2 issued && _ca.Issued(issued),
             }).ConfigureAwait(false);
             tunnel.SendPacket(GatewayTunnel.Ready, []);
         }
@@ -91,15 +83,6 @@ public sealed class GatewayServer : IDisposable
         await tunnel.ReadAsync().ConfigureAwait(false);
         lock (_tunnels) _tunnels.Remove(tunnel);
         tunnel.Close();
-    }
-
-    private bool IsIssuedByCa(X509Certificate2 certificate)
-    {
-        using var chain = new X509Chain();
-        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        chain.ChainPolicy.CustomTrustStore.Add(_ca);
-        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        return chain.Build(certificate);
     }
 
     public void Dispose()

@@ -136,11 +136,7 @@ public class ControllerTests(CollectiveFixture collective) : IClassFixture<Colle
         using var certificate = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(session.Certificates.VpnCertificate!), null);
         Assert.True(certificate.HasPrivateKey);
         Assert.Equal("CN=alice", certificate.Subject);
-        using var chain = new X509Chain();
-        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        chain.ChainPolicy.CustomTrustStore.Add(collective.Server.Ca.Certificate);
-        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        Assert.True(chain.Build(certificate));
+        Assert.True(collective.Server.Ca.Issued(certificate));
     }
 
     [Fact]

@@ -40,29 +40,24 @@ public class GatewayTests
     private sealed class Session : IAsyncDisposable
     {
         private readonly HttpClient _http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
-        private string _url = "";
         private ControllerLogic _controller = null!;
         private VpnDriverLogic _driver = null!;
         private SitesLogic _sites = null!;
 
-        public ControllerServer Collective { get; private set; } = null!;
-        public GatewayControl Gateway => Collective.Gateways.Single();
+        public SessionTests.StandIn Collective { get; private set; } = null!;
+        public GatewayControl Gateway => Collective.Server.Gateways.Single();
         public TokenProvider Tokens { get; } = new();
         public SiteStatusProvider SiteStatus { get; private set; } = null!;
         public ClientAppLogic Apps { get; private set; } = null!;
         public (bool Connected, string? Ip4) VpnStatus { get; private set; }
 
-        /// <param name="configure">Changes the collective once its gateways are set up.</param>
+        /// <param name="configure">Changes the collective before the sign-in.</param>
         public static async Task<Session> StartAsync(Action<ControllerServer>? configure = null)
         {
             var session = new Session();
-            var data = CollectiveData.Load(Path.Combine(AppContext.BaseDirectory, "collective.json"));
-            data.Sites.ForEach(site => site.Gateways!.ForEach(gateway => gateway.Host = "127.0.0.1"));
-            session.Collective = new ControllerServer(data);
-            GatewayControl.StartGateways(session.Collective);
-            configure?.Invoke(session.Collective);
-            session._url = await session.Collective.StartAsync();
-            var url = new ControllerUrl(new Uri(session._url), null);
+            session.Collective = await SessionTests.StandIn.StartAsync();
+            configure?.Invoke(session.Collective.Server);
+            var url = new ControllerUrl(new Uri(session.Collective.Url), null);
 
             var dataFolder = Directory.CreateTempSubdirectory().FullName;
             var storage = new FileSecureStorage(dataFolder);
@@ -71,7 +66,7 @@ public class GatewayTests
             var deviceClaims = new DeviceClaimsHandler(systemInformation);
             var api = new ControllerApi(storage, systemInformation, certificates, session.Tokens, new Setup(dataFolder, storage, new SessionCollection()), deviceClaims, new OverrideSrcIpProvider(), 10);
             var login = new ControllerLoginApi(api, certificates, storage, session.Tokens, false, new SigninTelemetryScope());
-            var (provider, _, _) = await login.InitializeControllerAsync(url, session.Collective.Ca.Fingerprint, "local", null!);
+            var (provider, _, _) = await login.InitializeControllerAsync(url, session.Collective.Server.Ca.Fingerprint, "local", null!);
             ((CredentialProvider)provider).Credentials = new Credentials { Username = "alice", Password = "alice-password" };
             var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
             await login.LoginAsync(loginData, new AuthenticationDisplayMessages());
@@ -110,7 +105,7 @@ public class GatewayTests
 
         public async Task PushAsync(string method, object parameters)
         {
-            (await _http.PostAsJsonAsync($"{_url}/test/push/Site%20A/{method}", parameters)).EnsureSuccessStatusCode();
+            (await _http.PostAsJsonAsync($"{Collective.Url}/test/push/Site%20A/{method}", parameters)).EnsureSuccessStatusCode();
         }
 
         public async ValueTask DisposeAsync()

@@ -20,8 +20,8 @@ namespace Program.Tests;
 [Collection("VPN device")]
 public class ProxyVpnDeviceTests
 {
-    private static readonly X509Certificate2 Ca = CreateCa();
-    private static readonly string CaPem = Ca.ExportCertificatePem();
+    private static readonly CollectiveCa Ca = new();
+    private static readonly string CaPem = Ca.Pem;
     private static readonly string P12 = CreateClientP12();
 
     [Fact]
@@ -192,22 +192,13 @@ public class ProxyVpnDeviceTests
         Assert.True(condition());
     }
 
-    private static X509Certificate2 CreateCa()
-    {
-        var request = new CertificateRequest("CN=Test CA", ECDsa.Create(ECCurve.NamedCurves.nistP256), HashAlgorithmName.SHA256);
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
-        return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
-    }
-
     /// <summary>
     /// A client certificate from the CA, as the VPN certificate arrives: base64 PKCS#12, no password.
     /// </summary>
     private static string CreateClientP12()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=Test Client", key, HashAlgorithmName.SHA256);
-        using var issued = request.Create(Ca, Ca.NotBefore, Ca.NotAfter, RandomNumberGenerator.GetBytes(8));
+        using var key = RSA.Create(2048);
+        using var issued = Ca.IssueCertificate("CN=Test Client", key, false);
         return Convert.ToBase64String(issued.CopyWithPrivateKey(key).Export(X509ContentType.Pkcs12));
     }
 

@@ -10,7 +10,7 @@ namespace Shared.Client.Logic.Components.ClientApps;
 /// </summary>
 public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutStore, Action onShortcutsChanged) : IDisposable
 {
-    public List<ClientApp> ClientApps { get; private set; } = [];
+    public List<ClientApp> ClientApps => appShortcutStore.Shortcuts;
 
     /// <summary>
     /// The entitlements name no apps; the gateways of the sites announce them.
@@ -21,7 +21,7 @@ public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutS
 
     public void Dispose()
     {
-        ClientApps = appShortcutStore.Shortcuts = [];
+        appShortcutStore.Shortcuts = [];
     }
 
     /// <summary>
@@ -32,7 +32,7 @@ public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutS
         var clientApps = sitesLogic.ClientAppSources.SelectMany(source => source.ClientApps).ToList();
         if (!clientApps.SequenceEqual(ClientApps))
         {
-            ClientApps = appShortcutStore.Shortcuts = clientApps;
+            appShortcutStore.Shortcuts = clientApps;
             onShortcutsChanged();
         }
 

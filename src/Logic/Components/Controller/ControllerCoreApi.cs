@@ -15,7 +15,7 @@ namespace Shared.Client.Logic.Components.Controller;
 public class ControllerCoreApi
 {
     private readonly int _connectionTimeout;
-    private ControllerFetcher? _fetcher;
+    private IControllerFetcher? _fetcher;
 
     /// <summary>
     /// Nothing sets an override source address yet, so connections leave from the default one.

@@ -23,7 +23,6 @@ public class VpnDriverLogic : ITextMessageCommunicationFactory, IAsyncDisposable
     private (string Deployment, string? P12, string? Ca)? _deployed;
     private Task? _deploying;
 
-    /// <param name="onNewVpnStatus">Told whether any site is up, with the device's addresses.</param>
     /// <summary>
     /// Seconds without traffic through the device; the proxy device does not report them.
     /// </summary>
@@ -31,6 +30,7 @@ public class VpnDriverLogic : ITextMessageCommunicationFactory, IAsyncDisposable
 
     public LogicStatus Status => _deploying is { IsCompleted: false } ? LogicStatus.Working : LogicStatus.Idle;
 
+    /// <param name="onNewVpnStatus">Told whether any site is up, with the device's addresses.</param>
     public VpnDriverLogic(IVpnDevice device, SiteStatusProvider siteStatusProvider, Action<bool, string?, string?> onNewVpnStatus)
     {
         _device = device;
