@@ -36,23 +36,25 @@ public class ControllerTests(CollectiveFixture collective) : IClassFixture<Colle
     /// <summary>
     /// The controller classes of one session, joined as the program joins them, over a data folder.
     /// </summary>
-    private sealed class Session : IDisposable
+    internal sealed class Session : IDisposable
     {
         public Session(string? dataFolder = null)
         {
             DataFolder = dataFolder ?? Directory.CreateTempSubdirectory().FullName;
             Storage = new FileSecureStorage(DataFolder);
             Certificates = new CertificateProvider(Storage, Tokens);
-            var systemInformation = new SystemInformationProvider();
-            var api = new ControllerApi(Storage, systemInformation, Certificates, Tokens, new Setup(DataFolder, Storage, new SessionCollection()), new DeviceClaimsHandler(systemInformation),
-                new OverrideSrcIpProvider(), 10);
-            Login = new ControllerLoginApi(api, Certificates, Storage, Tokens, false, new SigninTelemetryScope());
+            DeviceClaims = new DeviceClaimsHandler(SystemInformation);
+            Api = new ControllerApi(Storage, SystemInformation, Certificates, Tokens, new Setup(DataFolder, Storage, new SessionCollection()), DeviceClaims, new OverrideSrcIpProvider(), 10);
+            Login = new ControllerLoginApi(Api, Certificates, Storage, Tokens, false, new SigninTelemetryScope());
         }
 
         public string DataFolder { get; }
         public FileSecureStorage Storage { get; }
         public TokenProvider Tokens { get; } = new();
         public CertificateProvider Certificates { get; }
+        public SystemInformationProvider SystemInformation { get; } = new();
+        public DeviceClaimsHandler DeviceClaims { get; }
+        public ControllerApi Api { get; }
         public ControllerLoginApi Login { get; }
 
         public void Dispose() => Login.Dispose();

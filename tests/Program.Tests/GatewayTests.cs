@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using Collective;
 using Shared.Base.Types;
 using Shared.Client.App;
-using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.ClientApps;
@@ -11,8 +10,6 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Login;
-using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -22,7 +19,6 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Proxy;
-using Shared.Telemetry;
 using Xunit;
 
 namespace Program.Tests;
@@ -46,7 +42,7 @@ public class GatewayTests
 
         public SessionTests.StandIn Collective { get; private set; } = null!;
         public GatewayControl Gateway => Collective.Server.Gateways.Single();
-        public TokenProvider Tokens { get; } = new();
+        public TokenProvider Tokens { get; private set; } = null!;
         public SiteStatusProvider SiteStatus { get; private set; } = null!;
         public ClientAppLogic Apps { get; private set; } = null!;
         public (bool Connected, string? Ip4) VpnStatus { get; private set; }
@@ -59,19 +55,15 @@ public class GatewayTests
             configure?.Invoke(session.Collective.Server);
             var url = new ControllerUrl(new Uri(session.Collective.Url), null);
 
-            var dataFolder = Directory.CreateTempSubdirectory().FullName;
-            var storage = new FileSecureStorage(dataFolder);
-            var certificates = new CertificateProvider(storage, session.Tokens);
-            var systemInformation = new SystemInformationProvider();
-            var deviceClaims = new DeviceClaimsHandler(systemInformation);
-            var api = new ControllerApi(storage, systemInformation, certificates, session.Tokens, new Setup(dataFolder, storage, new SessionCollection()), deviceClaims, new OverrideSrcIpProvider(), 10);
-            var login = new ControllerLoginApi(api, certificates, storage, session.Tokens, false, new SigninTelemetryScope());
-            var (provider, _, _) = await login.InitializeControllerAsync(url, session.Collective.Server.Ca.Fingerprint, "local", null!);
+            var controller = new ControllerTests.Session();
+            session.Tokens = controller.Tokens;
+            var (provider, _, _) = await controller.Login.InitializeControllerAsync(url, session.Collective.Server.Ca.Fingerprint, "local", null!);
             ((CredentialProvider)provider).Credentials = new Credentials { Username = "alice", Password = "alice-password" };
             var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
-            await login.LoginAsync(loginData, new AuthenticationDisplayMessages());
+            await controller.Login.LoginAsync(loginData, new AuthenticationDisplayMessages());
 
-            var factory = new ConnectedLogicFactory(session.Tokens, certificates, api, new ActionCenter(), FileSettingsManager.Load(dataFolder), deviceClaims, systemInformation, new LogPackageHandler(),
+            var factory = new ConnectedLogicFactory(session.Tokens, controller.Certificates, controller.Api, new ActionCenter(), FileSettingsManager.Load(controller.DataFolder),
+                controller.DeviceClaims, controller.SystemInformation, new LogPackageHandler(),
                 (connected, ip4, _) => session.VpnStatus = (connected, ip4), await ProxyVpnDevice.CreateAsync(), null!);
             session.SiteStatus = await factory.CreateSiteStatusProviderAsync(loginData);
             session._driver = factory.CreateVpnDriverLogic(session.SiteStatus);

@@ -183,14 +183,7 @@ public class ProxyVpnDeviceTests
 
     private static SdpProxyWrapper.Gateway Registered(string site) => SdpProxyWrapper.Gateways.Values.Single(g => g.Name == site);
 
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-        {
-            await Task.Delay(50);
-        }
-        Assert.True(condition());
-    }
+    private static async Task WaitUntilAsync(Func<bool> condition) => Assert.True(await SessionTests.UntilAsync(condition, 10));
 
     /// <summary>
     /// A client certificate from the CA, as the VPN certificate arrives: base64 PKCS#12, no password.
