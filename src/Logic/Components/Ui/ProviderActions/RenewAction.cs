@@ -55,6 +55,7 @@ public class RenewAction(ActionCenter actionCenter, IControllerApi controllerApi
             {
                 CredentialProvider => DisplayMessages.CredentialsFailed,
                 CertificateIdentityProvider => DisplayMessages.CertificateFailed,
+                OidcProvider => DisplayMessages.OidcFailed,
                 _ => DisplayMessages.SamlFailed
             });
         }
