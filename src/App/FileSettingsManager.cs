@@ -43,11 +43,13 @@ public class FileSettingsManager : ISettingsManager
     public TimeoutSettings TimeoutSettings { get; init; } = new();
 
     /// <summary>
-    /// The files of the stand-in smart card and FIDO2 key (stubs/Devices); none when unset.
+    /// The files of the stand-in smart card, FIDO2 key and user input (stubs/Devices); none when unset.
     /// </summary>
     public string? SmartCard { get; init; }
 
     public string? SecurityKey { get; init; }
+
+    public string? UserInput { get; init; }
 
     public UiControllerSettingsContract? UiControllerSettings { get; set { field = value; Save(); } }
 

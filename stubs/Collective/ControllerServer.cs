@@ -97,7 +97,8 @@ public sealed partial class ControllerServer(CollectiveData data, CollectiveCa? 
 
             return Json(new AuthenticationResponseContract
             {
-                ClaimsToken = CreateClaimsToken(user), InactivityTimeoutMinutes = user.InactivityTimeoutMinutes, PasswordWarning = user.PasswordWarning
+                ClaimsToken = CreateClaimsToken(user), InactivityTimeoutMinutes = user.InactivityTimeoutMinutes,
+                NetworkInactivityTimeoutEnabled = user.NetworkInactivityTimeoutEnabled, PasswordWarning = user.PasswordWarning
             });
         });
 
@@ -141,6 +142,7 @@ public sealed partial class ControllerServer(CollectiveData data, CollectiveCa? 
             return Json(new AuthorizationResponseContract
             {
                 EntitlementTokens = tokens, MessageOfTheDay = Data.MessageOfTheDay, ProfileSettings = Data.ProfileSettings,
+                TrustedNetworkCheckDnsSuffix = Data.TrustedNetworkCheckDnsSuffix,
                 ClientUpdateUrl = Data.ClientUpdate == null ? null : $"{_plainUrl}/client-update/{Data.ClientUpdate}"
             });
         });
@@ -253,7 +255,7 @@ public sealed partial class ControllerServer(CollectiveData data, CollectiveCa? 
             allocatedIpv4 = $"100.64.{userNumber}.{siteNumber}",
             allocatedIpv6 = $"fd00::{userNumber}:{siteNumber}",
             site,
-            entitlements = new[] { new Entitlement { PolicyNames = policies } },
+            entitlements = new[] { new Entitlement { PolicyNames = policies, PrimarySite = user.PrimarySites.GetValueOrDefault(site.Name) } },
             brokeredEntitlements = Array.Empty<Entitlement>(),
         });
     }

@@ -175,6 +175,26 @@ public class GatewayTests
     }
 
     [Fact]
+    public async Task AFallbackSiteIsToldWhenItsPrimarySiteStaysUnreachable()
+    {
+        // Alice's Site A falls back for Site B, whose gateway nothing answers.
+        await using var collective = await SessionTests.StandIn.StartAsync();
+        collective.Server.Data.Sites.Add(new SiteInfo
+        {
+            Id = Guid.NewGuid().ToString(), Name = "Site B", Routes = ["10.20.0.0/16"], ApiVersion = 1,
+            Gateways = [new GatewayInfo { Name = "gateway-b1", Host = $"127.0.0.1:{UiServiceTests.FreePort()}", Weight = 100 }]
+        });
+        var alice = collective.Server.Data.Users[0];
+        alice.Sites["Site B"] = ["Developers"];
+        alice.PrimarySites["Site A"] = "Site B";
+
+        await using var client = await SessionTests.Client.StartAsync(profileOf: collective);
+        await client.SignInAsync("alice-password");
+        // A site counts as unreachable after a minute down.
+        Assert.True(await SessionTests.UntilAsync(() => collective.GatewayCalls.Contains("unreachable-sites Site B"), 100));
+    }
+
+    [Fact]
     public async Task TheTrustedNetworkSuspendsWhileItsDnsSuffixIsPresentAndResumesWhenItIsGone()
     {
         var tokens = new TokenProvider { AuthorizationData = new AuthorizationData { TrustedNetworkCheckDnsSuffix = "corp.example" } };

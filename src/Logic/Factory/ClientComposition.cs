@@ -1,3 +1,4 @@
+using Devices;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
@@ -20,7 +21,7 @@ namespace Shared.Client.Logic.Factory;
 /// </summary>
 public class ClientComposition
 {
-    private ClientComposition(string dataFolder, ClientType clientType, ProxyVpnDevice vpnDevice, Func<int> userSecondsIdle, int processLoopWait,
+    private ClientComposition(string dataFolder, ClientType clientType, ProxyVpnDevice vpnDevice, Func<int>? userSecondsIdle, int processLoopWait,
         bool waitForReady, int connectionTimeout, int samlPort, int oidcPort)
     {
         SettingsManager = FileSettingsManager.Load(dataFolder);
@@ -39,7 +40,8 @@ public class ClientComposition
         StatusProvider.OnShutdown += SignInServices.Dispose;
         var sessionLogicFactory = new SessionLogicFactory(appConfiguration, appSettings, systemInformationProvider, logPackageHandler,
             versionUpdateLogic, StatusProvider, vpnDevice, connectionTimeout, SignInServices);
-        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection, new ClientIdleLogic(userSecondsIdle));
+        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection,
+            new ClientIdleLogic(userSecondsIdle ?? (() => UserInput.SecondsIdle(SettingsManager.UserInput))));
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
         BusinessLogic = BusinessLogic.CreateAsync(SetupLogic, StatusProvider, SessionCollectionLogic, processLoopWait, waitForReady);
     }
@@ -61,7 +63,8 @@ public class ClientComposition
     public BusinessLogic BusinessLogic { get; }
 
     /// <param name="dataFolder">Settings, profiles, secure storage.</param>
-    /// <param name="userSecondsIdle">The user's idle seconds, for the inactivity sign-out; none by default.</param>
+    /// <param name="userSecondsIdle">The user's idle seconds, for the inactivity sign-out; by default those of the
+    /// user input stand-in named in the settings.</param>
     /// <param name="processLoopWait">Milliseconds between two passes of the business loop.</param>
     /// <param name="waitForReady">Stay idle until the UI is ready.</param>
     /// <param name="connectionTimeout">Seconds a controller request may take.</param>
@@ -71,7 +74,7 @@ public class ClientComposition
         int processLoopWait = 100, bool waitForReady = true, int connectionTimeout = 10, int samlPort = 0, int oidcPort = 0)
     {
         var vpnDevice = await ProxyVpnDevice.CreateAsync().ConfigureAwait(false);
-        return new ClientComposition(dataFolder, clientType, vpnDevice, userSecondsIdle ?? (() => 0), processLoopWait, waitForReady, connectionTimeout,
+        return new ClientComposition(dataFolder, clientType, vpnDevice, userSecondsIdle, processLoopWait, waitForReady, connectionTimeout,
             samlPort, oidcPort);
     }
 }
