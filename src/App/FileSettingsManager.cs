@@ -9,6 +9,8 @@ namespace Shared.Client.App;
 /// </summary>
 public class FileSettingsManager : ISettingsManager
 {
+    private readonly Lock _saving = new();
+
     private string? _path;
 
     public static FileSettingsManager Load(string dataFolder)
@@ -75,13 +77,17 @@ public class FileSettingsManager : ISettingsManager
     }
 
     /// <summary>
-    /// Nothing is written while the file is being read.
+    /// Nothing is written while the file is being read; one writer at a time replaces the whole file, so readers never see half of it.
     /// </summary>
     private void Save()
     {
         if (_path != null)
         {
-            File.WriteAllText(_path, this.ToJson(Serializer.IndentedJson));
+            lock (_saving)
+            {
+                File.WriteAllText(_path + ".tmp", this.ToJson(Serializer.IndentedJson));
+                File.Move(_path + ".tmp", _path, true);
+            }
         }
     }
 }
