@@ -69,8 +69,9 @@ public class BusinessLogic : IStateLogic, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         Debug.Log.Debug("Begin dispose");
-        await _sessionCollectionLogic.DisposeAsync().ConfigureAwait(false);
         Shutdown();
+        await _sessionCollectionLogic.DisposeAsync().ConfigureAwait(false);
+        _setupLogic.OnSetupWillBeUpdated -= HandleOnSetupWillBeUpdated;
         _statusProvider.OnReady -= HandleOnReady;
         _statusProvider.OnCleanUpState -= HandleOnCleanUpState;
         _statusProvider.OnShutdown -= HandleOnShutdown;
@@ -161,10 +162,11 @@ public class BusinessLogic : IStateLogic, IAsyncDisposable
             return;
 
         Debug.Log.Debug($"Queued state ['{_queuedState}']");
-        await UpdateInternalStateAsync(_queuedState);
-        // Cleared even when DoTransitionAsync refuses, so a refused queued state is dropped rather
-        // than retried.
+        var queuedState = _queuedState;
+        // Cleared before the transition, so a state queued while it runs is kept; a refused queued
+        // state is dropped rather than retried.
         _queuedState = null;
+        await UpdateInternalStateAsync(queuedState);
     }
 
     private async Task UpdateInternalStateAsync(BusinessLogicState newState)

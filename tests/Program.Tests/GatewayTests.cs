@@ -3,6 +3,7 @@ using System.Net.NetworkInformation;
 using Collective;
 using Shared.Base.Types;
 using Shared.Client.App;
+using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.ClientApps;
@@ -35,7 +36,6 @@ public class GatewayTests
     /// </summary>
     private sealed class Session : IAsyncDisposable
     {
-        private readonly HttpClient _http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
         private ControllerLogic _controller = null!;
         private VpnDriverLogic _driver = null!;
         private SitesLogic _sites = null!;
@@ -43,6 +43,7 @@ public class GatewayTests
         public SessionTests.StandIn Collective { get; private set; } = null!;
         public GatewayControl Gateway => Collective.Server.Gateways.Single();
         public TokenProvider Tokens { get; private set; } = null!;
+        public DeviceClaimsHandler DeviceClaims { get; private set; } = null!;
         public SiteStatusProvider SiteStatus { get; private set; } = null!;
         public ClientAppLogic Apps { get; private set; } = null!;
         public (bool Connected, string? Ip4) VpnStatus { get; private set; }
@@ -57,6 +58,7 @@ public class GatewayTests
 
             var controller = new ControllerTests.Session();
             session.Tokens = controller.Tokens;
+            session.DeviceClaims = controller.DeviceClaims;
             var (provider, _, _) = await controller.Login.InitializeControllerAsync(url, session.Collective.Server.Ca.Fingerprint, "local", null!);
             ((CredentialProvider)provider).Credentials = new Credentials { Username = "alice", Password = "alice-password" };
             var loginData = new LoginData { ControllerUrl = url, IdentityProvider = provider };
@@ -95,10 +97,7 @@ public class GatewayTests
             return condition();
         }
 
-        public async Task PushAsync(string method, object parameters)
-        {
-            (await _http.PostAsJsonAsync($"{Collective.Url}/test/push/Site%20A/{method}", parameters)).EnsureSuccessStatusCode();
-        }
+        public Task PushAsync(string method, object parameters) => GatewayTests.PushAsync(Collective, method, parameters);
 
         public async ValueTask DisposeAsync()
         {
@@ -107,8 +106,18 @@ public class GatewayTests
         }
     }
 
+    private static readonly HttpClient Http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+
+    /// <summary>
+    /// Has the collective's gateway of Site A send a notification to the program.
+    /// </summary>
+    internal static async Task PushAsync(SessionTests.StandIn collective, string method, object parameters)
+    {
+        (await Http.PostAsJsonAsync($"{collective.Url}/test/push/Site%20A/{method}", parameters)).EnsureSuccessStatusCode();
+    }
+
     [Fact]
-    public async Task AfterSignInTheSiteComesUpItsGatewayTakesTheLoginAndRenewedEntitlementsGoOutAsATokenUpdate()
+    public async Task AfterSignInTheSiteComesUpItsGatewayTakesTheLoginAndRenewedEntitlementsAndNewDeviceClaimsGoOutAsTokenUpdates()
     {
         await using var session = await Session.StartAsync();
         Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Contains("login ok")));
@@ -119,6 +128,10 @@ public class GatewayTests
         session.Tokens.EntitlementTokensValidity = TokenValidity.Expiring;
         Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Contains("update-tokens ok")));
         Assert.NotEqual(entitlement, session.Tokens.GetEntitlementToken("Site A")!.Token);
+
+        // New device claims while the entitlements are valid.
+        await session.DeviceClaims.StartDeviceClaimsUpdateAsync([], [], null!);
+        Assert.True(await session.UntilAsync(() => session.Gateway.Calls.Count(call => call == "update-tokens ok") == 2));
     }
 
     [Fact]

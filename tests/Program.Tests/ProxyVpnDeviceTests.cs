@@ -48,6 +48,10 @@ public class ProxyVpnDeviceTests
         Assert.DoesNotContain(SdpProxyWrapper.Gateways.Values, g => g.Name == "deployed");
         Assert.Same(settings.Original, settings.Applied);
         await WaitUntilAsync(() => gateway.Tunnels.Length == 0);
+
+        // A deployment with no site has none to wait for.
+        await Task.Run(() => device.DeployAsync(Serializer.ToJson(new VpnDeployment { Sites = [] }), P12, CaPem)).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(device.IsRedeploying);
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using Collective;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Factory;
@@ -147,6 +148,7 @@ public class SessionTests
     {
         await using var collective = await StandIn.StartAsync();
         var dataFolder = Directory.CreateTempSubdirectory().FullName;
+        AppShortcutStore shortcuts;
         await using (var client = await Client.StartAsync(dataFolder, collective))
         {
             await client.SignInAsync("alice-password", rememberMe: true);
@@ -161,7 +163,15 @@ public class SessionTests
 
             await client.SignInAsync(null, useStoredCredentials: true);
             Assert.True(await client.ConnectedAsync());
+
+            // The apps of a session that ends signed in are dropped with it.
+            Assert.True(await UntilAsync(() => collective.GatewayCalls.Count(call => call == "login ok") == 2));
+            await GatewayTests.PushAsync(collective, "app-update", new { apps = new Dictionary<string, object> { ["wiki"] = new { name = "Wiki" } } });
+            shortcuts = client.Program.StatusProvider.AppShortcutStore;
+            Assert.True(await UntilAsync(() => shortcuts.Shortcuts.Count > 0));
         }
+
+        Assert.Empty(shortcuts.Shortcuts);
 
         await using var restarted = await Client.StartAsync(dataFolder);
         Assert.True(await restarted.ConnectedAsync());

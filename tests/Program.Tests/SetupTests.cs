@@ -101,6 +101,13 @@ public class SetupTests(CollectiveFixture collective) : IClassFixture<Collective
         Assert.False(await world.ProcessAsync());
         Assert.Empty(await world.Logic.ListProfilesAsync());
         Assert.Empty(world.Setup.Profiles);
+
+        // A web reload drops a queued creation, whose task then ends.
+        var dropped = world.Logic.CreateNewProfileAsync(ProfileUrl("&profileName=dropped"));
+        world.Logic.ReloadProfilesForWebAsync();
+        await world.ProcessAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => dropped.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Empty(await world.Logic.ListProfilesAsync());
     }
 
     [Fact]

@@ -46,6 +46,10 @@ namespace Shared.Proxy
         private string _ip6;
         private bool _proxyRunning;
         private volatile bool _keepConnecting = true;
+        /// <summary>
+        /// Connect threads still running; a deployment stops waiting for a site once none is left.
+        /// </summary>
+        private int _connectingSites;
 
         private const string _debugName = "VPN Proxy Device";
         private const string _dnsPolicyFallbackServer = "169.254.254.169";
@@ -542,7 +546,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses?.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
 
                 // A policy PAC URL marked to persist stays in the OS; otherwise the config
@@ -676,9 +683,9 @@ namespace Shared.Proxy
                 lock (_vpnProxySites)
                 {
                     // Waits only for the first site to register, not all of them; the other sites
-                    // keep connecting on their own threads. Until one registers, this keeps
-                    // polling every 500 ms.
-                    waitingForSites = _vpnProxySites.Count == 0;
+                    // keep connecting on their own threads. Until one registers, or no site is
+                    // still connecting, this keeps polling every 500 ms.
+                    waitingForSites = _vpnProxySites.Count == 0 && _connectingSites > 0;
                 }
                 System.Threading.Thread.Sleep(500);
             }
@@ -867,9 +874,17 @@ namespace Shared.Proxy
             }
 
             // this runs forever, so we must go async
+            Interlocked.Increment(ref _connectingSites);
             new System.Threading.Thread(() =>
             {
-                ConnectSiteAsync(site).ConfigureAwait(false).GetAwaiter().GetResult();
+                try
+                {
+                    ConnectSiteAsync(site).ConfigureAwait(false).GetAwaiter().GetResult();
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _connectingSites);
+                }
             })
             { IsBackground = true }.Start();
 

@@ -758,7 +758,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 				fragment[2] = (byte)((chunk + 6) / 256);
 				fragment[3] = (byte)((chunk + 6) % 256);
 				fragment[4] = 7;
-				fragment[5] = 2;
+				fragment[5] = buffer[4];
 				int remaining = length - sent - chunk;
 				fragment[6] = (byte)((remaining >> 24) & 0xFF);
 				fragment[7] = (byte)((remaining >> 16) & 0xFF);

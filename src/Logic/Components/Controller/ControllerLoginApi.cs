@@ -505,13 +505,20 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 // Retries authentication once after a successful move to the next CA. Exceptions
                 // thrown by this retry leave the method directly, because the sibling catch
-                // clauses below do not handle exceptions raised inside a catch block. If the CA
+                // clauses below do not handle exceptions raised inside a catch block; a null
+                // response gets the failover and message of the ArgumentException catch. If the CA
                 // was not the problem, or migration fails, the original exception is rethrown
                 // unchanged.
                 if (!exception.InvalidCa || !await _controllerApi.MigrateNextCaCertificateAsync().ConfigureAwait(false))
                     throw;
 
                 PostAuthenticationResponse? postAuthenticationResponse = await _controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider).ConfigureAwait(false);
+                if (postAuthenticationResponse is null)
+                {
+                    await TriggerFailoverAsync().ConfigureAwait(false);
+                    throw new ErrorMessageException(DisplayMessages.PleaseContactYourAdministrator + " (" + new ArgumentNullException("response").Message + ")");
+                }
+
                 AddPasswordWarningUserActionIfNeeded(loginData, postAuthenticationResponse.PasswordWarning);
             }
             catch (HttpSeeOtherException)

@@ -114,7 +114,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
                         if (bytes.All(x => x == 0) || // :: unspecified
                             ipStr == "::1" || // loopback
                             (bytes[0] == 0xfe && (bytes[1] & 0xC0) == 0x80) || // fe80::/10 link-local
-                            ipStr.StartsWith("2001::")) // 2001::/32 Teredo tunneling
+                            (bytes[0] == 0x20 && bytes[1] == 0x01 && bytes[2] == 0 && bytes[3] == 0)) // 2001::/32 Teredo tunneling
                         {
                             continue;
                         }

@@ -291,6 +291,16 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         _siteStatusProvider?.Dispose();
 
+        if (_deviceNetworkLogic != null)
+        {
+            _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
+            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
+            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
+            _deviceNetworkLogic.Dispose();
+        }
+
+        _clientAppLogic?.Dispose();
+
         if (_vpnDriverLogic != null)
         {
             await _vpnDriverLogic.DisposeAsync().ConfigureAwait(false);
@@ -872,10 +882,12 @@ public class SessionLogic : IStateLogic, ISessionLogic
             {
                 await _controllerLogic.DisposeAsync().ConfigureAwait(false);
             }
+            _controllerLogic = null;
             if (_loginLogic != null)
             {
                 await _loginLogic.DisposeAsync().ConfigureAwait(false);
             }
+            _loginLogic = null;
         }
     }
 
@@ -1214,11 +1226,12 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         Log.Debug($"Queued state '{_queuedState}' ({Profile.ToLogString()})");
 
-        await UpdateInternalStateAsync(_queuedState);
-
-        // The queue is cleared even if DoTransitionAsync refused the state, so a rejected queued
-        // state is dropped rather than retried.
+        var queuedState = _queuedState;
+        // The queue is cleared before the transition, so a state queued while it runs is kept, and
+        // a rejected queued state is dropped rather than retried.
         _queuedState = null;
+
+        await UpdateInternalStateAsync(queuedState);
     }
 
     private async Task UpdateInternalStateAsync(SessionLogicState newState)

@@ -25,6 +25,10 @@ namespace Shared.Client.Logic.Components.Setup
         private readonly ISettingsManager _settingsManager;
         private readonly Func<Controller.Interfaces.IControllerLoginApi> _controllerLoginApiFactory;
         private readonly RetryTimer _headlessRetryRetryTimer;
+        /// <summary>
+        /// Cancelled when a web reload drops the queued steps, so their returned tasks end too.
+        /// </summary>
+        private CancellationTokenSource _droppedSteps = new();
         public event Action? OnSetupWillBeUpdated;
         public event SetupUpdated? OnSetupUpdated;
         public event InitializeSetupResult? OnInitializeSetupResult;
@@ -174,10 +178,11 @@ namespace Shared.Client.Logic.Components.Setup
         {
             OnSetupWillBeUpdated?.Invoke();
             var completionSource = new TaskCompletionSource();
+            _droppedSteps.Token.Register(() => completionSource.TrySetCanceled());
             _taskProcessingQueue.Enqueue(() =>
             {
                 _currentSetup.AcceptUserApproval();
-                completionSource.SetResult();
+                completionSource.TrySetResult();
                 return Task.CompletedTask;
             });
             return completionSource.Task;
@@ -197,6 +202,7 @@ namespace Shared.Client.Logic.Components.Setup
         {
             OnSetupWillBeUpdated?.Invoke();
             var completionSource = new TaskCompletionSource<Profile>();
+            _droppedSteps.Token.Register(() => completionSource.TrySetCanceled());
             _taskProcessingQueue.Enqueue(async () =>
             {
                 try
@@ -204,11 +210,11 @@ namespace Shared.Client.Logic.Components.Setup
                     var profile = await CreateProfileAsync(url).ConfigureAwait(false);
                     _currentSetup.SetProfile(profile);
                     _currentSetup.SynchronizeProfile(profile);
-                    completionSource.SetResult(profile);
+                    completionSource.TrySetResult(profile);
                 }
                 catch (Exception e)
                 {
-                    completionSource.SetException(e);
+                    completionSource.TrySetException(e);
                 }
             });
             return completionSource.Task;
@@ -271,17 +277,18 @@ namespace Shared.Client.Logic.Components.Setup
         public Task ApplyProfileConfigurationsFromDiskAsync()
         {
             var completionSource = new TaskCompletionSource();
+            _droppedSteps.Token.Register(() => completionSource.TrySetCanceled());
             _taskProcessingQueue.Enqueue(async () =>
             {
                 try
                 {
                     await ApplyProfileConfigurationsFromDiskCoreAsync().ConfigureAwait(false);
-                    completionSource.SetResult();
+                    completionSource.TrySetResult();
                 }
                 catch (Exception e)
                 {
                     Log.Error($"Failed to apply profile configuration: {e.Message}");
-                    completionSource.SetException(e);
+                    completionSource.TrySetException(e);
                 }
             });
             OnSetupWillBeUpdated?.Invoke();
@@ -302,6 +309,8 @@ namespace Shared.Client.Logic.Components.Setup
                 catch (Exception e)
                 {
                     Log.Error($"Failed to apply profile configuration: {e.Message}");
+                    // Stored again, so a failed configuration is retried rather than lost.
+                    await _currentSetup.StoreProfileConfigurationAsync(configuringCollectiveIdentifier, profiles).ConfigureAwait(false);
                 }
             }
         }
@@ -369,6 +378,7 @@ namespace Shared.Client.Logic.Components.Setup
         {
             OnSetupWillBeUpdated?.Invoke();
             var completionSource = new TaskCompletionSource();
+            _droppedSteps.Token.Register(() => completionSource.TrySetCanceled());
             _taskProcessingQueue.Enqueue(async () =>
             {
                 try
@@ -394,11 +404,11 @@ namespace Shared.Client.Logic.Components.Setup
             try
             {
                 await ApplyProfileConfigurationCoreAsync(configuredProfiles, configuringCollectiveIdentifier).ConfigureAwait(false);
-                completionSource.SetResult();
+                completionSource.TrySetResult();
             }
             catch (Exception e)
             {
-                completionSource.SetException(e);
+                completionSource.TrySetException(e);
                 throw;
             }
         }
@@ -609,8 +619,10 @@ namespace Shared.Client.Logic.Components.Setup
             //if loading already ignore.
             if (_currentSetup.Loading) return;
 
-            // Pending steps are dropped without running.
+            // Pending steps are dropped without running; their returned tasks are cancelled.
             _taskProcessingQueue.Clear();
+            _droppedSteps.Cancel();
+            _droppedSteps = new CancellationTokenSource();
             OnSetupWillBeUpdated?.Invoke();
             _taskProcessingQueue.Enqueue(async () =>
             {
