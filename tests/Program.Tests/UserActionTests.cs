@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -86,8 +85,7 @@ public class UserActionTests
 
         public Task<bool> GatewayGotAsync(string call) => UntilAsync(() => Collective.GatewayCalls.Contains(call));
 
-        public async Task PushAsync(string method, object parameters) =>
-            (await Browser.PostAsJsonAsync($"{Collective.Url}/test/push/Site%20A/{method}", parameters)).EnsureSuccessStatusCode();
+        public Task PushAsync(string method, object parameters) => GatewayTests.PushAsync(Collective, method, parameters);
 
         /// <summary>
         /// The browser opens the identity provider's nth link as the user and posts its form to the program's listener.
