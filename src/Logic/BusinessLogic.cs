@@ -28,7 +28,7 @@ public class BusinessLogic : IStateLogic, IAsyncDisposable
     /// <summary>
     /// Builds the instance synchronously and returns it directly.
     /// </summary>
-    public static BusinessLogic CreateAsync(
+    public static BusinessLogic Create(
         SetupLogic setupLogic,
         StatusProvider statusProvider,
         SessionCollectionLogic sessionCollectionLogic,

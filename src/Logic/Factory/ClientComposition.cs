@@ -43,7 +43,7 @@ public class ClientComposition
         SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, SessionCollection,
             new ClientIdleLogic(userSecondsIdle ?? (() => UserInput.SecondsIdle(SettingsManager.UserInput))));
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
-        BusinessLogic = BusinessLogic.CreateAsync(SetupLogic, StatusProvider, SessionCollectionLogic, processLoopWait, waitForReady);
+        BusinessLogic = BusinessLogic.Create(SetupLogic, StatusProvider, SessionCollectionLogic, processLoopWait, waitForReady);
     }
 
     public FileSettingsManager SettingsManager { get; }

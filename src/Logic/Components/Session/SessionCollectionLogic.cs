@@ -74,7 +74,7 @@ public class SessionCollectionLogic : IAsyncDisposable
     /// <summary>
     /// Returns MinValue when there is no current profile or its group has no sessions.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         if (CurrentSessionLogic?.Profile == null || !_sessionCollection.TryGetSessionLogics(CurrentSessionLogic.Profile, 
                                                                                             out var sessionLogicsInGroup))

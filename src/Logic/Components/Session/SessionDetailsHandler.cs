@@ -162,23 +162,23 @@ public class SessionDetailsHandler
 
         // A fallback site is an entitled site naming a primary site that is currently connected.
         // With none, nothing is sent.
-        var fallbacksSites = SiteEntitlements
+        var fallbackSites = SiteEntitlements
                              .Where(x => x.Entitlements.Any(y => !string.IsNullOrEmpty(y.PrimarySite)) ||
                                          x.BrokeredEntitlements.Any(y => !string.IsNullOrEmpty(y.PrimarySite)))
                              .Select(siteEntitlement => siteEntitlement.Name)
                              .Where(connected.Contains)
                              .ToList();
 
-        if (!fallbacksSites.Any())
+        if (!fallbackSites.Any())
         {
             Log.Debug("No fallback sites available. Not notifying any gateway about unreachable sites change.");
             return;
         }
 
-        Log.Info($"Notifying fallback sites: {fallbacksSites.ToQuotedArrayString()} " +
+        Log.Info($"Notifying fallback sites: {fallbackSites.ToQuotedArrayString()} " +
                  $"about unreachable sites: {unreachable.ToQuotedArrayString()}");
 
-        OnSitesUnreachableUpdated?.Invoke(fallbacksSites, unreachable);
+        OnSitesUnreachableUpdated?.Invoke(fallbackSites, unreachable);
     }
 
     public void CleanUp()

@@ -104,10 +104,10 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 return null;
             }
 
-            var controllerUrlString = _loginData.ControllerUrl.Url.Host;
+            var controllerHost = _loginData.ControllerUrl.Url.Host;
             var thumbPrint = _certificateProvider.CaCertificate.GetSha256ThumbprintLower();
 
-            return new Profiles.ConfiguringCollectiveIdentifier(thumbPrint, controllerUrlString);
+            return new Profiles.ConfiguringCollectiveIdentifier(thumbPrint, controllerHost);
         }
     }
 
@@ -560,9 +560,9 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // Sites without an entitlement token get a null description and a count of zero.
         sites.ForEach(site =>
         {
-            var sitePassword = _tokenProvider.GetEntitlementToken(site.Name);
-            site.Description = sitePassword?.SiteInfo.Description;
-            site.EntitlementCount = sitePassword?.SiteEntitlements.TotalCount ?? 0;
+            var entitlementToken = _tokenProvider.GetEntitlementToken(site.Name);
+            site.Description = entitlementToken?.SiteInfo.Description;
+            site.EntitlementCount = entitlementToken?.SiteEntitlements.TotalCount ?? 0;
         });
 
         SessionDetailsHandler.UpdateSites(sites);
@@ -740,11 +740,11 @@ public class SessionLogic : IStateLogic, ISessionLogic
         HelpUrl = _tokenProvider.AuthorizationData?.HelpUrl;
         _settingsManager.UiControllerSettings = UiControllerSettingsContract.FromControllerSettings(ClientSettings);
 
-        var sites = authorizationData?.Tokens;
+        var entitlementTokens = authorizationData?.Tokens;
 
-        if (sites is not null)
+        if (entitlementTokens is not null)
         {
-            _sitesLogic?.UpdateSiteUuids(sites);
+            _sitesLogic?.UpdateSiteUuids(entitlementTokens);
         }
 
         await SessionDetailsHandler.OnNewEntitlementTokensAsync(authorizationData).ConfigureAwait(false);
@@ -827,7 +827,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // If no profile in the group has an UnavailableAt, "now" is used, giving a zero duration
         // and no failover. For example, first unavailable 30 seconds ago is 0.5 minutes, which is
         // under 1, so it waits.
-        var unavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup() ?? DateTimeOffset.Now;
+        var unavailableAt = _statusProvider.GetFirstUnavailableAtInGroup() ?? DateTimeOffset.Now;
         // DateTimeOffset subtraction compares instants, so mixing Now here with the UtcNow values
         // set elsewhere gives the correct duration.
         var duration = DateTimeOffset.Now - unavailableAt;
@@ -1063,13 +1063,13 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         switch (internalState)
         {
-            case LoggingInState loggingInState:
+            case LoggingInState:
                 // The auto-login flag is passed as a lambda so the login logic reads it when it
                 // needs it. ProcessDisconnectingAsync clears ShouldAutoLogin only after the new
                 // LoggingInState exists, and the login logic still sees that change.
                 _loginLogic = _loginLogicFactory.Create(_loginData, () => _statusProvider.ShouldAutoLogin, _clientType == ClientType.Sso);
                 break;
-            case LoggedInState loggedInState:
+            case LoggedInState:
                 // The site status provider is created first because device network, VPN driver,
                 // sites and controller logic are all built on it.
                 _siteStatusProvider =
@@ -1105,11 +1105,11 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 // handler.
                 _sitesLogic.OnAllSitesUnavailableAsync += HandleOnCollectiveFailoverTriggeredAsync;
 
-                var sites = _tokenProvider.AuthorizationData?.Tokens;
+                var entitlementTokens = _tokenProvider.AuthorizationData?.Tokens;
 
-                if (sites is not null)
+                if (entitlementTokens is not null)
                 {
-                    _sitesLogic.UpdateSiteUuids(sites);
+                    _sitesLogic.UpdateSiteUuids(entitlementTokens);
                 }
 
                 _clientAppLogic = _connectedLogicFactory.CreateClientAppLogic(_tokenProvider, _sitesLogic,

@@ -24,7 +24,7 @@ namespace Shared.Client.Logic.Components.Setup
         private readonly Setup _currentSetup;
         private readonly ISettingsManager _settingsManager;
         private readonly Func<Controller.Interfaces.IControllerLoginApi> _controllerLoginApiFactory;
-        private readonly RetryTimer _headlessRetryRetryTimer;
+        private readonly RetryTimer _headlessRetryTimer;
         /// <summary>
         /// Cancelled when a web reload drops the queued steps, so their returned tasks end too.
         /// </summary>
@@ -43,7 +43,7 @@ namespace Shared.Client.Logic.Components.Setup
             _controllerLoginApiFactory = controllerLoginApiFactory;
             // Retry interval for headless reloads, bounded by 1 and 30 seconds. It is constructed
             // in the Due state.
-            _headlessRetryRetryTimer = new RetryTimerIncreasing(TimePassed.FromSeconds(1), TimePassed.FromSeconds(30), RetryTimer.TimerState.Due);
+            _headlessRetryTimer = new RetryTimerIncreasing(TimePassed.FromSeconds(1), TimePassed.FromSeconds(30), RetryTimer.TimerState.Due);
             // Only enqueued here; nothing is loaded until the first ProcessAsync.
             RetrieveSetupAsync();
         }
@@ -54,7 +54,7 @@ namespace Shared.Client.Logic.Components.Setup
             {
                 // Restarting the timer on every load spaces out the empty-queue retries in
                 // ProcessAsync.
-                if (_settingsManager.IsService || _settingsManager.IsWeb) _headlessRetryRetryTimer.Start(Time.GetTimeInSecondsSinceStart());
+                if (_settingsManager.IsService || _settingsManager.IsWeb) _headlessRetryTimer.Start(Time.GetTimeInSecondsSinceStart());
                 // Pending administrator configurations are applied before preloading, so the
                 // loaded profile list already includes them.
                 await ApplyProfileConfigurationsFromDiskCoreAsync().ConfigureAwait(false);
@@ -125,7 +125,7 @@ namespace Shared.Client.Logic.Components.Setup
             // Set as soon as candidates exist, even if every creation below fails.
             WillMigrate = true;
             var profiles = new List<Profile>();
-            foreach (var profileUrl in profilesToSetup!)
+            foreach (var profileUrl in profilesToSetup)
             {
                 try
                 {
@@ -232,9 +232,9 @@ namespace Shared.Client.Logic.Components.Setup
                 var controllerUrl = UrlFormatter.ValidateControllerUrl(url, configuringCollectiveList, out var urlConfig);
                 var controllerUrlWithSpa = new ControllerUrl(controllerUrl, urlConfig.Spa);
                 using var controllerLoginApi = _controllerLoginApiFactory();
-                // With no login API the profile is stored without identity provider or device
-                // token.
-                var (identityProvider, deviceToken, nextCaFingerprint) = (null as IdentityProviders.IdentityProvider, null as string, null as string);
+                // With no login API the profile is stored without identity provider or CA
+                // certificate.
+                var (identityProvider, caCertificate, nextCaFingerprint) = (null as IdentityProviders.IdentityProvider, null as string, null as string);
                 if (controllerLoginApi != null)
                 {
                     if (urlConfig.IdentityProviderName == null)
@@ -243,7 +243,7 @@ namespace Shared.Client.Logic.Components.Setup
                     }
                     else
                     {
-                        (identityProvider, deviceToken, nextCaFingerprint) = await controllerLoginApi
+                        (identityProvider, caCertificate, nextCaFingerprint) = await controllerLoginApi
                             .InitializeControllerAsync(controllerUrlWithSpa, urlConfig.CaFingerprint, urlConfig.IdentityProviderName, urlConfig.NextCaFingerprint).ConfigureAwait(false);
                     }
                 }
@@ -255,9 +255,9 @@ namespace Shared.Client.Logic.Components.Setup
                 // A next CA fingerprint returned by the controller takes precedence over the one
                 // in the URL.
                 var profile = new Profile(profileId, controllerUrlWithSpa, nextCaFingerprint ?? urlConfig.CaFingerprint, identityProvider) { Grouping = urlConfig.Grouping };
-                await _currentSetup.StoreProfileAsync(profile, deviceToken).ConfigureAwait(false);
+                await _currentSetup.StoreProfileAsync(profile, caCertificate).ConfigureAwait(false);
                 // A successful creation restarts the headless retry interval from its default.
-                _headlessRetryRetryTimer.ResetToDefault();
+                _headlessRetryTimer.ResetToDefault();
                 return profile;
             }
             catch (UrlException ex)
@@ -485,7 +485,7 @@ namespace Shared.Client.Logic.Components.Setup
         /// <summary>
         /// Initializes a controller and stores the profile.
         /// </summary>
-        private async Task InitializeAndStoreProfileAsync(ProfileConfiguration profile, string configuringCollectiveIdentifier)
+        private async Task InitializeAndStoreProfileAsync(ProfileConfiguration profile, string configuringCollectiveCaFingerprint)
         {
             if (profile.ControllerUrl == null)
             {
@@ -500,17 +500,17 @@ namespace Shared.Client.Logic.Components.Setup
             }
 
             // Always null here, and the fingerprint returned by the controller is discarded.
-            string? next = null;
+            string? nextCaFingerprint = null;
             using var controllerLoginApi = _controllerLoginApiFactory();
 
-            var (identityProvider, deviceToken) = (null as IdentityProviders.IdentityProvider, null as string);
+            var (identityProvider, caCertificate) = (null as IdentityProviders.IdentityProvider, null as string);
             if (controllerLoginApi != null)
             {
-                (identityProvider, deviceToken, _) = await controllerLoginApi
-                    .InitializeControllerAsync(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, next).ConfigureAwait(false);
+                (identityProvider, caCertificate, _) = await controllerLoginApi
+                    .InitializeControllerAsync(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, nextCaFingerprint).ConfigureAwait(false);
             }
 
-            await _currentSetup.StoreProfileAsync(new Profile(profile, identityProvider, configuringCollectiveIdentifier), deviceToken).ConfigureAwait(false);
+            await _currentSetup.StoreProfileAsync(new Profile(profile, identityProvider, configuringCollectiveCaFingerprint), caCertificate).ConfigureAwait(false);
         }
 
         public void SetProfileAsync(string profileId)
@@ -581,7 +581,7 @@ namespace Shared.Client.Logic.Components.Setup
                 if (_settingsManager.IsService || _settingsManager.IsWeb)
                 {
                     //wait enough time between retries to avoid flooding web requests.
-                    if (!_headlessRetryRetryTimer.IsDue(currentTime)) return false;
+                    if (!_headlessRetryTimer.IsDue(currentTime)) return false;
 
                     //Ensure that we have a profile. this could be temporary missing
                     //As a result of removing a profile when we lost connection from the tray.

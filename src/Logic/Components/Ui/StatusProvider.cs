@@ -83,9 +83,9 @@ namespace Shared.Client.Logic.Components.Ui
             return _sessionCollectionLogic?.IsFallbackSession();
         }
 
-        public DateTimeOffset? GetFirstUnavailableAtAtInGroup()
+        public DateTimeOffset? GetFirstUnavailableAtInGroup()
         {
-            return _sessionCollectionLogic?.GetFirstUnavailableAtAtInGroup();
+            return _sessionCollectionLogic?.GetFirstUnavailableAtInGroup();
         }
 
         private ISessionLogic CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;
