@@ -110,8 +110,7 @@ public class CertificateProvider: ICertificateProvider
 
         Log.Info("No CA certificate found in storage. Retrieving from controller.");
         
-        var retrievedCertificate = await fetcher.GetCaCertificateAsync(controllerUrl).ConfigureAwait(false);
-        CaCertificate = retrievedCertificate;
+        CaCertificate = await fetcher.GetCaCertificateAsync(controllerUrl).ConfigureAwait(false);
         return CaCertificate;
     }
 

@@ -141,10 +141,9 @@ namespace Shared.Client.Logic.Components.Controller
         {
             Log.Info("Retrieving claims token.");
 
-            string CaCertificate = _certificateProvider.CaCertificate;
             // Since we cannot know if the on-boarding cookie is good yet, we would get null for DistinguishedOnBoardingCookieKey
             // if the profile is not distinguished. The secure storage will use the legacy key in this case.
-            string onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(CaCertificate, provider, _systemInformation.DeviceInfo);
+            string onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(_certificateProvider.CaCertificate, provider, _systemInformation.DeviceInfo);
             string onBoardingCookie = null;
 
             if (onBoardingKey != null)
@@ -311,10 +310,10 @@ namespace Shared.Client.Logic.Components.Controller
 
         private async Task<bool> RetrieveVpnCertificateAsync()
         {
-            var key = _tokenProvider.ClaimsToken?.Info.DistinguishedName;
+            var distinguishedName = _tokenProvider.ClaimsToken?.Info.DistinguishedName;
             // The storage name combines controller URL and distinguished name, so each user on
             // each controller has a separate stored VPN certificate.
-            var certificateName = ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, key);
+            var certificateName = ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, distinguishedName);
 
             return await _certificateProvider.RetrieveVpnCertificateAsync(this, _secureStorage, certificateName)
                 .ConfigureAwait(false);
@@ -478,8 +477,7 @@ namespace Shared.Client.Logic.Components.Controller
 
             try
             {
-                var result = await _coreApi.InitializeOnBoardingOtpSeedAsync(provider, _systemInformation.DeviceInfo);
-                return result;
+                return await _coreApi.InitializeOnBoardingOtpSeedAsync(provider, _systemInformation.DeviceInfo);
             }
             catch (CertificateInvalidException ex)
             {

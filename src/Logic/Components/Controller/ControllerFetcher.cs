@@ -283,7 +283,7 @@ namespace Shared.Client.Logic.Components.Controller
                 }
             }
 
-            var authResult = new AuthenticationData(
+            return new AuthenticationData(
                 claimsToken,
                 onDemandClaims,
                 deviceScriptChecksums,
@@ -295,8 +295,6 @@ namespace Shared.Client.Logic.Components.Controller
                 authenticationResponse.PasswordWarning,
                 authenticationResponse.InactivityTimeoutMinutes,
                 authenticationResponse.NetworkInactivityTimeoutEnabled);
-
-            return authResult;
         }
 
         public async Task<IOtpSeed> InitializeOtpSeedAsync(ClaimsToken claimsToken, Guid providerId, string password)
@@ -419,9 +417,9 @@ namespace Shared.Client.Logic.Components.Controller
         {
             Log.Debug($"Refreshing ClaimsToken");
             var authorizationHeader = CreateAuthorizationHeader(claimsToken);
-            var token = await RequestAsync<AuthenticationResponseContract, AuthTokenContract>
+            var response = await RequestAsync<AuthenticationResponseContract, AuthTokenContract>
                 ($"GET:{UriAuthenticationRefresh}", null, authorizationHeader).ConfigureAwait(continueOnCapturedContext: false);
-            return TokenParser.ParseClaimsToken(token?.ClaimsToken);
+            return TokenParser.ParseClaimsToken(response?.ClaimsToken);
         }
 
         public async Task<AuthorizationData> AuthorizeAsync(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken)
@@ -431,9 +429,9 @@ namespace Shared.Client.Logic.Components.Controller
             const int extraTimeout = 5;
             try
             {
-                var untrustedClaimsToken = CreateAuthorizationHeader(claimsToken, deviceClaimsToken);
+                var authorizationHeader = CreateAuthorizationHeader(claimsToken, deviceClaimsToken);
                 var responseContract = await RequestAsync<AuthorizationResponseContract, AuthTokenContract>($"GET:{UriAuthorization}",
-                    null, untrustedClaimsToken, extraTimeout).ConfigureAwait(continueOnCapturedContext: false);
+                    null, authorizationHeader, extraTimeout).ConfigureAwait(continueOnCapturedContext: false);
 
                 return TokenParser.ParseAuthorizationData(responseContract);
             }

@@ -75,7 +75,7 @@ namespace Shared.Client.Logic.Components.Controller
             _certificateProvider.CleanLoginTokens();
         }
 
-        private void IsOperationValid(bool checkAll = false)
+        private void EnsureOperationValid(bool checkAll = false)
         {
             if (null == _controllerUrl)
             {
@@ -196,7 +196,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private async Task<string> SetNewControllerAsync(ControllerUrl controllerUrl)
         {
-            // The URL is stored before any network call, so IsOperationValid passes and the log
+            // The URL is stored before any network call, so EnsureOperationValid passes and the log
             // lines name this controller even when initialization below throws. CleanUp resets it.
             _controllerUrl = controllerUrl;
             Debug.Log.Debug($"HostInfo '{controllerUrl}'");
@@ -301,9 +301,9 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // Only the controller URL is checked here, since the provider is taken from loginData
             // on the next line.
-            IsOperationValid();
+            EnsureOperationValid();
             // Replaces any provider set by InitializeControllerAsync. The later phases call
-            // IsOperationValid(true), which requires it to be non-null.
+            // EnsureOperationValid(true), which requires it to be non-null.
             _identityProvider = loginData.IdentityProvider;
             Debug.Log.Info("Logging in using '" + _identityProvider?.Name + "'.");
             try
@@ -605,7 +605,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private async Task RetrieveEntitlementTokenCoreAsync(LoginData loginData)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Debug.Log.Info("Getting entitlement tokens for the first time.");
@@ -681,7 +681,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private async Task UpdateVpnTokenCoreAsync()
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Debug.Log.Info("Updating vpn certificate.");
@@ -722,7 +722,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private IdentityProvider GetRequiredIdentityProvider()
         {
-            IsOperationValid(checkAll: true);
+            EnsureOperationValid(checkAll: true);
             return _identityProvider ?? throw new InvalidOperationException("Login must be called before completing identity-provider dependent operations.");
         }
 
