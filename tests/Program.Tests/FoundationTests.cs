@@ -57,7 +57,7 @@ public class FoundationTests
     [Fact]
     public void IncreasingTimerDoublesUpToItsMaximumUntilReset()
     {
-        var timer = new RetryTimerIncreasing((TimePassed)1d, (TimePassed)(double)3, TimerState.Due);
+        var timer = new RetryTimerIncreasing((TimePassed)1d, (TimePassed)3d, TimerState.Due);
         var expected = new[] { 1d, 2, 3, 3 };
         foreach (var interval in expected)
         {

@@ -9,6 +9,7 @@ using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Utility.Json;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 namespace Shared.Client.Logic.Components.ControlChannel;
 using Debug = Shared.Debug.Log;
@@ -209,7 +210,7 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         catch (Exception ex)
         {
             Debug.Error("Failed to collect logs. " + ex);
-            throw new LocalRpcException("Failed to collect logs. " + ex.Message) { ErrorCode = -32000 };
+            throw new LocalRpcException("Failed to collect logs. " + ex.Message) { ErrorCode = (int)JsonRpcErrorCode.InvocationError };
         }
     }
 
@@ -226,7 +227,7 @@ public class ControlChannelClientRpcService(IControlChannelRemedyEvents receiver
         }
 
         Debug.Warn($"Failed to convert control channel contract.");
-        throw new LocalRpcException("Invalid request") { ErrorCode = -32600 };
+        throw new LocalRpcException("Invalid request") { ErrorCode = (int)JsonRpcErrorCode.InvalidRequest };
     }
     
     /// <summary>

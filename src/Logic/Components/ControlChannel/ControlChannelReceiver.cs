@@ -53,7 +53,7 @@ public class ControlChannelReceiver(
 
         // Relayed gateways carry no protocol, so this must be read before Clear. Every new entry
         // inherits the first old gateway's protocol.
-        var handshake = gateways.First().VpnProtocol;
+        var vpnProtocol = gateways.First().VpnProtocol;
         var newGateways = gatewayConfigRelay.Gateways;
         // The list is replaced in place. An empty relay leaves it empty, and every later relay is
         // then dropped by the count check above.
@@ -62,7 +62,7 @@ public class ControlChannelReceiver(
         {
             Host = gateway.Hostname,
             Name = gateway.Name,
-            VpnProtocol = handshake,
+            VpnProtocol = vpnProtocol,
             Weight = gateway.Weight
         }));
         tokenProvider.GatewaysUpdated();
@@ -135,7 +135,7 @@ public class ControlChannelReceiver(
         tokenProvider.UpdateTokenId(tokenRenewal.TokenId, tokenRenewal.TimeLeft);
     }
 
-    public void HandleSessionRemoved(SessionRemoved reason)
+    public void HandleSessionRemoved(SessionRemoved sessionRemoved)
     {
         var tokenId = tokenProvider.ClaimsToken?.Info.TokenId;
         Debug.Info($"Session removed for [{tokenId}] is received by '{debugName}'. Will update the token if not logging out.");
@@ -152,10 +152,9 @@ public class ControlChannelReceiver(
             Debug.Warn(debugName.CreateCallerLog($"Could not find entitlement for site with id '{siteId}'"));
             return;
         }
-        var si = entitlement.SiteInfo;
 
         // This replaces the site's whole app list rather than merging into it.
-        clientAppSource.ClientApps = ClientAppParser.ParseSiteApps(si.Name, appsContract);
+        clientAppSource.ClientApps = ClientAppParser.ParseSiteApps(entitlement.SiteInfo.Name, appsContract);
     }
 
     public void HandleSendLogs(string id, string hostname)

@@ -31,7 +31,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
     /// Entries are (lowercased adapter description, address text). Compared as a set, so adapter
     /// order is irrelevant, and identical pairs from two adapters collapse into one.
     /// </summary>
-    private HashSet<(string Type, string Address)>? _adapterIps;
+    private HashSet<(string Description, string Address)>? _adapterIps;
     /// <summary>
     /// Static, so it is shared by all instances. Only a message differing from the last one is
     /// warned; repeats go to Debug.
@@ -50,7 +50,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
         _siteStatusProvider = siteStatusProvider;
         _systemInformationProvider = systemInformationProvider;
         // Starts due so the first ProcessAsync checks at once.
-        _checkDeviceNetworkRetryTimer = new RetryTimer((TimePassed)(double)NetworkCheckFrequency, RetryTimer.TimerState.Due);
+        _checkDeviceNetworkRetryTimer = new RetryTimer((TimePassed)NetworkCheckFrequency, RetryTimer.TimerState.Due);
     }
 
     public async Task InitializeAsync()
@@ -70,11 +70,11 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
     /// Any exception yields an empty set, which ProcessAsync treats as invalid rather than as "no
     /// addresses".
     /// </summary>
-    private async Task<HashSet<(string Type, string Address)>> GetValidAdapterIpsAsync()
+    private async Task<HashSet<(string Description, string Address)>> GetValidAdapterIpsAsync()
     {
         try
         {
-            var res = new HashSet<(string Type, string Address)>();
+            var res = new HashSet<(string Description, string Address)>();
 
             foreach (var interf in await _systemInformationProvider.GetFilteredNetworkInterfacesAsync().ConfigureAwait(false))
             {
@@ -134,7 +134,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
         catch (Exception ex)
         {
             Log.Warn($"GetValidAdapterIps exception: {ex}");
-            return new HashSet<(string Type, string Address)>();
+            return new HashSet<(string Description, string Address)>();
         }
     }
 

@@ -71,7 +71,7 @@ namespace Shared.Client.Logic.Components.Gateway
             IControlChannelFactory controlChannelFactory,
             ITokenProvider tokenProvider,
             IDeviceClaimsTokenConsumer deviceTokenConsumer,
-            RetryTimer increasingRetryTimer,
+            RetryTimer reconnectRetryTimer,
             RetryTimer unreachableSiteTimer)
         {
             _siteId = siteId;
@@ -79,7 +79,7 @@ namespace Shared.Client.Logic.Components.Gateway
             _debugName = debugName;
             _tokenProvider = tokenProvider;
             _controlChannelFactory = controlChannelFactory;
-            _reconnectRetryTimer = increasingRetryTimer;
+            _reconnectRetryTimer = reconnectRetryTimer;
             _unreachableSiteTimer = unreachableSiteTimer;
 
             _tokenProvider.OnClaimsTokenUpdated += HandleClaimsTokenUpdated;

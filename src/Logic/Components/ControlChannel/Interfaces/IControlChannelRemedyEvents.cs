@@ -25,7 +25,7 @@ public interface IControlChannelRemedyEvents
 
     void HandleTokenRevocation(TokenRevocation tokenRevocation);
 
-    void HandleSessionRemoved(SessionRemoved reason);
+    void HandleSessionRemoved(SessionRemoved sessionRemoved);
 
     void HandleAppUpdate(AppsContract appsContract);
 

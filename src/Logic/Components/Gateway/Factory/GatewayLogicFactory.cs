@@ -53,14 +53,14 @@ public class GatewayLogicFactory : IGatewayLogicFactory
         }
 
         ControlChannelFactory factory = new ControlChannelFactory(token?.SiteInfo.ApiVersion, siteId, gatewayName, debugName, _vpnCommunicationFactory, _remedyConsumer, _siteStatusProvider, _tokenProvider, clientAppSource, _logPackageHandler);
-        // Both timers start due. Connection-problem checks back off from 1 up to 30, and data
-        // checks from 3 up to 10.
+        // Both timers start due. Connection-problem checks back off from 1 up to 30, and
+        // unreachable-site reports from 3 up to 10.
         RetryTimerIncreasing checkConnectionProblemsRetryTimer = new RetryTimerIncreasing((TimePassed)1d, (TimePassed)30d, RetryTimer.TimerState.Due);
-        RetryTimerIncreasing checkDataRetryTimer = new RetryTimerIncreasing((TimePassed)3d, (TimePassed)10d, RetryTimer.TimerState.Due);
+        RetryTimerIncreasing unreachableSiteTimer = new RetryTimerIncreasing((TimePassed)3d, (TimePassed)10d, RetryTimer.TimerState.Due);
 
         Log.Info(LogExtensions.CreateCallerLog(debugName, $"Connected to '{gatewayName}'"));
 
-        return new GatewayLogic(siteId, gatewayName, debugName, factory, _tokenProvider, _deviceTokenConsumer, checkConnectionProblemsRetryTimer, checkDataRetryTimer);
+        return new GatewayLogic(siteId, gatewayName, debugName, factory, _tokenProvider, _deviceTokenConsumer, checkConnectionProblemsRetryTimer, unreachableSiteTimer);
     }
 
     public int GetNumberOfGateways(string siteId)
