@@ -181,8 +181,8 @@ namespace Shared.Proxy
         protected static void VpnProxySiteHandlerControlPacket(long id, IntPtr buf, int len, IntPtr param)
         {
             // param is the GCHandle to the VpnProxySite, allocated when the site was registered.
-            GCHandle hander = GCHandle.FromIntPtr(param);
-            VpnProxySite _this = (VpnProxySite)hander.Target;
+            GCHandle handle = GCHandle.FromIntPtr(param);
+            VpnProxySite _this = (VpnProxySite)handle.Target;
 
             // Control Channel message received callback.
             Log.Debug($"Vpn Control Packet Received on site: '{_this?.Name}' ControlPacketLen: {len}");
@@ -203,8 +203,8 @@ namespace Shared.Proxy
             // Tunnel Close callback.
             if (param != IntPtr.Zero)
             {
-                GCHandle hander = GCHandle.FromIntPtr(param);
-                var _this = (ProxyVpnDevice)hander.Target;
+                GCHandle handle = GCHandle.FromIntPtr(param);
+                var _this = (ProxyVpnDevice)handle.Target;
                 var site = _this?.GetProxySiteByVpnId(id);
                 if (_this?.IsRedeploying == false && site != null)
                 {
@@ -267,11 +267,11 @@ namespace Shared.Proxy
         {
             lock (_vpnProxySites)
             {
-                foreach (var others in _vpnProxySites)
+                foreach (var entry in _vpnProxySites)
                 {
-                    if (others.Value.ProxySiteId == id)
+                    if (entry.Value.ProxySiteId == id)
                     {
-                        return others.Value;
+                        return entry.Value;
                     }
                 }
             }
@@ -324,11 +324,9 @@ namespace Shared.Proxy
 
                 foreach (var item in sitesToUpdate)
                 {
-                    var key = item.Key;
-                    var value = item.Value;
                     var sitesStatuses = _sites.Statuses;
                     if (sitesStatuses == null) continue;
-                    sitesStatuses[key] = value;
+                    sitesStatuses[item.Key] = item.Value;
                 }
 
                 // Raised while _sites is locked, and it passes the live Sites object, not a copy.
@@ -930,7 +928,7 @@ namespace Shared.Proxy
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
                     // register the vpn stream in sdpProxy
 
-                    var proxyHandle = GCHandle.Alloc(site);
+                    var siteHandle = GCHandle.Alloc(site);
                     var thisHandle = GCHandle.Alloc(this);
 
                     site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(
@@ -939,7 +937,7 @@ namespace Shared.Proxy
                         site.Ip4 ?? "",
                         site.Ip6 ?? "",
                         site.Tunnel,
-                        vpnCtrlCallback, GCHandle.ToIntPtr(proxyHandle),
+                        vpnCtrlCallback, GCHandle.ToIntPtr(siteHandle),
                         vpnCloseCallback, GCHandle.ToIntPtr(thisHandle));
 
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
@@ -1032,42 +1030,42 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var parts = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var parts = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, parts[0], parts[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var parts = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var parts = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, parts[0], parts[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var parts = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var parts = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, parts[0], parts[1], siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var parts = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var parts = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, parts[0], parts[1], siteId);
             }
         }

@@ -172,19 +172,19 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 		}
 		catch (AggregateException e)
 		{
-			e.Handle(delegate(Exception e)
+			e.Handle(delegate(Exception inner)
 			{
-				if (e is SocketException ex2)
+				if (inner is SocketException ex)
 				{
-					SslWrapper.shim_log_device($"lookup of {host} failed: {ex2.Message}");
+					SslWrapper.shim_log_device($"lookup of {host} failed: {ex.Message}");
 					return true;
 				}
 				return false;
 			});
 		}
-		catch (IOException ex3)
+		catch (IOException ex)
 		{
-			SslWrapper.shim_log_device("lookup of " + host + " failed: " + ex3.Message);
+			SslWrapper.shim_log_device("lookup of " + host + " failed: " + ex.Message);
 		}
 		return "";
 	}
@@ -215,23 +215,23 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 		{
 			int pick = new Random().Next(0, totalWeight);
 			totalWeight = 0;
-			foreach (VpnGateway gateway2 in Gateways)
+			foreach (VpnGateway gateway in Gateways)
 			{
-				if (gateway2 != null && DateTime.Now.Subtract(gateway2.DeadAt).TotalSeconds >= 30.0 && gateway2.AppsUnhealthy <= minUnhealthy)
+				if (gateway != null && DateTime.Now.Subtract(gateway.DeadAt).TotalSeconds >= 30.0 && gateway.AppsUnhealthy <= minUnhealthy)
 				{
-					totalWeight += gateway2.Weight;
+					totalWeight += gateway.Weight;
 					if (totalWeight > pick)
 					{
-						return gateway2;
+						return gateway;
 					}
 				}
 			}
 		}
-		foreach (VpnGateway gateway3 in Gateways)
+		foreach (VpnGateway gateway in Gateways)
 		{
-			if (gateway3?.DeadAt == DateTime.MinValue)
+			if (gateway?.DeadAt == DateTime.MinValue)
 			{
-				return gateway3;
+				return gateway;
 			}
 		}
 		if (minUnhealthy == 0)
@@ -256,8 +256,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 		_currentVpnGateway.AppsHealthTime = DateTime.MinValue;
 		_currentVpnGateway.DeadAt = DateTime.MinValue;
 		VpnDriverError error;
-		string hostname = await LookUpAsync(_currentVpnGateway.Hostname).ConfigureAwait(continueOnCapturedContext: false);
-		_currentIP = hostname;
+		_currentIP = await LookUpAsync(_currentVpnGateway.Hostname).ConfigureAwait(continueOnCapturedContext: false);
 		// The host name is passed only when it differs from the address used, so an IP literal
 		// leaves it empty.
 		_currentHost = ((_currentIP != _currentVpnGateway.Hostname) ? _currentVpnGateway.Hostname : "");
@@ -345,7 +344,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 
 	public void HandleControlPacket(byte[] packet, int len, bool checkHeader = false)
 	{
-		if (len < 4)
+		if (len < CTRL_MSG_HDR_SIZE)
 		{
 			return;
 		}
@@ -355,7 +354,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 			// Bytes 2 and 3 are a big-endian payload length that must equal len minus the 4-byte
 			// header exactly.
 			dataLen = packet[2] * 256 + packet[3];
-			if (4 + dataLen != len)
+			if (CTRL_MSG_HDR_SIZE + dataLen != len)
 			{
 				Log.Info(this.CreateCallerLog(_debugName, "Invalid control packet."));
 				return;
@@ -363,35 +362,35 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 		}
 		else
 		{
-			dataLen = len - 4;
+			dataLen = len - CTRL_MSG_HDR_SIZE;
 		}
 		byte subType = packet[1];
 		bool appHealth = false;
 		switch (subType)
 		{
-		case 0:
+		case VpnSubTypeReady:
 			Log.Debug(this.CreateCallerLog(_debugName, "READY"));
 			_vpnDevice.SetSiteStatus(Name, _currentVpnGateway?.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None, _natMode);
 			break;
-		case 2:
+		case VpnSubTypePing:
 			Log.Debug(this.CreateCallerLog(_debugName, "PING"));
 			// The ping buffer is answered in place with its subtype changed to pong, so the
 			// caller's array is modified.
-			packet[1] = 3;
+			packet[1] = VpnSubTypePong;
 			SslWrapper.shim_write(_tunnel, packet, len, 0);
 			Log.Debug(this.CreateCallerLog(_debugName, "Sent PONG back"));
 			break;
-		case 3:
+		case VpnSubTypePong:
 			Log.Debug(this.CreateCallerLog(_debugName, "PONG"));
 			break;
-		case 4:
+		case VpnSubTypeRulesInPlace:
 			Log.Debug(this.CreateCallerLog(_debugName, "RULES"));
 			if (!_tunnelRulesReady)
 			{
 				_tunnelRulesReady = true;
 			}
 			break;
-		case 7:
+		case VpnSubTypeJsonRpc:
 		{
 			Log.Debug(this.CreateCallerLog(_debugName, "JSONRPC"));
 			// Needs the compression byte plus at least one byte of message.
@@ -405,9 +404,9 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 			byte[] data = packet;
 			int offset = 5;
 			dataLen--;
-			if (compression != 0)
+			if (compression != Uncompressed)
 			{
-				if (compression != 2)
+				if (compression != ZlibCompression)
 				{
 					Log.Debug(this.CreateCallerLog(_debugName, "Unsupported compression type"));
 					break;
@@ -428,8 +427,8 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 			_vpnDevice.SendTo(Name, Encoding.UTF8.GetString(data, offset, dataLen));
 			break;
 		}
-		case 5:
-		case 10:
+		case VpnSubTypeRoutes:
+		case VpnSubTypeExcludedRoutes:
 		{
 			Log.Debug(this.CreateCallerLog(_debugName, "ROUTES"));
 			if (!EntitlementBasedRouting)
@@ -438,14 +437,14 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 			}
 			// An empty routes message is treated as an uncompressed empty list, which removes
 			// every dynamic route of that kind.
-			byte compression = ((dataLen > 0) ? packet[4] : ((byte)0));
+			byte compression = ((dataLen > 0) ? packet[4] : Uncompressed);
 			Log.Debug(this.CreateCallerLog(_debugName, $"Compression '{compression}'"));
 			byte[] data = packet;
 			int offset = 5;
 			int routesLen = ((dataLen > 0) ? (dataLen - 1) : 0);
-			if (compression != 0)
+			if (compression != Uncompressed)
 			{
-				if (compression != 2)
+				if (compression != ZlibCompression)
 				{
 					Log.Debug(this.CreateCallerLog(_debugName, "Unsupported compression type"));
 					break;
@@ -461,7 +460,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 				data = unpacked;
 				offset = 0;
 			}
-			List<string> list = new List<string>();
+			List<string> routes = new List<string>();
 			int end = routesLen + offset;
 			while (offset < end)
 			{
@@ -477,7 +476,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 				int prefix = data[offset + 1];
 				offset += 2;
 				string newroute = null;
-				if (family == 4 && prefix < 33)
+				if (family == IpRouteInet4 && prefix < 33)
 				{
 					if (offset + 4 > end)
 					{
@@ -495,7 +494,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 					}
 					offset += 4;
 				}
-				else if (family == 6 && prefix < 129)
+				else if (family == IpRouteInet6 && prefix < 129)
 				{
 					if (offset + 16 > end)
 					{
@@ -515,16 +514,16 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 					Log.Debug(this.CreateCallerLog(_debugName, "Got illegal address family"));
 					break;
 				}
-				if (newroute != null && !list.Exists((string x) => x.Equals(newroute)))
+				if (newroute != null && !routes.Exists((string x) => x.Equals(newroute)))
 				{
-					list.Add(newroute);
+					routes.Add(newroute);
 					Log.Debug("Got dynamic route: " + newroute);
 				}
 			}
-			UpdateDynamicRoutes(list, packet[1] == 10);
+			UpdateDynamicRoutes(routes, packet[1] == VpnSubTypeExcludedRoutes);
 			break;
 		}
-		case 8:
+		case VpnSubTypeFragment:
 		{
 			if (dataLen <= 11)
 			{
@@ -536,7 +535,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 			uint remaining = GetUInt32(packet, 6);
 			// Bytes 6 to 9 hold, big-endian, how many payload bytes follow this fragment. The
 			// first fragment's value plus its own length sets the total for the whole message.
-			uint fragmentLen = (uint)(dataLen - 6);
+			uint fragmentLen = (uint)(dataLen - CTRL_FRAGMENT_HDR_SIZE);
 			// The total is capped so the 5-byte header added below still fits in one array.
 			if ((long)remaining + fragmentLen > (long)Array.MaxLength - 5)
 			{
@@ -573,7 +572,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 				// The rebuilt packet gets a normal control header: type, inner subtype, zero
 				// length bytes and the compression byte at index 4. This matches the layout the
 				// JSON-RPC and routes cases read.
-				fragmentPacket[0] = 250;
+				fragmentPacket[0] = VpnTypeCtrl;
 				fragmentPacket[1] = _fragmentSubtype;
 				fragmentPacket[2] = (fragmentPacket[3] = 0);
 				fragmentPacket[4] = _fragmentCompression;
@@ -585,10 +584,10 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 			}
 			break;
 		}
-		case 1:
-		case 6:
+		case VpnSubTypeStatistics:
+		case VpnSubTypeIpStates:
 			break;
-		case 9:
+		case VpnSubTypeAppHealth:
 			appHealth = true;
 			break;
 		}
@@ -636,9 +635,9 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 				gateway.AppsHealthTime = DateTime.MinValue;
 			}
 		}
-		foreach (VpnGateway gateway2 in Gateways ?? new List<VpnGateway>())
+		foreach (VpnGateway gateway in Gateways ?? new List<VpnGateway>())
 		{
-			if (gateway2 != null && now.Subtract(gateway2.DeadAt).TotalSeconds > 120.0 && gateway2.AppsUnhealthy < _currentVpnGateway?.AppsUnhealthy)
+			if (gateway != null && now.Subtract(gateway.DeadAt).TotalSeconds > 120.0 && gateway.AppsUnhealthy < _currentVpnGateway?.AppsUnhealthy)
 			{
 				Log.Warn(this.CreateCallerLog(_debugName, "Unhealthy gateway detected"));
 				return false;
@@ -708,26 +707,26 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 		byte[] bytes = Encoding.UTF8.GetBytes(msg);
 		int length = bytes.Length;
 		byte[] buffer = new byte[5 + length];
-		buffer[0] = 250;
-		buffer[1] = 7;
-		buffer[4] = 0;
+		buffer[0] = VpnTypeCtrl;
+		buffer[1] = VpnSubTypeJsonRpc;
+		buffer[4] = Uncompressed;
 		Buffer.BlockCopy(bytes, 0, buffer, 5, length);
 		if (length > 100)
 		{
 			// Packing writes over the uncompressed copy and may use at most its length; the packed
 			// form is used only if shim_pack returns a positive size.
-			int packedLen = SslWrapper.shim_pack(2, bytes, length, buffer, 5, length);
+			int packedLen = SslWrapper.shim_pack(ZlibCompression, bytes, length, buffer, 5, length);
 			if (packedLen > 0)
 			{
 				length = packedLen;
-				buffer[4] = 2;
+				buffer[4] = ZlibCompression;
 			}
 		}
 		// The length now counts the compression byte, so it matches what the receiver reads as
 		// data length.
 		length++;
 		// The 4-byte header plus payload must fit one 16,384-byte record over DTLS.
-		if (length + 4 > 16384 && _currentVpnGateway?.Protocol == "dtls")
+		if (length + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway?.Protocol == "dtls")
 		{
 			Log.Debug(this.CreateCallerLog(_debugName, $"Packet size too large for DTLS: {length + 4}"));
 			return false;
@@ -743,21 +742,21 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 			// The compression byte travels in fragment byte 5 rather than in the payload, so it is
 			// taken back out of the count.
 			length--;
-			byte[] fragment = new byte[65539];
+			byte[] fragment = new byte[MAX_PACKET_SIZE];
 			while (sent < length)
 			{
-				fragment[0] = 250;
-				fragment[1] = 8;
+				fragment[0] = VpnTypeCtrl;
+				fragment[1] = VpnSubTypeFragment;
 				int chunk = length - sent;
 				// 65,529 data bytes plus the 10-byte fragment header make at most 65,539, the size
 				// of the fragment buffer.
-				if (chunk > 65529)
+				if (chunk > MAX_FRAGMENT_DATA_LEN)
 				{
-					chunk = 65529;
+					chunk = MAX_FRAGMENT_DATA_LEN;
 				}
-				fragment[2] = (byte)((chunk + 6) / 256);
-				fragment[3] = (byte)((chunk + 6) % 256);
-				fragment[4] = 7;
+				fragment[2] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) / 256);
+				fragment[3] = (byte)((chunk + CTRL_FRAGMENT_HDR_SIZE) % 256);
+				fragment[4] = VpnSubTypeJsonRpc;
 				fragment[5] = buffer[4];
 				int remaining = length - sent - chunk;
 				fragment[6] = (byte)((remaining >> 24) & 0xFF);
@@ -779,7 +778,7 @@ public class VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
 		{
 			buffer[2] = (byte)(length / 256);
 			buffer[3] = (byte)(length % 256);
-			result = SslWrapper.shim_write(_tunnel, buffer, 4 + length, 0) == 4 + length;
+			result = SslWrapper.shim_write(_tunnel, buffer, CTRL_MSG_HDR_SIZE + length, 0) == CTRL_MSG_HDR_SIZE + length;
 		}
 		return result;
 	}
